@@ -1,7 +1,6 @@
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl
 {
     using AutoFunctionLibrarySem.AutoFunctions.Helpers;
-    using AutoFunctionLibrarySem.AutoFunctions.Runtime;
     using AutoFunctionLibrarySem.Interfaces;
 
 

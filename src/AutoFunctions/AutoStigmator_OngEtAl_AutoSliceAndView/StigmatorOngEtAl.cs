@@ -1,15 +1,15 @@
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
-using Rendario.Applications.SAL;
-using Rendario.Applications.SAL.Beams;
-using Rendario.Common.Metadata;
-using Rendario.Common.Quantities;
-using Rendario.Imaging;
+using Fei.Applications.SAL;
+using Fei.Applications.SAL.Beams;
+using Fei.Common.Metadata;
+using Fei.Common.Quantities;
+using Fei.Imaging;
 using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 
-using static Rendario.Applications.SAL.Imaging.GetImageValidation;
+using static Fei.Applications.SAL.Imaging.GetImageValidation;
 using CommonStructures = AutoFunctionLibrarySem.Infrastructure.Structures;
 using Logger = AutoFunctionLibrarySem.Infrastructure.Logging.Logger;
 using Rectangle = System.Drawing.Rectangle;
@@ -68,11 +68,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
         /// The necessery spatial frequency information is extracted using properly symmetrized and overlapped Fourier transforms of over- and under-focused
         /// versions of the same image.
         /// </summary>
-        /// <param name="displayIndex">On which display this acquisition will be performed, 0 being the first one.</param>
         /// <returns><see cref="Types.AutoFunctionResult.Ok"/> when stigmator is set to its ideal value, <see cref="Types.AutoFunctionResult.Abort"/> when aborted.</returns>
-        public override Types.AutoFunctionResult Start(int displayIndex)
+        protected override Types.AutoFunctionResult StartInternal()
         {
-            this.displayIndex = displayIndex;
+            this.displayIndex = DisplayIndex;
 
             Logger.LogObject(new LocalSettings());
 
@@ -85,7 +84,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
             var originalReducedAreaPx = ImageDataSource(settings.BeamType, displayIndex).ReadReducedAreaScanSettings();
             var originalScanSettings = ImageDataSource(settings.BeamType, displayIndex).ReadCurrentScanSettings();
 
-            ScanRotationDEG = AcquisitionHelper.TryGetScanRotationDegrees(settings.BeamType);
+            ScanRotationDEG = AcquisitionHelper.TryGetScanRotationDegrees(settings.BeamType, out _);
 
             try
             {
@@ -102,11 +101,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
                 // Mean filter is used.
                 if (acquisitionSettings.NumberOfFrames != 1)
                 {
-                    acquisitionSettings.Filter = Rendario.Applications.SAL.Imaging.FilterType.NFrames;
+                    acquisitionSettings.Filter = Fei.Applications.SAL.Imaging.FilterType.NFrames;
                 }
                 else
                 {
-                    acquisitionSettings.Filter = Rendario.Applications.SAL.Imaging.FilterType.Mean;
+                    acquisitionSettings.Filter = Fei.Applications.SAL.Imaging.FilterType.Mean;
                 }
 
                 acquisitionSettings.LineIntegration = settings.LineIntegration;
@@ -148,7 +147,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
                 ImageDataSource(settings.BeamType, displayIndex).StopAcquiring();
 
                 // set back the mode
-                AcquisitionHelper.ApplyReducedAreaScanSettingsHACKProblemWithPlatformAndSAL(ImageDataSource(settings.BeamType, displayIndex), originalReducedAreaPx);
+                AcquisitionHelper.ApplyReducedAreaScanSettings_HACK_ProblemWithPlatformAndSal(ImageDataSource(settings.BeamType, displayIndex), originalReducedAreaPx);
 
                 // set back the original settings
                 ImageDataSource(settings.BeamType, displayIndex).ApplyCurrentScanSettings(originalScanSettings);
@@ -157,6 +156,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
                 // value is the one that remains in effect.
                 Beam.Scanning.BeamScanStrategy.LineIntegration.ActualValue = origLineIntegration;
             }
+        }
+
+        protected override string GetAffectedParameterNamesAndValues()
+        {
+            return string.Format("beam {0}:", settings.BeamType)
+                + string.Format(" Stigmator = {0}", Beam.Stigmator.TargetValue)
+                + string.Format(", WD = {0}", Beam.WorkingDistance.ActualValue);
         }
 
         private void RestoreOriginalSettings(Length oldWD, CommonStructures.DoublePair oldStigmator)
@@ -172,8 +178,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
             // Both working distance steps scale the beam's WD sensitivity per screen pixel by a
             // constant. For example, a sensitivity of 1e-3 on a 1000 px screen times WDStep 330
             // gives 3.3e-4 for the defocus offset, and times 7 gives 7e-6 for the correction base.
-            double wdStep = (double)(Beam.WorkingDistance.Sensitivity / screenWidthPx * LocalSettings.WDStep);
-            double corrWDStep = (double)(Beam.WorkingDistance.Sensitivity / screenWidthPx * LocalSettings.BaseWDCorrectionStep);
+            double wdStep = (double)(Beam.WorkingDistance.Sensitivity / Constants.MpcScreenWidthPx * LocalSettings.WDStep);
+            double corrWDStep = (double)(Beam.WorkingDistance.Sensitivity / Constants.MpcScreenWidthPx * LocalSettings.BaseWDCorrectionStep);
 
             Logger.Log("Using WD step {0}, correction WD step {1}", Util.Formatting.DistanceToString(wdStep), Util.Formatting.DistanceToString(corrWDStep));
 
@@ -182,8 +188,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
 
             // The stigmator step is the per-pixel sensitivity times StigmationStep 14, computed
             // separately for X and Y.
-            CommonStructures.DoublePair stigStep = new CommonStructures.DoublePair(stigSensitivity.X / screenWidthPx * LocalSettings.StigmationStep,
-                                                        stigSensitivity.Y / screenWidthPx * LocalSettings.StigmationStep);
+            CommonStructures.DoublePair stigStep = new CommonStructures.DoublePair(stigSensitivity.X / Constants.MpcScreenWidthPx * LocalSettings.StigmationStep,
+                                                        stigSensitivity.Y / Constants.MpcScreenWidthPx * LocalSettings.StigmationStep);
 
             Logger.Log("Using stig. step {0}", stigStep);
 
@@ -471,7 +477,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
 
         private void SetStigmatorWithRespectToLogLimits(CommonStructures.DoublePair stig)
         {
-            Rendario.Applications.SAL.Limits<Point<Voltage>> limits = Beam.Stigmator.LogicalLimits;
+            Fei.Applications.SAL.Limits<Point<Voltage>> limits = Beam.Stigmator.LogicalLimits;
 
             if (stig.X > (double)limits.Max.X)
             {
@@ -523,7 +529,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
                 Beam.Scanning.RestartScan();
             }
 
-            var resultImage = AcquisitionHelper.GetImagePart(settings.BeamType, acquisitionRectangle, displayIndex, Verified, settings.FrameCount, 10, 8);
+            var resultImage = AcquisitionHelper.GetImagePart(settings.BeamType, acquisitionRectangle, displayIndex, settings.FrameCount, 10, 8, Verified);
             AbortIfRequested();
 
             return resultImage;

@@ -4,13 +4,11 @@ using System.Drawing;
 using System.Threading;
 using System.Windows;
 using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Utilities;
-using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Utilities.Enums;
 using AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl;
 using AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.LocalSettings;
 using AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Settings;
 using AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Utilities;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
-using AutoFunctionLibrarySem.AutoFunctions.Utilities;
 using AutoFunctionLibrarySem.Infrastructure;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
@@ -244,7 +242,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
             {
                 // On abort, the original values are restored. The result is Aborted only if that
                 // restore worked.
-                return this.TryRestoreOriginalSettings(oldWd, oldStigmator) ? AutoFunctionResult.Aborted : AutoFunctionResult.Error;
+                return this.TryRestoreOriginalSettings(oldWd, oldStigmator) ? AutoFunctionResult.Abort : AutoFunctionResult.Error;
             }
             catch (Exception exc)
             {
@@ -714,7 +712,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
             string logName = $"{iterationNumberForLogging:00}_";
 
             // smart-move the over and under defocused samples to make sure that they fall into the logical limits of WD
-            Limits<Length> limits = this.Beam.WorkingDistance.LogicalLimits;
+            Fei.Applications.SAL.Limits<Length> limits = this.Beam.WorkingDistance.LogicalLimits;
             double wdOverFocus = baseWd + wdOffset;
             double wdUnderFocus = baseWd - wdOffset;
             this.CorrectWdSamplesAccordingToLimitsIfNeeded(
@@ -966,7 +964,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
         private bool TrySetStigmatorWithRespectToLimits(DoublePair value)
         {
             // clip to stig max/min
-            Limits<Point<Voltage>> stigLimits = this.Beam.Stigmator.LogicalLimits;
+            Fei.Applications.SAL.Limits<Point<Voltage>> stigLimits = this.Beam.Stigmator.LogicalLimits;
             // Each axis is checked against its own limits. An out-of-range value is moved to the
             // limit times 0.999, which keeps it just inside when the limits lie on either side of
             // zero.
@@ -1130,7 +1128,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
             try
             {
                 // Evaluate Sharpness Properties
-                AdornedImage aNoised = image.Bilateral(null, 1, 30.0, 1, 0.3, 0.7);
+                AdornedImage aNoised = Noising.Bilateral(image, null, 1, 30.0, 1, 0.3, 0.7);
                 // The criteria are divided by the pixel count, so sharpness is comparable between
                 // images of different sizes.
                 int numOfPixels = aNoised.Image.Size.Width * aNoised.Image.Size.Height;

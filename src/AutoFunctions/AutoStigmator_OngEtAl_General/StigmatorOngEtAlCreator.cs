@@ -10,9 +10,8 @@ using Fei.Applications.SAL;
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
 {
     /// <summary>
-    /// Located through this attribute; the constructor must stay public and parameterless.
+    /// Located through the auto function list; the constructor must stay public and parameterless.
     /// </summary>
-    [AutoFunctionCreatorAttribute]
     internal class StigmatorOngEtAlCreator : AutoFunctionCreator
     {
         private const string LocalSettingsNamePrefix = @"LocalSettings_";

@@ -1,5 +1,5 @@
-using Rendario.Applications.SAL;
-using Rendario.Common.Metadata;
+using Fei.Applications.SAL;
+using Fei.Common.Metadata;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -107,8 +107,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Uti
                 new BestFftThresholdFinder(width, height, minimumIntensity, maximumIntensity, swapAxes, swapXPolarity, swapYPolarity, rotationOffSetDeg);
             int thresholdCount = thresholdFinder.thresholdMax - thresholdFinder.thresholdMin;
 
-            using (MatOfByte fftOverFocusMat = new MatOfByte(RawImageConverter.ToMat(fftOverFocus)))
-            using (MatOfByte fftUnderFocusMat = new MatOfByte(RawImageConverter.ToMat(fftUnderFocus)))
+            using (Mat<byte> fftOverFocusMat = new Mat<byte>(RawImageConverter.ToMat(fftOverFocus)))
+            using (Mat<byte> fftUnderFocusMat = new Mat<byte>(RawImageConverter.ToMat(fftUnderFocus)))
             {
                 // Shift the intensities so that the thresholds map to 1..thresholdCount, all other values are zeroed out.
                 Cv2.Subtract(fftOverFocusMat, new Scalar(thresholdFinder.thresholdMin), fftOverFocusMat);
@@ -174,7 +174,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Uti
 
         private static void FillThresholdData(BestFftThresholdFinder thresholdFinder,
             MatIndexer<byte> fftOverFocusIndexer, MatIndexer<byte> fftUnderFocusIndexer,
-            MatOfByte fftOverFocusMat, MatOfByte fftUnderFocusMat,
+            Mat<byte> fftOverFocusMat, Mat<byte> fftUnderFocusMat,
             int width, int height)
         {
             try

@@ -108,7 +108,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Uti
             image1.ConvertTo(image1, MatType.CV_32FC1);
             image2.ConvertTo(image2, MatType.CV_32FC1);
 
-            using (Mat multiplier = new Mat(image1.Size(), MatType.CV_32FC1, mult))
+            using (Mat multiplier = new Mat(image1.Size(), MatType.CV_32FC1, new Scalar(mult)))
             {
                 Cv2.Multiply(image1, multiplier, image1, dtype: -1);
                 Cv2.Multiply(image2, multiplier, image2, dtype: -1);
@@ -144,7 +144,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Uti
         // Multiplies each pixel of a float image by a single value in place.
         private static void Multiply(Mat image, float value)
         {
-            using (var img = new MatOfFloat(image))
+            using (var img = new Mat<float>(image))
             {
                 var indexer = img.GetIndexer();
                 int width = image.Width;
