@@ -1,7 +1,5 @@
 using System;
 using AutoFunctionLibrarySem.Interfaces;
-using Fei.Common.Types.IntegralTypes;
-using AutoFunctionLibrarySem.Interfaces.Metadata;
 using AutoFunctionLibrarySem.Interfaces.Structures;
 using AutoFunctionLibrarySem.Interfaces.Types;
 

@@ -46,7 +46,8 @@ namespace AutoFunctionLibrarySem
                     // Example: root "C:\S" and file "C:\S\A\b.xml" give the id "A\b". Assumes the
                     // root has no trailing separator.
                     var settingsId = xmlFilePath.Substring(settingsRootPath.Length + 1, xmlFilePath.Length - extension.Length - settingsRootPath.Length - 1);
-                    var xDoc = XDocument.Load(xmlFilePath);
+                    XDocument xDoc;
+                    using (var s = File.OpenRead(xmlFilePath)) xDoc = XDocument.Load(s);
                     // Add throws on a duplicate id, which stops the rest of the loading through
                     // the catch below.
                     settingsXmlRoots.Add(settingsId, xDoc.Root);

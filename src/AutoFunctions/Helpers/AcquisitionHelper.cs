@@ -68,7 +68,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
         public static AdornedImage GetImage(BeamType beamType, int quadIndex, int frameCount, double timeOut, int bits, 
             GetImageValidation validation = GetImageValidation.ThumbnailChannelStateAndDetectorAttach)
         {
-            var imageDataSource = ImageDataSourceManager.GetImageDataSource(beamType, quadIndex);
+            var imageDataSource = SalAccess.Get.Imaging.ImageDataSourceManager.GetImageDataSource(beamType, quadIndex);
             return imageDataSource.GetImage(validation, frameCount, timeOut, bits);
         }
 
@@ -99,7 +99,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
             DciStrategy dciStrategy = DciStrategy.Dynamic,
             bool lockXtUi = false)
         {
-            var imageDataSource = ImageDataSourceManager.GetImageDataSource(beamType, quadIndex);
+            var imageDataSource = SalAccess.Get.Imaging.ImageDataSourceManager.GetImageDataSource(beamType, quadIndex);
             var imageGrabSettings = new ImageGrabSettings(resolution, dwellTime, frameIntegration, dciStrategy)
             {
                 ColorDepth = bits,

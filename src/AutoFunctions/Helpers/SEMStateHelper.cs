@@ -1,7 +1,5 @@
 using Fei.Applications.SAL;
 using Fei.Common.Metadata;
-using Fei.Imaging.RawImage;
-using AutoFunctionLibrarySem.Infrastructure.SalAccess;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 
@@ -9,7 +7,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
 {
     internal static class SEMStateHelper
     {
-        public static void SetCurrentDetectorGainOffset(int quadIndex, double? gain, double? offset)
+        public static void SetCurrentDetectorGainOffset(int quadIndex, double? gain = null, double? offset = null)
         {
             //do not set anything when both inputs are null
             if (!gain.HasValue && !offset.HasValue) { return;}

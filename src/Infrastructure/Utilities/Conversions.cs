@@ -12,7 +12,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
         /// Copies only the pixels inside rect while keeping the original context and metadata; RIPL
         /// is disposed right after the copy.
         /// </summary>
-        public static AdornedImage Copy(AdornedImage image, Rectangle rect)
+        public static AdornedImage Copy(this AdornedImage image, Rectangle rect)
         {
             RawImage copy;
             using (var ripl = new RIPL())
@@ -25,7 +25,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
         /// <summary>
         /// Full copy of the pixel data; context and metadata are passed on as the same values.
         /// </summary>
-        public static AdornedImage Copy(AdornedImage image)
+        public static AdornedImage Copy(this AdornedImage image)
         {
             return new AdornedImage(image.Image.Clone(RawImage.Access.Write), image.Context, image.Metadata, image.ContextAsString);
         }

@@ -9,7 +9,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
         /// Chooses m, mm, µm or nm by magnitude and drops the decimals when the value is whole in
         /// that unit; example 0.0025 gives "2.500000 mm".
         /// </summary>
-        public static string DistanceToString(double value)
+        public static string DistanceToString(this double value)
         {
             var minus = "";
             if (value < 0)

@@ -1,4 +1,3 @@
-using Fei.Common.Types.IntegralTypes;
 using System;
 using AutoFunctionLibrarySem.Interfaces.Structures;
 

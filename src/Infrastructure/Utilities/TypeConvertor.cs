@@ -1,5 +1,4 @@
 using System;
-using Fei.Common.Types.IntegralTypes;
 using AutoFunctionLibrarySem.Interfaces.Structures;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using System.Windows;
@@ -9,14 +8,14 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
 {
     public static class TypeConvertor
     {
-        public static DoublePair ToDoublePair(Point point) => new DoublePair(point.X, point.Y);
+        public static DoublePair ToDoublePair(this Point point) => new DoublePair(point.X, point.Y);
 
-        public static Point ToWindowsPoint(DoublePair point) => new Point(point.X, point.Y);
+        public static Point ToWindowsPoint(this DoublePair point) => new Point(point.X, point.Y);
 
         /// <summary>
         /// T must have a constructor taking one double, or CreateInstance throws at runtime.
         /// </summary>
-        public static Point<T> ToCommonPoint<T>(DoublePair point) where T : Quantity, new()
+        public static Point<T> ToCommonPoint<T>(this DoublePair point) where T : Quantity, new()
         {
             return new Point<T>((T)Activator.CreateInstance(typeof(T), point.X), (T)Activator.CreateInstance(typeof(T), point.Y));
         }
@@ -24,7 +23,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
         /// <summary>
         /// The area edges go straight into the Rect with no scaling by image size.
         /// </summary>
-        public static Rect ToWindowsRect(IReducedAreaLocation reducedAreaLocation)
+        public static Rect ToWindowsRect(this IReducedAreaLocation reducedAreaLocation)
         {
             var result = new Rect();
             result.Location = new Point(reducedAreaLocation.Left, reducedAreaLocation.Top);
@@ -37,7 +36,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
         /// the edges are inclusive, hence +1. Example: width 1024 with left 0 and right 1 gives X 0
         /// and width 1024.
         /// </summary>
-        public static System.Drawing.Rectangle GetReducedAreaLocationInPixels(IReducedAreaLocation reducedAreaLocation, IImageResolution imageResolution)
+        public static System.Drawing.Rectangle GetReducedAreaLocationInPixels(this IReducedAreaLocation reducedAreaLocation, IImageResolution imageResolution)
         {
             var left = (int)((imageResolution.Width - 1) * reducedAreaLocation.Left);
             var top = (int)((imageResolution.Height - 1) * reducedAreaLocation.Top);
@@ -67,7 +66,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
         /// <summary>
         /// Squares the result of GetGrays.
         /// </summary>
-        public static double GetGrays2(double relativeGray, int bytes)
+        public static double GetGrays2(this double relativeGray, int bytes)
         {
             var result = GetGrays(relativeGray, bytes);
             return result * result;

@@ -70,7 +70,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
 		/// for nonzero values, so this only accepts values that are equal or differ in the last bit
 		/// at most. Callers round first to make near-equal inputs identical.
 		/// </summary>
-		public static bool DoublesAreCloseEnough(double d1, double d2)
+		public static bool DoublesAreCloseEnough(this double d1, double d2)
 		{
 			// Question: should we use accuracy relative to each other or to lesser of the numbers?
 			// Answer: see the used implementation. It seems to work well for us.
@@ -154,7 +154,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
 		private const string RectRightElementName = "Right";
 		private const string RectBottomElementName = "Bottom";
 
-		public static T ReadNullableFromXML<T>(XElement xElement, string elementName) where T : new()
+		public static T ReadNullableFromXML<T>(this XElement xElement, string elementName) where T : new()
 		{
 			var element = xElement.Element(elementName);
 			// T must be a Nullable type, because a non-nullable T makes GetUnderlyingType return
@@ -163,7 +163,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
 			return element != null ? (T)Convert.ChangeType(element.Value, Nullable.GetUnderlyingType(typeof(T))) : default(T);
 		}
 
-		public static T ReadEnumFromXML<T>(XElement xElement, string elementName, T defaultValue = default(T)) where T : new()
+		public static T ReadEnumFromXML<T>(this XElement xElement, string elementName, T defaultValue = default(T)) where T : new()
 		{
 			var element = xElement.Element(elementName);
 			// Parsing ignores case; an element with an unknown name throws instead of falling back

@@ -1,4 +1,4 @@
-using Rendario.Common.Metadata;
+using Fei.Common.Metadata;
 using AutoFunctionLibrarySem.Interfaces.Structures;
 using AutoFunctionLibrarySem.Interfaces.Types;
 using System;

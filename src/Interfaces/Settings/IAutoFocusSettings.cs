@@ -3,7 +3,7 @@
 using AutoFunctionLibrarySem.Interfaces.Structures;
 using AutoFunctionLibrarySem.Interfaces.Types;
 
-using Rendario.Common.Metadata;
+using Fei.Common.Metadata;
 
 #endregion
 
