@@ -49,7 +49,7 @@ internal static class Program
         if (settingsFile != null)
             ((IXmlSettings)autoFunction.Settings).ReadFromXML(XDocument.Load(settingsFile).Root);
         Console.WriteLine("Settings:");
-        Console.WriteLine(((IXmlSettings)autoFunction.Settings).WriteToXML(""));
+        Console.WriteLine(autoFunction.Settings is IXmlSettings xmlSettings ? xmlSettings.WriteToXML("").ToString() : Describe(autoFunction.Settings));
         Console.WriteLine("Microscope before the run:");
         Console.WriteLine(microscope.DescribeState());
 
@@ -76,7 +76,7 @@ internal static class Program
         }
     }
 
-    /// <summary>The public properties of a result object, one a line.</summary>
+    /// <summary>The public properties and fields of a result or settings object, one a line.</summary>
     private static string Describe(object resultData)
     {
         var text = resultData.GetType().Name;
@@ -91,6 +91,8 @@ internal static class Program
             }
             else text += $"{Environment.NewLine}  {property.Name}: {value}";
         }
+        foreach (var field in resultData.GetType().GetFields())
+            text += $"{Environment.NewLine}  {field.Name}: {field.GetValue(resultData)}";
         return text;
     }
 }

@@ -1,5 +1,6 @@
-// Stand-in of the microscope SDK (Fei.Imaging, Fei.Imaging.IO): not the vendor's code. A grey image with
-// packed rows (stride = width * bytes per pixel) in a pinned buffer, its copies and conversions.
+// Stand-in of the microscope SDK (Fei.Imaging, Fei.Imaging.IO, Fei.ImageProcessing.RawImageImplementation):
+// not the vendor's code. A grey image with packed rows (stride = width * bytes per pixel) in a pinned
+// buffer, its copies and conversions.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -179,6 +180,34 @@ namespace Fei.Imaging.IO
                     default: bitmap.Save(fileName, ImageFormat.Png); break;
                 }
             }
+        }
+    }
+}
+
+namespace Fei.ImageProcessing.RawImageImplementation
+{
+    using Fei.Imaging;
+    using OpenCvSharp;
+
+    /// <summary>Deep copies between 8-bit raw images and single-channel 8-bit OpenCV matrices.</summary>
+    public static class RawImageConverter
+    {
+        /// <summary>A new continuous CV_8UC1 matrix holding the image's pixels.</summary>
+        public static Mat ToMat(RawImage image)
+        {
+            var d = image.Descriptor;
+            var mat = new Mat(d.Height, d.Width, MatType.CV_8UC1);
+            Marshal.Copy(image.Data, 0, mat.Data, d.Width * d.Height);
+            return mat;
+        }
+
+        /// <summary>A new 8-bit image with packed rows holding the CV_8UC1 matrix's pixels.</summary>
+        public static RawImage ToRawImage(Mat mat)
+        {
+            var image = new RawImage(mat.Cols, mat.Rows, RawImage.Encoding.Unsigned, 8, RawImage.Access.Full);
+            for (int y = 0; y < mat.Rows; y++)
+                Marshal.Copy(mat.Ptr(y), image.Data, y * mat.Cols, mat.Cols);
+            return image;
         }
     }
 }

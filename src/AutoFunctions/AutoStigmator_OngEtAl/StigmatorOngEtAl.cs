@@ -318,10 +318,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl
                     Logger.Log(Severity.Info, "{0}", imageQualityEvaluation.MakeInfo());
                 }
 
-                var characteristics = GetStigmationAndFocusInformation(iteration, originalWd, wdStep);
-                // The over- and under-focus images are taken at originalWd ± wdStep every
-                // iteration, not around curWd, so working-distance corrections accumulated in
-                // curWd only reach the hardware at the final SetWorkingDistance call.
+                var characteristics = GetStigmationAndFocusInformation(iteration, curWd, wdStep);
+                // The over- and under-focus images are taken at curWd ± wdStep, so each
+                // working-distance correction is measured in the next iteration.
                 history.Add(characteristics);
 
                 if (history.ShouldTerminate())
