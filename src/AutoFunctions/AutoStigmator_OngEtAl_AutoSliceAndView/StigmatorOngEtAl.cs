@@ -75,7 +75,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
 
             Logger.LogObject(new LocalSettings());
 
-            // Every value that Start changes is captured here, before the try block, so that the
+            // Every value that StartInternal changes is captured here, before the try block, so that the
             // finally block and the catch handlers can always put it back, even when the
             // acquisition setup itself throws.
             int origLineIntegration = Beam.Scanning.BeamScanStrategy.LineIntegration.ActualValue;
