@@ -342,9 +342,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript
 
                 if (wdHVShift.Length() < bestWDHVShift.Length())
                 {
-                    // Stores the reference itself, not a copy, so the ReferenceEquals test below
-                    // can tell whether the last step was the best one.
-                    bestLAResult = currentLA;
+                    bestLAResult = new DoublePair(currentLA);
                     bestWDHVShift = wdHVShift;
                 }
 
@@ -353,7 +351,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript
 
             // iterationCount is 0 only when the first shift was already within MaxError, so
             // nothing was changed.
-            if (!ReferenceEquals(bestLAResult, currentLA) && iterationCount != 0)
+            if (!ReferenceEquals(bestWDHVShift, wdHVShift) && iterationCount != 0)
             {
                 Logger.Log("Last iteration did not produce the best result, returning to the best one");
                 currentLA = bestLAResult;

@@ -314,18 +314,15 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope
                 doublePairChangePredictor.RememberRealShiftData(requestedAbsolutChange, previousShiftRequestedChange, previousShift);
                 if (previousShift.Length() < minimumShift.Length())
                 {
-                    // Stores a reference, not a copy, which the ReferenceEquals check below relies
-                    // on.
-                    minimumPosition = currentLA;
+                    minimumPosition = new DoublePair(currentLA);
                     minimumShift = previousShift;
                 }
                 Progress = (double)iterationCounter / LocalSettings.MaxStepCount;
             }
 
-            // minimumPosition only ever takes a reference that currentLA held, so reference
-            // equality tells whether the last applied LA was the best one; iterationCounter 0
-            // means LA was never moved.
-            if (!ReferenceEquals(minimumPosition, currentLA) && iterationCounter != 0)
+            // minimumShift is the last measured shift only when the last applied LA was the best
+            // one; iterationCounter 0 means LA was never moved.
+            if (!ReferenceEquals(minimumShift, previousShift) && iterationCounter != 0)
             {
                 Logger.Log("Last iteration did not produce the best result, returning to the best one");
                 currentLA = minimumPosition;

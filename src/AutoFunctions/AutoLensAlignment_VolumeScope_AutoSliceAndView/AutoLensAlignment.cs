@@ -5,17 +5,11 @@ using Fei.Applications.SAL.Imaging;
 using Fei.Imaging;
 using Fei.Common.Metadata;
 using Fei.Common.Quantities;
-using Fei.Imaging.RawImage;
-using Fei.Imaging.RawImage.Am;
 using System.Drawing;
 using System.Linq;
 using System.Windows;
-using AutoFunctionLibrarySem.AutoFunctions.AutoFunctionBase;
 using AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_AutoSliceAndView.Settings;
-using AutoFunctionLibrarySem.Infrastructure.Events;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
-using AutoFunctionLibrarySem.Infrastructure.Messages;
-using AutoFunctionLibrarySem.Infrastructure.Settings;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
@@ -241,17 +235,15 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
 
                 if (imageShiftLengthAfterChange.Length() < bestImgShiftLen.Length())
                 {
-                    // bestLA is assigned by reference, not copied, so it can be the same object as
-                    // currentLA.
-                    bestLA = currentLA;
+                    bestLA = new DoublePair(currentLA);
                     bestImgShiftLen = imageShiftLengthAfterChange;
                 }                
                 Progress = repetition / (double)LocalSettings.MaxStepCount;
             }
 
-            // Only runs when at least one iteration ran and bestLA is not the very object the loop
+            // Only runs when at least one iteration ran and the best shift is not the one the loop
             // ended on.
-            if(!ReferenceEquals(bestLA, currentLA) && repetition != 0)
+            if(!ReferenceEquals(bestImgShiftLen, imageShiftLengthAfterChange) && repetition != 0)
             {
                 Logger.Log("Last iteration did not produce the best result, returning to the best one");
                 //the best lens alignment is NOT the last one, return back

@@ -1,5 +1,3 @@
-using AutoFunctionLibrarySem.AutoFunctions.AutoFunctionBase;
-using AutoFunctionLibrarySem.AutoFunctions.Attributes;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
 using AutoFunctionLibrarySem.Interfaces;

@@ -42,7 +42,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
         {
             get
             {
-                return (real ^ 2).Add(imag ^ 2).Sqrt();
+                return real.get_Pow(2).Add(imag.get_Pow(2)).Sqrt();
             }
         }
         public ImgCplx Clone()
@@ -94,7 +94,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
             {
                 // Adds 1 to the amplitude before the logarithm, so zero amplitude gives log(1) = 0
                 // instead of negative infinity.
-                return ((real ^ 2) + (imag ^ 2)).Sqrt().ScaleAndAddValue(1, 1).log();
+                return (real.get_Pow(2) + imag.get_Pow(2)).Sqrt().ScaleAndAddValue(1, 1).log();
             }
         }
         public ImgCplx Conj()

@@ -33,11 +33,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
         /// <summary>
         /// Changes only the recorded depth; the pixel values are not rescaled.
         /// </summary>
-        public ImgF ChangeBits(Common.ImageProcessing.Bitness bitness)
+        public ImgF ChangeBits(Bitness bitness)
         {
-            if (bitness == Common.ImageProcessing.Bitness.gray8)
+            if (bitness == Bitness.gray8)
                 bits = 8;
-            if (bitness == Common.ImageProcessing.Bitness.gray16)
+            if (bitness == Bitness.gray16)
                 bits = 16;
             return this;
         }
@@ -933,12 +933,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
             FORWARD = 0,
             BACKWORD = 1
         }
-        /// <summary>
-        /// The dir argument is ignored here; fft2D is always run FORWARD.
-        /// </summary>
         public static void DoFFT(ImgF real, ImgF imag, FFTDirection dir)
         {
-            ImgF.customFFT.fft2D(FFTDirection.FORWARD, real.d, imag.d, real.Width, real.Height);
+            ImgF.customFFT.fft2D(dir, real.d, imag.d, real.Width, real.Height);
         }
         /// <summary>
         /// Extract a submage, from start x,y along w,h

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Fei.Imaging;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
-using AutoFunctionLibrarySem.Interfaces.Utilities;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_AutoSliceAndView.Utilities
