@@ -7,6 +7,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Fei.Applications.SAL;
 using Fei.Applications.SAL.Alignments;
@@ -225,7 +226,7 @@ namespace FeiSdkStandIn
             {
                 double grey = offset + gain * signal[i] + Model.Noise * Gaussian();
                 double rel = Math.Min(Math.Max(grey / 255 * lut.DigitalGain + lut.DigitalOffset, 0), 1);
-                rel = Math.Pow(rel, 1 / lut.DigitalGamma);
+                if (lut.DigitalGamma != 1) rel = Math.Pow(rel, 1 / lut.DigitalGamma);
                 if (bits > 8)
                 {
                     int v = (int)Math.Round(rel * 65535);
@@ -237,10 +238,20 @@ namespace FeiSdkStandIn
             return image;
         }
 
+        private double? spareGaussian;
+
+        /// <summary>A standard normal deviate (Box-Muller, both values of each pair used).</summary>
         private double Gaussian()
         {
+            if (spareGaussian is double spare)
+            {
+                spareGaussian = null;
+                return spare;
+            }
             double u1 = 1.0 - random.NextDouble(), u2 = random.NextDouble();
-            return Math.Sqrt(-2 * Math.Log(u1)) * Math.Cos(2 * Math.PI * u2);
+            double radius = Math.Sqrt(-2 * Math.Log(u1));
+            spareGaussian = radius * Math.Sin(2 * Math.PI * u2);
+            return radius * Math.Cos(2 * Math.PI * u2);
         }
 
         /// <summary>The crossover: a round spot on a dark ground, moved by the source-tilt error, smaller as the zoom rises.</summary>
@@ -330,30 +341,47 @@ namespace FeiSdkStandIn
         {
             var r = new double[pw * ph];
             var i = new double[pw * ph];
-            for (int ky = 0; ky < ph; ky++)
+            // the transfer function exp(-2 pi^2 f'Cf - 2 pi i f.d) as a product of its x, y and cross parts
+            Factors(pw, cxx, dx, out var axRe, out var axIm, out var fxs);
+            Factors(ph, cyy, dy, out var ayRe, out var ayIm, out var fys);
+            Parallel.For(0, ph, ky =>
             {
-                double fy = (ky <= ph / 2 ? ky : ky - ph) / (double)ph;
                 for (int kx = 0; kx < pw; kx++)
                 {
-                    double fx = (kx <= pw / 2 ? kx : kx - pw) / (double)pw;
-                    double amplitude = Math.Exp(-2 * Math.PI * Math.PI * (cxx * fx * fx + 2 * cxy * fx * fy + cyy * fy * fy));
-                    double phase = -2 * Math.PI * (fx * dx + fy * dy);
-                    double c = amplitude * Math.Cos(phase), s = amplitude * Math.Sin(phase);
+                    double cr = ayRe[ky] * axRe[kx] - ayIm[ky] * axIm[kx], ci = ayRe[ky] * axIm[kx] + ayIm[ky] * axRe[kx];
+                    if (cxy != 0)
+                    {
+                        double cross = Math.Exp(-4 * Math.PI * Math.PI * cxy * fxs[kx] * fys[ky]);
+                        cr *= cross; ci *= cross;
+                    }
                     int n = ky * pw + kx;
-                    r[n] = re[n] * c - im[n] * s;
-                    i[n] = re[n] * s + im[n] * c;
+                    r[n] = re[n] * cr - im[n] * ci;
+                    i[n] = re[n] * ci + im[n] * cr;
                 }
-            }
-            Fft.Transform2D(r, i, pw, ph, true);
+            });
+            Fft.Transform2D(r, i, pw, ph, true, height);
             var frame = new double[width * height];
             for (int y = 0; y < height; y++)
                 Array.Copy(r, y * pw, frame, y * width, width);
             return frame;
         }
+
+        private static void Factors(int n, double variance, double shift, out double[] re, out double[] im, out double[] frequencies)
+        {
+            re = new double[n]; im = new double[n]; frequencies = new double[n];
+            for (int k = 0; k < n; k++)
+            {
+                double f = frequencies[k] = (k <= n / 2 ? k : k - n) / (double)n;
+                double amplitude = Math.Exp(-2 * Math.PI * Math.PI * variance * f * f), phase = -2 * Math.PI * f * shift;
+                re[k] = amplitude * Math.Cos(phase); im[k] = amplitude * Math.Sin(phase);
+            }
+        }
     }
 
     internal static class Fft
     {
+        private static readonly Dictionary<int, (double[] cos, double[] sin, int[] reversed)> tables = new Dictionary<int, (double[], double[], int[])>();
+
         public static int NextPowerOfTwo(int n)
         {
             int p = 1;
@@ -361,55 +389,76 @@ namespace FeiSdkStandIn
             return p;
         }
 
-        /// <summary>In-place 2-D FFT of a row-major w x h complex array; the inverse is scaled by 1/(w h).</summary>
-        public static void Transform2D(double[] re, double[] im, int w, int h, bool inverse)
+        /// <summary>
+        /// In-place 2-D FFT of a row-major w x h complex array; the inverse is scaled by 1/(w h). With rows
+        /// given, only that many first rows of the result are computed (the others are left half done).
+        /// </summary>
+        public static void Transform2D(double[] re, double[] im, int w, int h, bool inverse, int rows = -1)
         {
-            var rowRe = new double[w]; var rowIm = new double[w];
-            for (int y = 0; y < h; y++)
-            {
-                Array.Copy(re, y * w, rowRe, 0, w); Array.Copy(im, y * w, rowIm, 0, w);
-                Transform(rowRe, rowIm, inverse);
-                Array.Copy(rowRe, 0, re, y * w, w); Array.Copy(rowIm, 0, im, y * w, w);
-            }
-            var colRe = new double[h]; var colIm = new double[h];
+            if (rows < 0) rows = h;
             double scale = inverse ? 1.0 / (w * h) : 1.0;
-            for (int x = 0; x < w; x++)
+            Parallel.For(0, w, () => (new double[h], new double[h]), (x, state, col) =>
             {
+                var (colRe, colIm) = col;
                 for (int y = 0; y < h; y++) { colRe[y] = re[y * w + x]; colIm[y] = im[y * w + x]; }
                 Transform(colRe, colIm, inverse);
                 for (int y = 0; y < h; y++) { re[y * w + x] = colRe[y] * scale; im[y * w + x] = colIm[y] * scale; }
+                return col;
+            }, col => { });
+            Parallel.For(0, rows, () => (new double[w], new double[w]), (y, state, row) =>
+            {
+                var (rowRe, rowIm) = row;
+                Array.Copy(re, y * w, rowRe, 0, w); Array.Copy(im, y * w, rowIm, 0, w);
+                Transform(rowRe, rowIm, inverse);
+                Array.Copy(rowRe, 0, re, y * w, w); Array.Copy(rowIm, 0, im, y * w, w);
+                return row;
+            }, row => { });
+        }
+
+        private static (double[] cos, double[] sin, int[] reversed) Tables(int n)
+        {
+            lock (tables)
+            {
+                if (tables.TryGetValue(n, out var t)) return t;
+                var cos = new double[n / 2]; var sin = new double[n / 2]; var reversed = new int[n];
+                for (int k = 0; k < n / 2; k++) { cos[k] = Math.Cos(2 * Math.PI * k / n); sin[k] = Math.Sin(2 * Math.PI * k / n); }
+                for (int i = 1, j = 0; i < n; i++)
+                {
+                    int bit = n >> 1;
+                    for (; (j & bit) != 0; bit >>= 1) j ^= bit;
+                    j ^= bit;
+                    reversed[i] = j;
+                }
+                return tables[n] = (cos, sin, reversed);
             }
         }
 
         private static void Transform(double[] re, double[] im, bool inverse)
         {
             int n = re.Length;
-            for (int i = 1, j = 0; i < n; i++)
+            var (cos, sin, reversed) = Tables(n);
+            for (int i = 1; i < n; i++)
             {
-                int bit = n >> 1;
-                for (; (j & bit) != 0; bit >>= 1) j ^= bit;
-                j ^= bit;
+                int j = reversed[i];
                 if (i < j)
                 {
                     (re[i], re[j]) = (re[j], re[i]);
                     (im[i], im[j]) = (im[j], im[i]);
                 }
             }
+            double sign = inverse ? 1 : -1;
             for (int len = 2; len <= n; len <<= 1)
             {
-                double angle = 2 * Math.PI / len * (inverse ? 1 : -1);
-                double wr = Math.Cos(angle), wi = Math.Sin(angle);
+                int half = len / 2, step = n / len;
                 for (int i = 0; i < n; i += len)
                 {
-                    double cr = 1, ci = 0;
-                    for (int j = 0; j < len / 2; j++)
+                    for (int j = 0; j < half; j++)
                     {
-                        int a = i + j, b = i + j + len / 2;
+                        double cr = cos[j * step], ci = sign * sin[j * step];
+                        int a = i + j, b = a + half;
                         double tr = re[b] * cr - im[b] * ci, ti = re[b] * ci + im[b] * cr;
                         re[b] = re[a] - tr; im[b] = im[a] - ti;
                         re[a] += tr; im[a] += ti;
-                        double ncr = cr * wr - ci * wi;
-                        ci = cr * wi + ci * wr; cr = ncr;
                     }
                 }
             }
