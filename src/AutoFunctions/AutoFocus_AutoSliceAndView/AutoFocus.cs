@@ -13,7 +13,6 @@ using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView.LocalSetti
 using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView.Settings;
 using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView.Utilities;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
-using AutoFunctionLibrarySem.Infrastructure.GenerticAutoFunction;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
@@ -780,7 +779,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView
 
             // We need to stay within the tolerated wd limits
             // Reduce the step size if the range is too big
-            Limits<Length> wdLimits = Beam.WorkingDistance.LogicalLimits;
+            var wdLimits = Beam.WorkingDistance.LogicalLimits;
             Length wdRange = wdLimits.Max - wdLimits.Min;
 
             wdRangeLimitReached = false;
@@ -954,11 +953,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView
             if (ColumnSettings.WaitFrames != 0)
             {
                 AcquisitionHelper.GrabImagePart(settings.BeamType, quadIndex, scanResolution, relativeReducedArea,
-                    settings.DwellTime, ColumnSettings.WaitFrames, settings.LineIntegration, resolution.BitDepth, DciStrategy.DropScan, allowDci: false);
+                    settings.DwellTime, ColumnSettings.WaitFrames, settings.LineIntegration, resolution.BitDepth, DciStrategy.DropScan);
             }
 
             var image = AcquisitionHelper.GrabImagePart(settings.BeamType, quadIndex, scanResolution, relativeReducedArea,
-                        settings.DwellTime, settings.FrameCount, settings.LineIntegration, resolution.BitDepth, DciStrategy.DropScan, allowDci: false);
+                        settings.DwellTime, settings.FrameCount, settings.LineIntegration, resolution.BitDepth, DciStrategy.DropScan);
             return image;
         }
 

@@ -25,7 +25,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps
     {
         private class FocusResult
         {
-            public AutoFunction<AutoFocusSettings>.ReturnResult result;
+            public AutoFunction<AutoFocusSettings>.ReturnResult result = ReturnResult.Fail;
             public double wd;
         }
         private class FocusData

@@ -9,7 +9,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps
     using System.IO;
     using System.Reflection;
     using System.Xml.Linq;
-    using Rendario.Applications.SAL;
+    using Fei.Applications.SAL;
     using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.LocalSettings;
 
     #endregion

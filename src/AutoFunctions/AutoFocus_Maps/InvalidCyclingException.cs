@@ -1,12 +1,9 @@
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps
 {
-    using global::AutoFunctionLibrarySem.Infrastructure.Events;
     using global::AutoFunctionLibrarySem.Infrastructure.Logging;
     using global::AutoFunctionLibrarySem.Infrastructure.Structures;
     using global::AutoFunctionLibrarySem.Infrastructure.Utilities;
     using global::AutoFunctionLibrarySem.Interfaces.Settings;
-    using Rendario.Applications.SAL;
-    using Rendario.Common.Matrixes;
     using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.LocalSettings;
     using AutoFunctionLibrarySem.Interfaces.Structures;
     using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities;

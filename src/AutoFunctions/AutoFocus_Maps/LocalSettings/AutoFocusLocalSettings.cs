@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Xml.Linq;
-using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities.ImageQuality;
+using static AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities.ImageQuality;
 using AutoFunctionLibrarySem.Interfaces.LocalSettings;
 using AutoFunctionLibrarySem.Interfaces.Types;
 

@@ -6,8 +6,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Settings
     using AutoFunctionLibrarySem.Infrastructure.Utilities;
     using AutoFunctionLibrarySem.Interfaces.Settings;
     using AutoFunctionLibrarySem.Interfaces.Structures;
-    using AutoFunctionLibrarySem.Properties;
-    using Rendario.Common.Metadata;
+    using Fei.Common.Metadata;
     using System;
     using System.ComponentModel;
     using System.IO;

@@ -1,7 +1,7 @@
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities
 {
     using System;
-    using Rendario.Imaging;
+    using Fei.Imaging;
 
     public class Bilateral
     {

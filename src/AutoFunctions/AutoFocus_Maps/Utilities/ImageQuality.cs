@@ -1,7 +1,6 @@
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities
 {
-    using Rendario.Common.Imaging;
-    using Rendario.Imaging;
+    using Fei.Imaging;
     using System;
 
     /// <summary>

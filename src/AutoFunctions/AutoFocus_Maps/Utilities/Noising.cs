@@ -2,8 +2,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities
 {
     using AutoFunctionLibrarySem.Infrastructure.Logging;
     using AutoFunctionLibrarySem.Infrastructure.Utilities;
-    using Rendario.Common.Imaging;
-    using Rendario.Imaging;
+    using Fei.Imaging;
     using System;
 
     public static class Noising
