@@ -3,15 +3,12 @@ using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using Rendario.Applications.Sal.Utilities;
-using Rendario.Applications.SAL;
-using Rendario.Applications.SAL.Beams;
-using Rendario.Applications.SAL.Imaging;
-using Rendario.Applications.SAL.Instruments;
-using Rendario.Applications.SAL.Stages;
-using Rendario.Common.Metadata;
-using Rendario.Common.Quantities;
-using Rendario.Imaging;
+using Fei.Applications.SAL;
+using Fei.Applications.SAL.Beams;
+using Fei.Applications.SAL.Imaging;
+using Fei.Common.Metadata;
+using Fei.Common.Quantities;
+using Fei.Imaging;
 using AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Settings;
 using AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Utilities;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
@@ -93,9 +90,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope
                 var imageDataSource = ElectronImageDataSource(DisplayIndex);
                 imageDataSource.StartAcquiring();
 
-                FindIdealFocusCentering(originalFC, (double)originalWD);
+                var result = FindIdealFocusCentering(originalFC, (double)originalWD);
                 Progress = 1d;
-                return AutoFunctionResult.Ok;
+                return result;
             }
             catch (AbortException)
             {
@@ -211,10 +208,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope
 
                 if (noticeableWDStepImageShift.Length() < bestImageShift.Length())
                 {
-                    // A reference is assigned, not a copy. The ReferenceEquals check below depends
-                    // on this, which holds as long as the update call leaves currentFocusCentering
-                    // as the same instance.
-                    bestFocusCentering = currentFocusCentering;
+                    // A copy is kept, because the update call changes currentFocusCentering in
+                    // place; the check below compares the values.
+                    bestFocusCentering = new DoublePair(currentFocusCentering);
                     bestImageShift = noticeableWDStepImageShift;
                 }
 
@@ -222,7 +218,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope
 
             // Going back to the best value is needed only when at least one iteration ran and the
             // final position was not the best one.
-            if (!ReferenceEquals(bestFocusCentering, currentFocusCentering) && settings.MaxStepCount != 0 && iterations != 0)
+            if ((bestFocusCentering.X != currentFocusCentering.X || bestFocusCentering.Y != currentFocusCentering.Y) && settings.MaxStepCount != 0 && iterations != 0)
             {
                 Logger.Log("Last iteration did not produce the best result, returning to the best one");
                 currentFocusCentering = bestFocusCentering;

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using Fei.Common.Quantities;
 using Fei.Imaging;
-using AutoFunctionLibrarySem.AutoFunctions.AcquisitionRoutine;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
 using AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Settings;
 using static AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utilities.Registration;
@@ -103,10 +102,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps
 
                 var requiredScanRotation = GetRequiredSRAngle();
 
-                FindIdealStigmatorCentering(requiredScanRotation, originalSCX, originalSCY, originalStig);
+                var result = FindIdealStigmatorCentering(requiredScanRotation, originalSCX, originalSCY, originalStig);
 
                 Progress = 1;
-                return AutoFunctionResult.Ok;
+                return result;
             }
             catch (AbortException)
             {
@@ -469,7 +468,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps
             // Detection therefore runs only once, and later runs and the Y axis share the X
             // result.
             if (localSettings.PositiveImageShiftToSCChangeDirection != null)
-                return localSettings.PositiveImageShiftToSCChangeDirection;
+                return new DoublePair(localSettings.PositiveImageShiftToSCChangeDirection);
 
             var detectedDirection = DetectStigmatorCorrectionDirection(originalStig, noticeableStigChange, requiredScanRotation, stigCenteringType);
             localSettings.SetProperty(nameof(localSettings.PositiveImageShiftToSCChangeDirection), detectedDirection);
@@ -546,7 +545,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps
             }
         }
 
-        private void CorrectSCChangeByLALimits(DoublePair currentSC, DoublePair sCChange, Limits<Point> sCLimits)
+        private void CorrectSCChangeByLALimits(DoublePair currentSC, DoublePair sCChange, Fei.Applications.SAL.Limits<Point> sCLimits)
         {
             var targetValue = currentSC + sCChange;
             // Each target is pulled to 99.99% of the limit it crosses, so the value is written
@@ -646,13 +645,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps
             return (double)Stigmator.Sensitivity.Y;
         }
 
-        private Limits<double> GetStigmatorLimits(StigCenteringType stigCenteringType)
+        private Infrastructure.Structures.Limits<double> GetStigmatorLimits(StigCenteringType stigCenteringType)
         {
             var stigLimits = Stigmator.LogicalLimits;
             if (stigCenteringType == StigCenteringType.X)
-                return new Limits<double>((double)stigLimits.Min.X, (double)stigLimits.Max.X);
+                return new Infrastructure.Structures.Limits<double>((double)stigLimits.Min.X, (double)stigLimits.Max.X);
 
-            return new Limits<double>((double)stigLimits.Min.Y, (double)stigLimits.Max.Y);
+            return new Infrastructure.Structures.Limits<double>((double)stigLimits.Min.Y, (double)stigLimits.Max.Y);
         }
 
         private double GetStigmatorValue(DoublePair stigValue, StigCenteringType stigCenteringType)
@@ -671,7 +670,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps
             return new DoublePair(originalValue.X, originalValue.Y + valueDifference);
         }
 
-        private Limits<Point> GetStigmatorCenteringLimits(StigCenteringType stigCenteringType)
+        private Fei.Applications.SAL.Limits<Point> GetStigmatorCenteringLimits(StigCenteringType stigCenteringType)
         {
             if (stigCenteringType == StigCenteringType.X)
                 return SCCorrUIStigUpperX.LogicalLimits;

@@ -102,10 +102,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 // started first.
                 ElectronImageDataSource(DisplayIndex).StartAcquiring(); // needed for original GetImage
 
-                FindIdealStigmatorCentering(originalSCX, originalSCY, originalStig);
+                var result = FindIdealStigmatorCentering(originalSCX, originalSCY, originalStig);
                 Progress = 1;
 
-                return AutoFunctionResult.Ok;
+                return result;
             }
             catch (AbortException)
             {
@@ -394,13 +394,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 // keep minimal image shift value
                 if (v.Length() < vMin.Length())
                 {
-                    bestSCPos = currentSCShift;
+                    bestSCPos = new DoublePair(currentSCShift);
                     vMin = v;
                 }
             }
 
             // OK, the main searching cycles are done, we need to return to the SC and Stig with biggest probability of shift being closest to null
-            if (bestSCPos != currentSCShift)
+            if (bestSCPos.X != currentSCShift.X || bestSCPos.Y != currentSCShift.Y)
             {
                 Logger.Log("Last iteration did not produce the best result, returning to the best one");
 
@@ -430,7 +430,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             return AutoFunctionResult.Unreliable;
         }
         
-        private void CorrectSCChangeByLALimits(DoublePair currentSC, DoublePair sCChange, Limits<Point> sCLimits)
+        private void CorrectSCChangeByLALimits(DoublePair currentSC, DoublePair sCChange, Fei.Applications.SAL.Limits<Point> sCLimits)
         {
             DoublePair newValue = currentSC + sCChange;
             if (newValue.X > sCLimits.Max.X)
@@ -555,16 +555,16 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             }
         }
 
-        private Limits<double> GetStigmatorLimits(StigCenteringType stigCenteringType)
+        private Infrastructure.Structures.Limits<double> GetStigmatorLimits(StigCenteringType stigCenteringType)
         {
             var lims = Microscope.Beams.ElectronBeam.Stigmator.LogicalLimits;
             if (stigCenteringType == StigCenteringType.X)
             {
-                return new Limits<double>((double)lims.Min.X, (double)lims.Max.X);
+                return new Infrastructure.Structures.Limits<double>((double)lims.Min.X, (double)lims.Max.X);
             }
             else
             {
-                return new Limits<double>((double)lims.Min.Y, (double)lims.Max.Y);
+                return new Infrastructure.Structures.Limits<double>((double)lims.Min.Y, (double)lims.Max.Y);
             }
         }
 
@@ -580,7 +580,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 : new DoublePair(originalValue.X, originalValue.Y + valueDifference);
         }
 
-        private Limits<Point> GetStigmatorCenteringLimits(StigCenteringType stigCenteringType)
+        private Fei.Applications.SAL.Limits<Point> GetStigmatorCenteringLimits(StigCenteringType stigCenteringType)
         {
             return stigCenteringType == StigCenteringType.X
                 ? Alignments.ElectronOpticsAlignment.CorrUIStigUpperX.LogicalLimits

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using Fei.Imaging;
-using Fei.Imaging.RawImage;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utilities

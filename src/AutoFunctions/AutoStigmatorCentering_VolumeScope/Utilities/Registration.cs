@@ -3,7 +3,7 @@ using System.Linq;
 using System.Drawing;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
-using Rendario.Imaging;
+using Fei.Imaging;
 using AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Utilities;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScope.Utilities
