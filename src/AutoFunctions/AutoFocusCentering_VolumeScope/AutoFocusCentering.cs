@@ -176,7 +176,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope
             var iterations = 0;
             // iterations++ runs only when the shift is still too large, so the count equals the
             // number of focus-centering moves made.
-            while (noticeableWDStepImageShift.Length() > settings.MaxError && iterations++ < settings.MaxStepCount)
+            while (noticeableWDStepImageShift.Length() >= settings.MaxError && iterations++ < settings.MaxStepCount)
             {
                 Progress = (double)iterations / settings.MaxStepCount;
                 AbortIfRequested();

@@ -12,7 +12,6 @@ using AutoFunctionLibrarySem.Infrastructure.Utilities;
 using AutoFunctionLibrarySem.Interfaces.Types;
 using Fei.Applications.SAL;
 using Fei.Applications.SAL.Imaging;
-using Fei.Applications.SAL.Displays;
 using Fei.Applications.SAL.Beams;
 using System.Drawing;
 using Point = System.Windows.Point;
@@ -102,10 +101,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps
 
                 var requiredScanRotation = GetRequiredSRAngle();
 
-                var result = FindIdealStigmatorCentering(requiredScanRotation, originalSCX, originalSCY, originalStig);
+                var searchResult = FindIdealStigmatorCentering(requiredScanRotation, originalSCX, originalSCY, originalStig);
 
                 Progress = 1;
-                return result;
+                return searchResult;
             }
             catch (AbortException)
             {

@@ -359,7 +359,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             int iterationCounter = 0;
 
             // iterate whole process until both shifts are null or ~0px, the stuff is optimised to be cca 1px if reached
-            while (v.Length() > 1 && iterationCounter++ < LocalSettings.MaxStepCount)
+            while (v.Length() >= 1 && iterationCounter++ < LocalSettings.MaxStepCount)
             {
                 AbortIfRequested();
                 Progress += 0.03125;
