@@ -5,7 +5,6 @@ using AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.Settings;
 using AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.Utilities;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
-using AutoFunctionLibrarySem.Infrastructure.SalAccess.Get.Platform;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
 using AutoFunctionLibrarySem.Interfaces.Types;
@@ -15,8 +14,6 @@ using System.Linq;
 using System.Windows;
 using Fei.Imaging;
 using Fei.Common.Metadata;
-using AutoFunctionLibrarySem.Infrastructure.Utilities.Converts;
-using AutoFunctionLibrarySem.Infrastructure.SalAccess.Get.Imaging;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps
 {
@@ -290,6 +287,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps
 
         private void FindIdealSourceTiltValue(StepParams step)
         {
+            Alignments.ElectronOpticsAlignment.SourceTilt.TargetValue = TypeConvertor.ToWindowsPoint(step.StartingSourceTilt);
             // Every step starts from the same initial crossover zoom, so results of earlier steps
             // do not carry over.
             Microscope.Beams.ElectronBeam.CrossOverZoom.TargetValue = LocalSettings.InitialCrossOverZoom;

@@ -2,16 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using Rendario.Applications.SAL;
-using Rendario.Common.Metadata;
-using Rendario.Common.Quantities;
-using Rendario.Imaging;
+using Fei.Applications.SAL;
+using Fei.Common.Metadata;
+using Fei.Common.Quantities;
+using Fei.Imaging;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
 using AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSliceAndView.Settings;
 using AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSliceAndView.Utilities;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
-using AutoFunctionLibrarySem.Infrastructure.SalAccess;
+using static AutoFunctionLibrarySem.Infrastructure.SalAccess;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
 using AutoFunctionLibrarySem.Interfaces.Types;
 
@@ -633,7 +633,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
 
             // Scanning is restarted before capture so that the image is taken after the latest
             // setting change has reached the beam.
-            var silentImage = AcquisitionHelper.GetImage(BeamType.Electron, DisplayIndex, 1, 10.0, settings.Resolution.BitDepth, Rendario.Applications.SAL.Imaging.GetImageValidation.ApiaImageValidationIfAvailable);
+            var silentImage = AcquisitionHelper.GetImage(BeamType.Electron, DisplayIndex, 1, 10.0, settings.Resolution.BitDepth, Fei.Applications.SAL.Imaging.GetImageValidation.ApiaImageValidationIfAvailable);
 
             AbortIfRequested();
             return GaussImage(silentImage.Image);
@@ -719,9 +719,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
             var originalScanMode = Microscope.Beams.ElectronBeam.Scanning.ScanMode.Mode;
             // A stage-scan mode is not saved as the mode to restore. It is replaced by absolute
             // mode, both on the microscope now and in the value the finally block applies.
-            if (originalScanMode == Rendario.Applications.SAL.ScanMode.kScanmoveStagescan)
+            if (originalScanMode == Fei.Applications.SAL.ScanMode.kScanmoveStagescan)
             {
-                originalScanMode = Rendario.Applications.SAL.ScanMode.kScanmoveAbsolute;
+                originalScanMode = Fei.Applications.SAL.ScanMode.kScanmoveAbsolute;
                 Microscope.Beams.ElectronBeam.Scanning.ScanMode.Mode = originalScanMode;
             }
 
@@ -745,7 +745,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
                 ElectronImageDataSource(DisplayIndex).StartAcquiring();
                 // Stage-scan mode is switched on only after the new scan settings and acquisition
                 // are in place. The finally block undoes it through applyScanSettings.ScanMode.
-                Microscope.Beams.ElectronBeam.Scanning.ScanMode.Mode = Rendario.Applications.SAL.ScanMode.kScanmoveStagescan;
+                Microscope.Beams.ElectronBeam.Scanning.ScanMode.Mode = Fei.Applications.SAL.ScanMode.kScanmoveStagescan;
                 Microscope.Beams.ElectronBeam.CrossOverZoom.TargetValue = LocalSettings.InitialCrossOverZoom;
 
                 // A copy is passed in so that changes made during the search cannot alter
