@@ -26,10 +26,13 @@ namespace AutoFunctionLibrarySem.Tests
             return m.Model.G4 * error.Length;
         }
 
-        /// <summary>The smallest allowed error (5 % of the spot size) the function logged for itself.</summary>
+        /// <summary>
+        /// The smallest allowed error (5 % of the spot size) the function logged for itself, plus a pixel:
+        /// it measures the spot centre to whole or half pixels.
+        /// </summary>
         private static double Tolerance(TestHost host)
         {
-            return host.Log.Select(e => Regex.Match(e.Message ?? "", @"maximum error is ([0-9.]+)"))
+            return 1 + host.Log.Select(e => Regex.Match(e.Message ?? "", @"maximum error is ([0-9.]+)"))
                 .Where(match => match.Success)
                 .Min(match => double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture));
         }
