@@ -8,7 +8,6 @@ using Fei.Common.Quantities;
 using Fei.Imaging;
 using Angle = Fei.Common.Quantities.Angle;
 using Length = Fei.Common.Quantities.Length;
-using Point = Fei.Common.Quantities.Point;
 using Time = Fei.Common.Quantities.Time;
 using Voltage = Fei.Common.Quantities.Voltage;
 
@@ -158,15 +157,15 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript
 
             // reduced area full frame mode
             beam.Scanning.ScanMode.Mode = ScanMode.ReducedArea;
+            var reducedAreaLocation = CoerceReducedAreaLocation(settings.ReducedAreaLocation, settings.Resolution);
             var rect =
-                Infrastructure.Utilities.TypeConvertor.ToWindowsRect(
-                    CoerceReducedAreaLocation(settings.ReducedAreaLocation, settings.Resolution));
+                Infrastructure.Utilities.TypeConvertor.ToWindowsRect(reducedAreaLocation);
             beam.Scanning.ReducedAreaScanSettings.SetScanArea(rect);
             beam.Scanning.ReducedAreaScanSettings.Resolution = new ScanResolution(settings.Resolution.Width,
                 settings.Resolution.Height);
             beam.Scanning.ReducedAreaScanSettings.DwellTime.ActualValue = new Time(settings.DwellTime);
             acquisitionRectangle =
-                Infrastructure.Utilities.TypeConvertor.GetReducedAreaLocationInPixels(settings.ReducedAreaLocation,
+                Infrastructure.Utilities.TypeConvertor.GetReducedAreaLocationInPixels(reducedAreaLocation,
                     new Infrastructure.Structures.ImageResolution(settings.Resolution.Width, settings.Resolution.Height,
                         8));
             SetProgress(0.04);
@@ -582,26 +581,32 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript
 
         private void SetProgress(double value)
         {
+            Progress = value;
         }
 
         private void LogException(Exception exception, string format, params object[] formatParameters)
         {
+            Infrastructure.Logging.Logger.LogException(exception, format, formatParameters);
         }
 
         private void LogWarning(string format, params object[] formatParameters)
         {
+            Infrastructure.Logging.Logger.Log(Infrastructure.Logging.Severity.Warning, format, formatParameters);
         }
 
         private void LogInformation(string format, params object[] formatParameters)
         {
+            Infrastructure.Logging.Logger.Log(Infrastructure.Logging.Severity.Info, format, formatParameters);
         }
 
         private void LogTrace(string format, params object[] formatParameters)
         {
+            Infrastructure.Logging.Logger.Log(Infrastructure.Logging.Severity.Info, format, formatParameters);
         }
         
         private void StoreDebugImage(string imageDescription, RawImage image)
         {
+            WriteImageOnDisk(image, imageDescription + ".tif");
         }
 
         private double ReadStigmatorRotationOffset()

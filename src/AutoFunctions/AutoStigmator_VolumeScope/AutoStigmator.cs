@@ -7,12 +7,9 @@ using System.Windows;
 using AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Utilities;
 using AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope.Settings;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
-using AutoFunctionLibrarySem.Infrastructure.Interfaces;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
-using AutoFunctionLibrarySem.Infrastructure.Serialization;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
-using AutoFunctionLibrarySem.Implementations;
 using AutoFunctionLibrarySem.Infrastructure;
 using AutoFunctionLibrarySem.Interfaces.Structures;
 using TypeConvertor = AutoFunctionLibrarySem.Infrastructure.Utilities.TypeConvertor;
@@ -278,9 +275,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope
                 Progress = (double)repeatStep / settings.RepeatCount;
 
                 var returnResult = StigExecution(quadIndex, stig0, rect, stigmationStep, repeatStep);
-                // Any result other than Success or Ready stops further repetitions. The value
+                // Any result other than Ok or Ready stops further repetitions. The value
                 // already set by the last completed repetition stays.
-                if (returnResult.result != ReturnResult.Success && returnResult.result != ReturnResult.Ready)
+                if (returnResult.result != ReturnResult.Ok && returnResult.result != ReturnResult.Ready)
                 {
                     Logger.Log("AutoStigmator - execution of repetition cycle {0} ended with result {1}, termination repetitions", repeatStep, returnResult.result);
                     break;
@@ -312,9 +309,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope
             // The level loops run a single pass each.
             for (var level = 0; level < 1; level++)
             {
-                // The X and Y passes run only while result is Success, so the first pass depends
+                // The X and Y passes run only while result is Ok, so the first pass depends
                 // on the default result of a new StigResult. A failed X pass skips Y.
-                if (retResult.result != ReturnResult.Success)
+                if (retResult.result != ReturnResult.Ok)
                     break;
 
                 Logger.Log("AutoStigmator - X Level{0}; stig x={1} (step={2})", level, originalStig.x, stigStepX);
@@ -328,7 +325,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope
             stigStepY = stigmationStep;
             for (var level = 0; level < 1; level++)
             {
-                if (retResult.result != ReturnResult.Success)
+                if (retResult.result != ReturnResult.Ok)
                     break;
                 Logger.Log("AutoStigmator - Y Level{0}; stig y={1} (step={2})", level, originalStig.y, stigStepY);
 

@@ -40,7 +40,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
         /// Only the stigmator is reverted here; scan settings, field width and rotation are
         /// restored in Start's finally block.
         /// </summary>
-        private void RestoreoriginalSettings(DoublePair oldStigmator) { this.Beam.Stigmator.TargetValue = oldStigmator.ToCommonPoint(); }
+        private void RestoreoriginalSettings(DoublePair oldStigmator) { this.Beam.Stigmator.TargetValue = oldStigmator.ToCommonPoint<Voltage>(); }
 
         /// <summary>
         ///   Resets settings to defaults
@@ -54,8 +54,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
 
         // Main function
 
-        public override AutoFunctionResult Start(int displayIndex)
+        protected override AutoFunctionResult StartInternal()
         {
+            int displayIndex = DisplayIndex;
             autoScanRotation90Degs = 0;
 
             Logger.LogObject(new LocalSettings());
@@ -122,7 +123,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                     autoScanRotation90Degs += 90;
                     if (autoScanRotation90Degs > 271)
                         autoScanRotation90Degs = 0;
-                    this.Beam.ScanRotation.TargetValue = new Angle((double)autoScanRotation90Degs, AngleUnit.Degre);
+                    this.Beam.ScanRotation.TargetValue = new Angle((double)autoScanRotation90Degs, AngleUnit.Degree);
                 }
 
                 this.FindIdealStigmator(displayIndex, new DoublePair(originalStigmator), reducedAreaLocation.GetReducedAreaLocationInPixels(this.settings.Resolution));
@@ -149,7 +150,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                 this.ImageDataSource(this.settings.BeamType, displayIndex).StopAcquiring();
                 this.Beam.ScanRotation.TargetValue = originalScanRotation;
                 BeamStateHelper.SetHorizontalFieldWidthCatchErrors("AutoStigmator", this.Beam, originalHFW);
-                AcquisitionHelper.ApplyReducedAreaScanSettingsHACKProblemWithPlatformAndSAL(this.ImageDataSource(this.settings.BeamType, displayIndex), originalReducedAreaScanSettings);
+                AcquisitionHelper.ApplyReducedAreaScanSettings_HACK_ProblemWithPlatformAndSal(this.ImageDataSource(this.settings.BeamType, displayIndex), originalReducedAreaScanSettings);
                 this.ImageDataSource(this.settings.BeamType, displayIndex).ApplyCurrentScanSettings(originalFullFrameScanSettings);
                 this.Beam.Scanning.BeamScanStrategy.LineIntegration.ActualValue = lineIntegration;
 
@@ -249,7 +250,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
 
             stigResult.stig = actualStig;
 
-            this.SetStigmatorWithRespectToLogLimits("AutoStigmator", stigResult.stig.ToCommonPoint());
+            this.SetStigmatorWithRespectToLogLimits("AutoStigmator", stigResult.stig.ToCommonPoint<Voltage>());
 
             return stigResult;
         }
@@ -557,7 +558,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                         // stigmator is moved to the next sample position before the slower
                         // filtering and scoring. This lets the hardware settle while the CPU
                         // works.
-                        this.SetStigmatorWithRespectToLogLimits("AutoStigmator", (actualWd + wdStep).ToCommonPoint());
+                        this.SetStigmatorWithRespectToLogLimits("AutoStigmator", (actualWd + wdStep).ToCommonPoint<Voltage>());
 
                         this.GetCriteria(image, i, ref sharpnessData, ref sharpnessX, ref sharpnessY);
                     }
@@ -650,7 +651,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                 // Walks the stigmator down in stepCount + 2 small moves, one step past the first
                 // sample, with a short pause after each. The scan then always approaches its start
                 // from the same side in steps of equal size.
-                this.SetStigmatorWithRespectToLogLimits("AutoStigmator", (wd - i * wdStep).ToCommonPoint());
+                this.SetStigmatorWithRespectToLogLimits("AutoStigmator", (wd - i * wdStep).ToCommonPoint<Voltage>());
                 System.Threading.Thread.Sleep(12);
             }
 
@@ -658,7 +659,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
             // centre. For example, with 8 samples the offsets are -4 to +3 steps.
             DoublePair wd0 = wd - wdStep * stepCount;
 
-            this.SetStigmatorWithRespectToLogLimits("AutoStigmator", wd0.ToCommonPoint());
+            this.SetStigmatorWithRespectToLogLimits("AutoStigmator", wd0.ToCommonPoint<Voltage>());
 
             return wd0;
         }
@@ -673,15 +674,20 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                 this.settings.BeamType,
                 rect,
                 quadIndex,
-                GetImageValidation.WithExpondingBeforeTimeStamp,
                 this.settings.FrameCount,
                 60.0,
-                8);
+                8,
+                GetImageValidation.WithExpondingBeforeTimeStamp);
         }
 
         #endregion
 
         #region Helper Functions
+
+        protected override string GetAffectedParameterNamesAndValues()
+        {
+            return $"beam {this.settings.BeamType}: Stigmator = {this.Beam.Stigmator.TargetValue}";
+        }
 
         private bool StigmatorInLimits(DoublePair value)
         {

@@ -1,6 +1,5 @@
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
 using AutoFunctionLibrarySem.Interfaces;
-using AutoFunctionLibrarySem.Interfaces.Cameras;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSliceAndView
 {

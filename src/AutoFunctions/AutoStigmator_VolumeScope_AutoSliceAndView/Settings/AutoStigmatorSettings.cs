@@ -4,9 +4,8 @@ using System.IO;
 using AutoFunctionLibrarySem.Interfaces.Settings;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
-using Rendario.Common.Metadata;
+using Fei.Common.Metadata;
 using System.Xml.Linq;
-using AutoFunctionLibrarySem.Infrastructure.Module;
 using AutoFunctionLibrarySem.Interfaces.Types;
 using AutoFunctionLibrarySem.Interfaces.Structures;
 
