@@ -244,10 +244,10 @@ namespace Fei.Applications.SAL
         public ScanResolution Resolution { get => settings.ScanResolution; set => settings.ScanResolution = value; }
         public Control<Time> DwellTime => new Control<Time>(settings.DwellTime);
         public void SetScanArea(Rect area) => settings.ReducedArea = area;
-        public void GetScanArea(out double x, out double width, out double y, out double height)
+        public void GetScanArea(out double left, out double right, out double top, out double bottom)
         {
-            x = settings.ReducedArea.X; width = settings.ReducedArea.Width;
-            y = settings.ReducedArea.Y; height = settings.ReducedArea.Height;
+            left = settings.ReducedArea.Left; right = settings.ReducedArea.Right;
+            top = settings.ReducedArea.Top; bottom = settings.ReducedArea.Bottom;
         }
     }
 
