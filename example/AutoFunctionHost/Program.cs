@@ -49,7 +49,7 @@ internal static class Program
         if (settingsFile != null)
             ((IXmlSettings)autoFunction.Settings).ReadFromXML(XDocument.Load(settingsFile).Root);
         Console.WriteLine("Settings:");
-        Console.WriteLine(((IXmlSettings)autoFunction.Settings).WriteToXML(""));
+        Console.WriteLine(autoFunction.Settings is IXmlSettings xmlSettings ? xmlSettings.WriteToXML("").ToString() : Describe(autoFunction.Settings));
         Console.WriteLine("Microscope before the run:");
         Console.WriteLine(microscope.DescribeState());
 
