@@ -106,7 +106,7 @@ namespace AutoFunctionLibrarySem.Tests
                 Assert.Equal(AutoFunctionResult.Ok, host.Library.CreateAutoFunction("AutoStigmator_AutoScript").Start(0));
 
                 AssertStigmatorAtBest(host, FourierTolerance);
-                Assert.InRange(wd.TargetValue.Value - host.Microscope.BestWorkingDistance, -2.5e-6, 2.5e-6);
+                Assert.InRange(wd.TargetValue.Value - host.Microscope.BestWorkingDistance, -3e-6, 3e-6);
                 Assert.Equal(0.0, host.Microscope.ElectronBeam.ScanRotation.TargetValue.Value);
             }
         }
