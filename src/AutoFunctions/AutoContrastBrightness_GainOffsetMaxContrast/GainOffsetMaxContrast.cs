@@ -3,17 +3,17 @@ using System.Drawing;
 using System.Threading;
 using AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffsetMaxContrast.Settings;
 using AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffsetMaxContrast.Utilities;
-using AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffsetMaxContrast.Utilities.Statistics;
+using static AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffsetMaxContrast.Utilities.Statistics;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
 using AutoFunctionLibrarySem.Interfaces.Types;
-using Rendario.Applications.SAL;
-using Rendario.Applications.SAL.Beams;
-using Rendario.Applications.SAL.Imaging;
-using Rendario.Common.Quantities;
-using Rendario.Imaging;
+using Fei.Applications.SAL;
+using Fei.Applications.SAL.Beams;
+using Fei.Applications.SAL.Imaging;
+using Fei.Common.Quantities;
+using Fei.Imaging;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffsetMaxContrast
 {

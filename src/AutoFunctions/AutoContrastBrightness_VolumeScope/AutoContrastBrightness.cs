@@ -1,8 +1,8 @@
 using System;
 using System.Drawing;
 using System.Threading;
-using Rendario.Common.Quantities;
-using Rendario.Imaging;
+using Fei.Common.Quantities;
+using Fei.Imaging;
 using AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScope.Settings;
 using AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScope.Utilities;
 using AutoFunctionLibrarySem.AutoFunctions.Helpers;
@@ -14,10 +14,10 @@ using Math = System.Math;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScope
 {
-    using Detector = Rendario.Applications.SAL.Detector;
-    using SalDetectorType = Rendario.Applications.SAL.DetectorType;
-    using ScanSettings = Rendario.Applications.SAL.ScanSettings;
-    using SALImaging = Rendario.Applications.SAL.Imaging;
+    using Detector = Fei.Applications.SAL.Detector;
+    using SalDetectorType = Fei.Applications.SAL.DetectorType;
+    using ScanSettings = Fei.Applications.SAL.ScanSettings;
+    using SALImaging = Fei.Applications.SAL.Imaging;
 
     /// <summary>
     /// Runs detector auto contrast/brightness: calibrates the offset range and a reference gain,
@@ -206,7 +206,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
                 scanSettings.ScanInterlacing = 1;
                 scanSettings.LineIntegration = settings.LineIntegration;
                 scanSettings.ColorDepth = settings.Resolution.BitDepth;
-                scanSettings.ScanResolution = new Rendario.Applications.SAL.ScanResolution((int) settings.Resolution.Width,
+                scanSettings.ScanResolution = new Fei.Applications.SAL.ScanResolution((int) settings.Resolution.Width,
                     (int) settings.Resolution.Height);
                 if (settings.ReducedAreaSettings.Use)
                 {
@@ -228,9 +228,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
                 //NOTE: tested with integration lines = 1 and below that are used for the presets.
                 //If integration lines goes above 3, this issue might come back!
                 if (scanSettings.ScanResolution.Width < 512 &&
-                    scanSettings.ScanMode == Rendario.Applications.SAL.ScanMode.Integration)
+                    scanSettings.ScanMode == Fei.Applications.SAL.ScanMode.Integration)
                 {
-                    scanSettings.ScanMode = Rendario.Applications.SAL.ScanMode.Live;
+                    scanSettings.ScanMode = Fei.Applications.SAL.ScanMode.Live;
                     ReducedAreaLocation fullScan = new ReducedAreaLocation(0, 0, 1, 1);
                     scanSettings.ReducedArea = (TypeConvertor.ToWindowsRect(fullScan));
                     acquisitionRectangle = TypeConvertor.GetReducedAreaLocationInPixels(fullScan, settings.Resolution);
@@ -468,8 +468,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
                 NumberOfFrames = LocalSettings.CalibrationNumberOfFrames,
                 ReducedArea = TypeConvertor.ToWindowsRect(LocalSettings.CalibrationRALocation),
                 ScanInterlacing = LocalSettings.CalibrationScanInterlacing,
-                ScanMode = Rendario.Applications.SAL.ScanMode.Live,
-                ScanResolution = new Rendario.Applications.SAL.ScanResolution((int) LocalSettings.CalibrationResolution.Width,
+                ScanMode = Fei.Applications.SAL.ScanMode.Live,
+                ScanResolution = new Fei.Applications.SAL.ScanResolution((int) LocalSettings.CalibrationResolution.Width,
                     (int) LocalSettings.CalibrationResolution.Height),
             };
             
@@ -569,6 +569,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
                 {
                     gain = gain - gainStep;
                     SetGain(quadIndex, gain);
+                    hist = GetHistogram(quadIndex);
                     res = CBsettings.AgoResult.Clipping;
                     break;
                 }
@@ -870,16 +871,16 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
             // begun before the last setting change.
             if (currentWaitFrames != 0) // in case we're using FI and the scan is continuous, we don't get the first image on quad 1
             {
-                AcquisitionHelper.GetImage(settings.BeamType, quadIndex, currentWaitFrames);
+                AcquisitionHelper.GetImage(settings.BeamType, quadIndex, currentWaitFrames, 10.0, 8);
             }
 
             if (acquisitionRectangle.HasValue)
             {
-                return AcquisitionHelper.GetImagePart(settings.BeamType, acquisitionRectangle.Value, quadIndex, currentNumberOfFrames);
+                return AcquisitionHelper.GetImagePart(settings.BeamType, acquisitionRectangle.Value, quadIndex, currentNumberOfFrames, 10.0, 8);
             }
             else
             {
-                return AcquisitionHelper.GetImage(settings.BeamType, quadIndex, currentNumberOfFrames);
+                return AcquisitionHelper.GetImage(settings.BeamType, quadIndex, currentNumberOfFrames, 10.0, 8);
             }
         }
     } // AutoContrastBrightness

@@ -7,7 +7,7 @@ using AutoFunctionLibrarySem.Interfaces.Structures;
 using System.Xml.Linq;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
 using System.ComponentModel;
-using Rendario.Common.Metadata;
+using Fei.Common.Metadata;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffsetMaxContrast.Settings
 {

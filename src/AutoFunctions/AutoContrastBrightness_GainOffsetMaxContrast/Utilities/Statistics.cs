@@ -1,4 +1,4 @@
-using Rendario.Imaging;
+using Fei.Imaging;
 using System;
 using System.Linq;
 
@@ -21,6 +21,41 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffset
             /// The values.
             /// </value>
             public int[] Values { get; private set; }
+
+            /// <summary>
+            /// Creates the histogram with one bin per grey level of the image (256 for 8 bit,
+            /// 65536 for 16 bit).
+            /// </summary>
+            /// <param name="image">The image.</param>
+            public unsafe SimpleHistogram(RawImage image)
+            {
+                int length = image.Descriptor.Width * image.Descriptor.Height;
+
+                if (image.Descriptor.Bits == 16)
+                {
+                    Values = new int[65536];
+                    using (var acc = image.GetReadAccess<ushort>())
+                    {
+                        ushort* src = (ushort*)acc.Ptr(0).ToPointer();
+                        for (int i = 0; i < length; i++)
+                        {
+                            Values[*src++]++;
+                        }
+                    }
+                }
+                else
+                {
+                    Values = new int[256];
+                    using (var acc = image.GetReadAccess<byte>())
+                    {
+                        byte* src = (byte*)acc.Ptr(0).ToPointer();
+                        for (int i = 0; i < length; i++)
+                        {
+                            Values[*src++]++;
+                        }
+                    }
+                }
+            }
 
             /// <summary>
             /// Gets the minimum used intensity.
@@ -235,7 +270,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffset
             /// <summary>
             /// Creates histogram.
             /// </summary>
-            /// <param name="src">The source <see cref="Rendario.Imaging.AdornedImage"/>.</param>
+            /// <param name="src">The source <see cref="Fei.Imaging.AdornedImage"/>.</param>
             /// <param name="histogram">The histogram values.</param>
             public static unsafe void Histogram(AdornedImage src, int[,] histogram)
             {

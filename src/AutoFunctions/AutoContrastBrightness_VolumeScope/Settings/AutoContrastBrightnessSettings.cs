@@ -1,7 +1,7 @@
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
 using AutoFunctionLibrarySem.Interfaces.Settings;
-using Rendario.Common.Metadata;
+using Fei.Common.Metadata;
 using System;
 using System.ComponentModel;
 using System.IO;

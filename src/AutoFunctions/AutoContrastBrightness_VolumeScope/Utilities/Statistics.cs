@@ -1,6 +1,5 @@
 using System;
-using Rendario.Imaging;
-using Rendario.Imaging.RawImage;
+using Fei.Imaging;
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScope.Utilities
 {
     /// <summary>
