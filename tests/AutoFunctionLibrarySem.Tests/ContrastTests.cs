@@ -82,7 +82,8 @@ namespace AutoFunctionLibrarySem.Tests
                 Assert.NotEqual(0.5, settings.TargetOffset, 2);
                 Assert.InRange(grey.Average(), 255 * settings.TargetOffset - 2, 255 * settings.TargetOffset + 2);
                 Assert.InRange(Fraction(grey, g => g == 0), 0, 0.001);
-                Assert.InRange(Fraction(grey, g => g == 255), 0, 0.1);
+                // the 0.9 stretch puts the brightest few pixels (under 1 % here) at white, by design
+                Assert.InRange(Fraction(grey, g => g == 255), 0, 0.015);
                 Assert.True(StdDev(grey) > 2.5 * StdDev(start), "contrast is stretched");
             }
         }
