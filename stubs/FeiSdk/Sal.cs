@@ -67,12 +67,23 @@ namespace Fei.Applications.SAL
     /// <summary>A settable microscope value: the target is kept within the logical limits and is at once the actual value.</summary>
     public class Control<T>
     {
-        private T value;
-        public Control(T value, Limits<T> limits = null) { LogicalLimits = limits; this.value = value; }
+        private readonly Func<T> get;
+        private readonly Action<T> set;
+
+        public Control(T value, Limits<T> limits = null)
+        {
+            LogicalLimits = limits;
+            get = () => value;
+            set = newValue => value = newValue;
+        }
+
+        /// <summary>A control over a value kept elsewhere.</summary>
+        public Control(Func<T> get, Action<T> set) { this.get = get; this.set = set; }
+
         public bool IsAvailable { get; set; } = true;
         public Limits<T> LogicalLimits { get; set; }
-        public T TargetValue { get => value; set => this.value = Clamp.Within(value, LogicalLimits); }
-        public T ActualValue { get => value; set => TargetValue = value; }
+        public T TargetValue { get => get(); set => set(Clamp.Within(value, LogicalLimits)); }
+        public T ActualValue { get => get(); set => TargetValue = value; }
         public T Sensitivity { get; set; }
         public void SetTargetValueAsync(T newValue) => TargetValue = newValue;
     }
@@ -242,7 +253,7 @@ namespace Fei.Applications.SAL
         public ReducedAreaScanSettings(Func<ScanSettings> reducedArea) { this.reducedArea = reducedArea; }
         private ScanSettings settings => reducedArea();
         public ScanResolution Resolution { get => settings.ScanResolution; set => settings.ScanResolution = value; }
-        public Control<Time> DwellTime => new Control<Time>(settings.DwellTime);
+        public Control<Time> DwellTime => new Control<Time>(() => settings.DwellTime, value => settings.DwellTime = value);
         public void SetScanArea(Rect area) => settings.ReducedArea = area;
         public void GetScanArea(out double left, out double right, out double top, out double bottom)
         {
