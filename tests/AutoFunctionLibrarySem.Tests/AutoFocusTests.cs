@@ -11,7 +11,10 @@ using Xunit;
 
 namespace AutoFunctionLibrarySem.Tests
 {
-    /// <summary>AutoFocus_Maps and AutoFocus_AutoSliceAndView, on 256x221 frames to keep the runs short.</summary>
+    /// <summary>
+    /// The focus auto functions; AutoFocus_Maps and AutoFocus_AutoSliceAndView on 256x221 frames to keep the
+    /// runs short.
+    /// </summary>
     public class AutoFocusTests
     {
         private static IAutoFunction CreateMaps(TestHost host)
@@ -44,6 +47,17 @@ namespace AutoFunctionLibrarySem.Tests
         private static double Defocus(TestHost host)
         {
             return host.Microscope.ElectronBeam.WorkingDistance.TargetValue.Value - host.Microscope.BestWorkingDistance;
+        }
+
+        [Fact]
+        public void AutoFocusVolumeScopeFocusesFromAboveFocus()
+        {
+            using (var host = new TestHost("AutoFocus_VolumeScope.xml"))
+            {
+                Assert.Equal(20e-6, Defocus(host), 9);
+                Assert.Equal(AutoFunctionResult.Ok, host.Library.CreateAutoFunction("AutoFocus_VolumeScope").Start(0));
+                Assert.InRange(Defocus(host), -1e-6, 1e-6);
+            }
         }
 
         [Fact]

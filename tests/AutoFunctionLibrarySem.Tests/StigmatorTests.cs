@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Interfaces;
 using AutoFunctionLibrarySem.Interfaces.Settings;
@@ -86,9 +88,13 @@ namespace AutoFunctionLibrarySem.Tests
             {
                 var start = Stigmator(host);
                 var autoFunction = CreateSweep(host, name);
-                autoFunction.ProgressChanged += (sender, e) => autoFunction.Abort();
+                // as a host does: Abort() from another thread while the run goes on
+                var running = new ManualResetEventSlim();
+                autoFunction.ProgressChanged += (sender, e) => running.Set();
+                var aborter = Task.Run(() => { running.Wait(); autoFunction.Abort(); });
 
                 Assert.Equal(AutoFunctionResult.Abort, autoFunction.Start(0));
+                aborter.Wait();
 
                 Assert.Equal(start, Stigmator(host));
             }
