@@ -1,4 +1,5 @@
 using System;
+using AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Utilities;
 using Fei.Imaging;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript
@@ -15,8 +16,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript
         {
             int width = inputImage.Descriptor.Width;
             int height = inputImage.Descriptor.Height;
-            var re = new double[width * height];
-            var im = new double[width * height];
+            var re = new float[width * height];
+            var im = new float[width * height];
 
             using (var inputAccessor = inputImage.GetReadAccess<byte>())
             {
@@ -43,38 +44,14 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript
                 for (int x = 0; x < width; x++)
                 {
                     double wx = 0.5 - 0.5 * Math.Cos(2.0 * Math.PI * x / width);
-                    re[y * width + x] = (re[y * width + x] - mean) * wx * wy;
+                    re[y * width + x] = (float)((re[y * width + x] - mean) * wx * wy);
                 }
             }
 
-            // rows, then columns
-            var lineRe = new double[width];
-            var lineIm = new double[width];
-            for (int y = 0; y < height; y++)
-            {
-                Array.Copy(re, y * width, lineRe, 0, width);
-                Array.Copy(im, y * width, lineIm, 0, width);
-                Transform(lineRe, lineIm);
-                Array.Copy(lineRe, 0, re, y * width, width);
-                Array.Copy(lineIm, 0, im, y * width, width);
-            }
-
-            lineRe = new double[height];
-            lineIm = new double[height];
-            for (int x = 0; x < width; x++)
-            {
-                for (int y = 0; y < height; y++)
-                {
-                    lineRe[y] = re[y * width + x];
-                    lineIm[y] = im[y * width + x];
-                }
-                Transform(lineRe, lineIm);
-                for (int y = 0; y < height; y++)
-                {
-                    re[y * width + x] = lineRe[y];
-                    im[y * width + x] = lineIm[y];
-                }
-            }
+            // The lens alignment's FFT needs power-of-two sides (the crop is made square for that); its
+            // forward transform scales by 1/(width height), which the magnitude below undoes.
+            ImgF.customFFT.fft2D(ImgF.FFTDirection.FORWARD, re, im, width, height);
+            double unscale = (double)width * height;
 
             // log magnitude, shifted so the zero frequency is in the centre
             var magnitude = new double[width * height];
@@ -86,7 +63,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript
                 {
                     int shiftedX = (x + width / 2) % width;
                     int i = y * width + x;
-                    double value = Math.Log(1.0 + Math.Sqrt(re[i] * re[i] + im[i] * im[i]));
+                    double value = Math.Log(1.0 + unscale * Math.Sqrt(re[i] * re[i] + im[i] * im[i]));
                     magnitude[shiftedY * width + shiftedX] = value;
                     maximum = Math.Max(maximum, value);
                 }
@@ -107,81 +84,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript
             }
 
             return result;
-        }
-
-        /// <summary>
-        /// In-place forward discrete Fourier transform of one line: radix-2 for power-of-two
-        /// lengths, the direct sum otherwise.
-        /// </summary>
-        private static void Transform(double[] re, double[] im)
-        {
-            int n = re.Length;
-            if (n < 2)
-            {
-                return;
-            }
-
-            if ((n & (n - 1)) != 0)
-            {
-                var sumRe = new double[n];
-                var sumIm = new double[n];
-                for (int k = 0; k < n; k++)
-                {
-                    for (int t = 0; t < n; t++)
-                    {
-                        double angle = -2.0 * Math.PI * ((long)k * t % n) / n;
-                        double c = Math.Cos(angle);
-                        double s = Math.Sin(angle);
-                        sumRe[k] += re[t] * c - im[t] * s;
-                        sumIm[k] += re[t] * s + im[t] * c;
-                    }
-                }
-                Array.Copy(sumRe, re, n);
-                Array.Copy(sumIm, im, n);
-                return;
-            }
-
-            // bit reversal
-            for (int i = 1, j = 0; i < n; i++)
-            {
-                int bit = n >> 1;
-                for (; (j & bit) != 0; bit >>= 1)
-                {
-                    j ^= bit;
-                }
-                j ^= bit;
-                if (i < j)
-                {
-                    double tmp = re[i]; re[i] = re[j]; re[j] = tmp;
-                    tmp = im[i]; im[i] = im[j]; im[j] = tmp;
-                }
-            }
-
-            for (int length = 2; length <= n; length <<= 1)
-            {
-                double angle = -2.0 * Math.PI / length;
-                double stepRe = Math.Cos(angle);
-                double stepIm = Math.Sin(angle);
-                for (int start = 0; start < n; start += length)
-                {
-                    double wRe = 1.0;
-                    double wIm = 0.0;
-                    for (int k = 0; k < length / 2; k++)
-                    {
-                        int a = start + k;
-                        int b = a + length / 2;
-                        double tRe = re[b] * wRe - im[b] * wIm;
-                        double tIm = re[b] * wIm + im[b] * wRe;
-                        re[b] = re[a] - tRe;
-                        im[b] = im[a] - tIm;
-                        re[a] += tRe;
-                        im[a] += tIm;
-                        double nextRe = wRe * stepRe - wIm * stepIm;
-                        wIm = wRe * stepIm + wIm * stepRe;
-                        wRe = nextRe;
-                    }
-                }
-            }
         }
     }
 }
