@@ -45,9 +45,6 @@ namespace Fei.Common.Quantities
         public double GetValue(LengthUnit unit) => Value;
         public static implicit operator double(Length q) => q.Value;
         public static implicit operator Length(double value) => new Length(value);
-        public static Length operator +(Length a, Length b) => new Length(a.Value + b.Value);
-        public static Length operator -(Length a, Length b) => new Length(a.Value - b.Value);
-        public static Length operator *(Length a, double b) => new Length(a.Value * b);
         public static Length operator /(Length a, double b) => new Length(a.Value / b);
     }
 
@@ -59,10 +56,6 @@ namespace Fei.Common.Quantities
         protected override string Unit => "s";
         public static implicit operator double(Time q) => q.Value;
         public static implicit operator Time(double value) => new Time(value);
-        public static Time operator +(Time a, Time b) => new Time(a.Value + b.Value);
-        public static Time operator -(Time a, Time b) => new Time(a.Value - b.Value);
-        public static Time operator *(Time a, double b) => new Time(a.Value * b);
-        public static Time operator /(Time a, double b) => new Time(a.Value / b);
     }
 
     public class Voltage : Quantity
@@ -74,10 +67,7 @@ namespace Fei.Common.Quantities
         public double GetValue(VoltageUnit unit) => Value;
         public static implicit operator double(Voltage q) => q.Value;
         public static implicit operator Voltage(double value) => new Voltage(value);
-        public static Voltage operator +(Voltage a, Voltage b) => new Voltage(a.Value + b.Value);
-        public static Voltage operator -(Voltage a, Voltage b) => new Voltage(a.Value - b.Value);
         public static Voltage operator *(Voltage a, double b) => new Voltage(a.Value * b);
-        public static Voltage operator /(Voltage a, double b) => new Voltage(a.Value / b);
     }
 
     public enum AngleUnit { Radian, Degree, Rad = Radian, radian = Radian, degree = Degree }
@@ -106,10 +96,6 @@ namespace Fei.Common.Quantities
 
         public static implicit operator double(Angle q) => q.Value;
         public static implicit operator Angle(double value) => new Angle(value);
-        public static Angle operator +(Angle a, Angle b) => new Angle(a.Value + b.Value);
-        public static Angle operator -(Angle a, Angle b) => new Angle(a.Value - b.Value);
-        public static Angle operator *(Angle a, double b) => new Angle(a.Value * b);
-        public static Angle operator /(Angle a, double b) => new Angle(a.Value / b);
     }
 
     /// <summary>A pair of quantities.</summary>
