@@ -8,19 +8,15 @@ namespace Fei.Common.Types
     /// <summary>Decimal prefixes; the member value is the power of ten.</summary>
     public enum SIPrefix
     {
-        Nano = -9,
-        nano = Nano,
+        nano = -9,
         Micro = -6,
-        Milli = -3,
-        None = 0,
-        Kilo = 3,
     }
 }
 
 namespace Fei.Common.Quantities
 {
     /// <summary>A value in SI base units; equal when the values are equal.</summary>
-    public abstract class Quantity : IComparable
+    public abstract class Quantity
     {
         protected Quantity() { }
         protected Quantity(double value) { Value = value; }
@@ -30,7 +26,6 @@ namespace Fei.Common.Quantities
 
         protected abstract string Unit { get; }
 
-        public int CompareTo(object obj) => Value.CompareTo(((Quantity)obj).Value);
         public override bool Equals(object obj) => obj is Quantity q && q.GetType() == GetType() && q.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => FormattableString.Invariant($"{Value:G6} {Unit}");

@@ -137,7 +137,6 @@ namespace Fei.Applications.SAL
         FullFrame,
         Reduced,
         Spot,
-        Line,
         TDS,
         Preview,
         Live,
