@@ -46,10 +46,18 @@ internal static class Program
         var autoFunction = library.CreateAutoFunction(name);
         if (autoFunction == null)
             return 2;
+        var xmlSettings = autoFunction.Settings as IXmlSettings;
         if (settingsFile != null)
-            ((IXmlSettings)autoFunction.Settings).ReadFromXML(XDocument.Load(settingsFile).Root);
+        {
+            if (xmlSettings == null)
+            {
+                Console.WriteLine($"The settings of {name} are not read from XML.");
+                return 2;
+            }
+            xmlSettings.ReadFromXML(XDocument.Load(settingsFile).Root);
+        }
         Console.WriteLine("Settings:");
-        Console.WriteLine(autoFunction.Settings is IXmlSettings xmlSettings ? xmlSettings.WriteToXML("").ToString() : Describe(autoFunction.Settings));
+        Console.WriteLine(xmlSettings != null ? xmlSettings.WriteToXML("").ToString() : Describe(autoFunction.Settings));
         Console.WriteLine("Microscope before the run:");
         Console.WriteLine(microscope.DescribeState());
 
