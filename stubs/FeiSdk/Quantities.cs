@@ -16,7 +16,7 @@ namespace Fei.Common.Types
 namespace Fei.Common.Quantities
 {
     /// <summary>A value in SI base units; equal when the values are equal.</summary>
-    public abstract class Quantity
+    public abstract class Quantity : IComparable
     {
         protected Quantity() { }
         protected Quantity(double value) { Value = value; }
@@ -26,6 +26,7 @@ namespace Fei.Common.Quantities
 
         protected abstract string Unit { get; }
 
+        public int CompareTo(object obj) => Value.CompareTo(((Quantity)obj).Value);
         public override bool Equals(object obj) => obj is Quantity q && q.GetType() == GetType() && q.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => FormattableString.Invariant($"{Value:G6} {Unit}");
