@@ -70,6 +70,19 @@ namespace AutoFunctionLibrarySem.Tests
         }
 
         [Fact]
+        public void OngEtAlGeneralStopsOnlyNearFocusWhenStartedAboveIt()
+        {
+            using (var host = new TestHost("AutoStigmator_OngEtAl_General.xml"))
+            {
+                var m = host.Microscope;
+                m.ElectronBeam.Stigmator.TargetValue = new Fei.Common.Quantities.Point<Fei.Common.Quantities.Voltage>(m.BestStigmator.X, m.BestStigmator.Y);
+                m.ElectronBeam.WorkingDistance.TargetValue = new Fei.Common.Quantities.Length(m.BestWorkingDistance + 20e-6);
+                Assert.Equal(AutoFunctionResult.Ok, host.Library.CreateAutoFunction("AutoStigmator_OngEtAl_General").Start(0));
+                Assert.InRange(m.ElectronBeam.WorkingDistance.TargetValue.Value - m.BestWorkingDistance, -2e-6, 2e-6);
+            }
+        }
+
+        [Fact]
         public void OngEtAlGeneralRefusesLiveWithBigSnapshotResolution()
         {
             using (var host = new TestHost("AutoStigmator_OngEtAl_General.xml"))

@@ -87,8 +87,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Uti
             }
 
             bool areasymOk = thresholdsFullfilled && Math.Abs(averageAx) <= averagedAstigThreshold && Math.Abs(averageAy) <= averagedAstigThreshold;
-            // This uses the signed R, unlike ShouldCorrectWd, so any negative R passes.
-            bool focusOk = !considerDefocus || LastCharacteristics.R < individualDeFocusThreshold;
+            bool focusOk = !considerDefocus || Math.Abs(LastCharacteristics.R) < individualDeFocusThreshold;
             return areasymOk && focusOk;
         }
 
