@@ -11,14 +11,14 @@ using FeiSdkStandIn;
 /// <summary>
 /// The host's part, as a microscope control program does it: builds the library on a microscope, lists the
 /// auto functions, or creates one by name and runs it.
-/// Usage: AutoFunctionHost.exe [--data DIR] [--microscope STATE.xml] [--settings SETTINGS.xml] [NAME]
+/// Usage: AutoFunctionHost.exe [--data DIR] [--microscope STATE.xml] [--settings SETTINGS.xml] [--diagnostics DIR] [NAME]
 /// </summary>
 internal static class Program
 {
     private static int Main(string[] args)
     {
         Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-        string data = "AutoFunctionData", state = null, settingsFile = null, name = null;
+        string data = "AutoFunctionData", state = null, settingsFile = null, diagnostics = null, name = null;
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
@@ -26,13 +26,14 @@ internal static class Program
                 case "--data": data = args[++i]; break;
                 case "--microscope": state = args[++i]; break;
                 case "--settings": settingsFile = args[++i]; break;
+                case "--diagnostics": diagnostics = args[++i]; break;
                 default: name = args[i]; break;
             }
         }
         if (state == null)
             state = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "AutoFocus_VolumeScope.xml");
 
-        Logger.LogChanged += (sender, e) => Console.WriteLine($"[{e.Severity}] {e.Message ?? e.Object}");
+        Logger.LogChanged += (sender, e) => Console.WriteLine($"[{e.Severity}] {(e.Message == "" && e.Object != null ? Describe(e.Object) : e.Message)}");
         var microscope = SimulatedMicroscope.Load(state);
         var library = new AutoFunctionLibrary(microscope, new SimulatedConnection(), data);
 
@@ -61,6 +62,12 @@ internal static class Program
         Console.WriteLine("Microscope before the run:");
         Console.WriteLine(microscope.DescribeState());
 
+        if (diagnostics != null)
+        {
+            // The library's DirUtils builds Windows paths, so under Mono the folder is made here.
+            Directory.CreateDirectory(diagnostics);
+            autoFunction.SetDiagnostics(6, diagnostics);
+        }
         autoFunction.ProgressChanged += (sender, e) => Console.WriteLine($"Progress: {e.Progress:P0}");
         Console.CancelKeyPress += (sender, e) => { e.Cancel = true; autoFunction.Abort(); };
         try
@@ -84,7 +91,7 @@ internal static class Program
         }
     }
 
-    /// <summary>The public properties and fields of a result or settings object, one a line.</summary>
+    /// <summary>The public properties and fields of a result, settings or logged object, one a line.</summary>
     private static string Describe(object resultData)
     {
         var text = resultData.GetType().Name;
