@@ -1,6 +1,7 @@
 // Stand-in of the microscope itself (a device, not the vendor's code): SimulatedMicroscope keeps every
 // value the library sets and renders each frame from that state at the moment it is acquired, with the
-// image model of the design notes (specimen blur, image shifts, crossover spot, detector response).
+// image model that the README describes under "Stand-ins" (specimen blur, image shifts, crossover spot,
+// detector response).
 using System;
 using System.Collections.Generic;
 using System.Drawing;

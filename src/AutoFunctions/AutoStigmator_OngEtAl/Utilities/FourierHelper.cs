@@ -13,10 +13,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Utilities
     public static class FourierHelper
     {
         /// <summary>
-        /// Hann window weight, 0 at both ends and 1 in the middle. A sequenceLength of 1 divides by
-        /// zero.
-        /// </summary>
-        /// <summary>
         /// Fourier image of an 8-bit image: Hann window, log(1 + |F|^2), DC in the middle, scaled
         /// to 0..255 in an 8-bit image.
         /// </summary>
@@ -31,6 +27,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Utilities
             }
         }
 
+        /// <summary>
+        /// Hann window weight, 0 at both ends and 1 in the middle. A sequenceLength of 1 divides by
+        /// zero.
+        /// </summary>
         private static double Hann(int sampleValue, int sequenceLength) => 0.5 * (1 - Math.Cos(2 * Math.PI * sampleValue / (sequenceLength - 1)));
     }
 }
