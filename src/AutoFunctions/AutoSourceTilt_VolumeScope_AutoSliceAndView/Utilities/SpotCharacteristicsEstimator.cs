@@ -229,7 +229,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
         /// values at or below it and of those above it, and repeats until it stops changing or
         /// returns to its value from two steps earlier.
         /// </summary>
-        private unsafe byte IsoDataThreshold(byte* data, uint dataLen, byte initThreshold)
+        internal static unsafe byte IsoDataThreshold(byte* data, uint dataLen, byte initThreshold)
         {
             byte h3;
             byte h0 = initThreshold;
