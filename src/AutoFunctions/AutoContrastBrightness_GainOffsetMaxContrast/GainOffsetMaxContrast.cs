@@ -274,6 +274,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffset
 
         private void CalibrateOffset()
         {
+            offsetCalibratedDetector = null;
             SetCalibrationScanning();
 
             // Gain is held at 0 so that the offset alone decides the black level.
