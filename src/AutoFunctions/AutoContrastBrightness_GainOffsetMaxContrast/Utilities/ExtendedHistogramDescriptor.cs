@@ -40,12 +40,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffset
         }
 
         /// <summary>
-        /// cumulativeHistogram is allocated before LevelCount is reassigned, so its length stays at
-        /// 256 whatever levels is.
+        /// cumulativeHistogram is allocated before LevelCount is reassigned, and its length is
+        /// levels.
         /// </summary>
         public ExtendedHistogramDescriptor(int levels, int bins)
         {
-            cumulativeHistogram = new uint[LevelCount];
+            cumulativeHistogram = new uint[levels];
             LevelCount = levels;
             BinCount = bins;
             histogram = new uint[levels, bins];
