@@ -432,8 +432,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
                 AbortIfRequested();
                 Progress = Progress + 0.005;
                 // Gain beyond 100 makes SetGainAndOffset throw, so a coarse step of 20 can only
-                // reach i = 5 before failing.
+                // reach i = 5; past that the last gain tried is kept.
                 gain = originalGain + i*gainStep;
+                if (gain > 100.0)
+                {
+                    gain = gain - gainStep;
+                    break;
+                }
                 SetGain(quadIndex, gain);
                 hist = GetHistogram(quadIndex);
 
