@@ -4,6 +4,7 @@ using AutoFunctionLibrarySem.Interfaces.Settings;
 using Fei.Common.Metadata;
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Xml.Linq;
 using AutoFunctionLibrarySem.Interfaces.Structures;
@@ -287,9 +288,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
             if (element != null) { CalibrateBeforeEachRun = bool.Parse(element.Value); }
 
             element = xElement.Element("TargetOffset");
-            // The double and int parses use the current culture, so a file written under one
-            // decimal separator may fail under another, throwing FormatException.
-            if (element != null) { TargetOffset = double.Parse(element.Value); }
+            // The double and int parses use the invariant culture, matching the format that
+            // WriteToXML produces regardless of the machine's decimal separator.
+            if (element != null) { TargetOffset = double.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             // legacy, for backeards compatibility
             element = xElement.Element("MaximumSaturation");
@@ -297,45 +298,45 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
             // newer per-side elements, when present, override it.
             if (element != null)
             {
-                MaxSaturatedWhitePixelsPct = double.Parse(element.Value);
+                MaxSaturatedWhitePixelsPct = double.Parse(element.Value, CultureInfo.InvariantCulture);
                 MaxSaturatedBlackPixelsPct = MaxSaturatedWhitePixelsPct;
             }
 
             element = xElement.Element("MaxSaturatedWhitePixelsPct");
-            if (element != null) { MaxSaturatedWhitePixelsPct = double.Parse(element.Value); }
+            if (element != null) { MaxSaturatedWhitePixelsPct = double.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("MaxSaturatedBlackPixelsPct");
-            if (element != null) { MaxSaturatedBlackPixelsPct = double.Parse(element.Value); }
+            if (element != null) { MaxSaturatedBlackPixelsPct = double.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("Resolution");
             if (element != null) { Resolution = new ImageResolution(element); }
 
             element = xElement.Element("DwellTime");
-            if (element != null) { DwellTime = double.Parse(element.Value); }
+            if (element != null) { DwellTime = double.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("FrameCount");
-            if (element != null) { FrameCount = int.Parse(element.Value); }
+            if (element != null) { FrameCount = int.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("LineIntegration");
-            if (element != null) { LineIntegration = int.Parse(element.Value); }
+            if (element != null) { LineIntegration = int.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("MaximumMeanError");
-            if (element != null) { MaximumMeanError = double.Parse(element.Value); }
+            if (element != null) { MaximumMeanError = double.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("DetectorStabilizationTime");
-            if (element != null) { DetectorStabilizationTime = int.Parse(element.Value); }
+            if (element != null) { DetectorStabilizationTime = int.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("ContrastMaximizationMaxRoughIterations");
-            if (element != null) { ContrastMaximizationMaxRoughIterations = int.Parse(element.Value); }
+            if (element != null) { ContrastMaximizationMaxRoughIterations = int.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("ContrastMaximizationMaxExactIterations");
-            if (element != null) { ContrastMaximizationMaxExactIterations = int.Parse(element.Value); }
+            if (element != null) { ContrastMaximizationMaxExactIterations = int.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("ContrastMaximizationBlackLevel");
-            if (element != null) { ContrastMaximizationBlackLevel = int.Parse(element.Value); }
+            if (element != null) { ContrastMaximizationBlackLevel = int.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             element = xElement.Element("ContrastMaximizationWhiteLevel");
-            if (element != null) { ContrastMaximizationWhiteLevel = int.Parse(element.Value); }
+            if (element != null) { ContrastMaximizationWhiteLevel = int.Parse(element.Value, CultureInfo.InvariantCulture); }
 
             // Always reassigned, so a missing BeamType resets to Electron even when the object had
             // another value.
