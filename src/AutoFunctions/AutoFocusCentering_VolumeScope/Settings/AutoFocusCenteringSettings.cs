@@ -2,6 +2,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Se
 {
     using System;
     using System.ComponentModel;
+    using System.Globalization;
     using System.IO;
     using System.Reflection;
     using System.Xml.Linq;
@@ -204,13 +205,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Se
         /// <summary>
         /// Every element is required. A missing one throws NullReferenceException at .Value, and a
         /// malformed value throws FormatException, leaving earlier properties already overwritten.
-        /// Parsing uses the current culture, so decimal separators must match the culture that
-        /// wrote the file.
+        /// Decimal values are parsed with the invariant culture, matching the format WriteToXML
+        /// writes.
         /// </summary>
         public void ReadFromXML(XElement xElement)
         {
             Resolution = new ImageResolution(xElement.Element("Resolution"));
-            DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+            DwellTime = double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             FrameCount = int.Parse(xElement.Element("FrameCount").Value);
             LineIntegration = int.Parse(xElement.Element("LineIntegration").Value);
             // Unlike CopyFrom, this replaces the ReducedAreaLocation instance instead of updating
@@ -218,15 +219,15 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Se
             ReducedAreaLocation = new ReducedAreaLocation(xElement.Element("ReducedAreaLocation"));
             SkipWhenLensModulatorIsDefaultForLensAlignment = bool.Parse(xElement.Element("SkipWhenLensModulatorIsDefaultForLensAlignment").Value);
             WDSetStabilizationTimeMS = int.Parse(xElement.Element("WDSetStabilizationTimeMS").Value);
-            MinWDStep = double.Parse(xElement.Element("MinWDStep").Value);
-            TargetWDStepSearchImageShift = double.Parse(xElement.Element("TargetWDStepSearchImageShift").Value);
+            MinWDStep = double.Parse(xElement.Element("MinWDStep").Value, CultureInfo.InvariantCulture);
+            TargetWDStepSearchImageShift = double.Parse(xElement.Element("TargetWDStepSearchImageShift").Value, CultureInfo.InvariantCulture);
             MaxStepCountForWDStepSearch = int.Parse(xElement.Element("MaxStepCountForWDStepSearch").Value);
-            WDStepSearchAllowedShiftDeviation = double.Parse(xElement.Element("WDStepSearchAllowedShiftDeviation").Value);
+            WDStepSearchAllowedShiftDeviation = double.Parse(xElement.Element("WDStepSearchAllowedShiftDeviation").Value, CultureInfo.InvariantCulture);
             PositiveImageShiftToFCShiftDirection = new DoublePair(xElement.Element("PositiveImageShiftToFCShiftDirection"));
-            MinFCStepLimitsFraction = double.Parse(xElement.Element("MinFCStepLimitsFraction").Value);
+            MinFCStepLimitsFraction = double.Parse(xElement.Element("MinFCStepLimitsFraction").Value, CultureInfo.InvariantCulture);
             MaxStepCount = int.Parse(xElement.Element("MaxStepCount").Value);
-            MaxError = double.Parse(xElement.Element("MaxError").Value);
-            OpticsClipRepeatPctChange = double.Parse(xElement.Element("OpticsClipRepeatPctChange").Value);
+            MaxError = double.Parse(xElement.Element("MaxError").Value, CultureInfo.InvariantCulture);
+            OpticsClipRepeatPctChange = double.Parse(xElement.Element("OpticsClipRepeatPctChange").Value, CultureInfo.InvariantCulture);
             OpticsClipRepeatCount = int.Parse(xElement.Element("OpticsClipRepeatCount").Value);
         }
 
