@@ -252,8 +252,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                                 {
                                     for (int j = 0; j < im.w; j++)
                                     {
-                                        // BinaryWriter writes each UInt16 low byte first.
-                                        bw.Write((UInt16)im.d[i * im.w + j]);
+                                        // PGM stores each 16-bit sample most significant byte first.
+                                        UInt16 v = (UInt16)im.d[i * im.w + j];
+                                        bw.Write((byte)(v >> 8));
+                                        bw.Write((byte)(v & 255));
                                     }
                                 }
                             }
@@ -522,7 +524,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                             im.d[idx] = ((float)x) / maxColor;
                         }
                     }
-                    adim.Image.GetReadAccess<byte>();
                 }
                 if (bytesPerPixel == 2)
                 {
@@ -535,7 +536,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                             im.d[idx] = ((float)x) / maxColor;
                         }
                     }
-                    adim.Image.GetReadAccess<UInt16>();
                 }
             }
 
