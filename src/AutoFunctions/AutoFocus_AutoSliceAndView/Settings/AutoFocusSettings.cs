@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using Fei.Applications.SAL;
 using Fei.Common.Metadata;
 using Fei.Common.Quantities;
@@ -258,7 +259,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView.Settin
             // makes .Value throw NullReferenceException.
             this.AcquisitionMode = Utils.ReadEnumFromXML<AcquisitionMode>
                         (xElement, "AcquisitionMode", AcquisitionMode.Live);
-            this.DwellTime = new Time(double.Parse(xElement.Element("DwellTime").Value));
+            this.DwellTime = new Time(double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture));
             this.FrameCount = int.Parse(xElement.Element("FrameCount").Value);
             var element  = xElement.Element("LineIntegration");
             if (element != null)
@@ -275,7 +276,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView.Settin
             {
                 // When the element is absent, WdStep keeps its current value, which is 1 µm when
                 // reached through the chained constructors.
-                this.WdStep = new Length(double.Parse(element.Value));
+                this.WdStep = new Length(double.Parse(element.Value, CultureInfo.InvariantCulture));
             }
             this.SampleCount = int.Parse(xElement.Element("SampleCount").Value);
             this.BeamType = Utils.ReadEnumFromXML<BeamType>(xElement, "BeamType", BeamType.Electron);
