@@ -229,10 +229,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView.Utilit
                 for (int y = stepy; y < image.Descriptor.Height; y++)
                 {
 
-                    ptr += imWidth;
+                    byte* rowPtr = ptr + y * imWidth;
                     for (int x = stepx; x < imWidth; ++x)
                     {
-                        double curSum = ptr[x];
+                        double curSum = rowPtr[x];
 
                         sum += curSum;
                         sumSq += curSum * curSum;
