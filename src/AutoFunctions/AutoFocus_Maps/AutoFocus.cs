@@ -569,12 +569,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps
                 }
 
                 AbortIfRequested();
-                // Converts the fitted peak offset back to a WD: the sample window starts maxLen/2
-                // steps below wdSearch, so sample k sits at wdSearch + (k - maxLen/2) * wdStep.
-                // With maxLen 9, step 2, wdSearch 100, maxIndex 5 and wdmax 0.4, the result is 100
-                // - 8 + 10.8 = 102.8.
-                newWD = (data.wdSearch
-                        - data.wdStep * (data.maxLen / 2)
+                // Converts the fitted peak offset back to a WD: sample k sits at
+                // wdLeftStartSearch + k * wdStep, where wdLeftStartSearch is the first sample
+                // position after any shift into the WD limits. Unshifted, with maxLen 9, step 2,
+                // wdSearch 100, maxIndex 5 and wdmax 0.4, the result is 92 + 10.8 = 102.8.
+                newWD = (data.wdLeftStartSearch
                         + data.wdStep * (wdmax
                                           + flatPeakValue.maxIndex));
 
