@@ -9,6 +9,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Settings
     using Fei.Common.Metadata;
     using System;
     using System.ComponentModel;
+    using System.Globalization;
     using System.IO;
     using System.Reflection;
     using System.Xml.Linq;
@@ -116,6 +117,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Settings
         }
 
         public AutoFocusSettings(IAutoFocusSettings source)
+            : this()
         {
             this.CopyFrom(source);
         }
@@ -191,7 +193,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Settings
             // AutoScanRotation90Degs are required. If one of them is missing, reading it throws.
             ReducedAreaLocation = new ReducedAreaLocation(xElement.Element("ReducedAreaLocation"));
 
-            DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+            DwellTime = double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             FrameCount = int.Parse(xElement.Element("FrameCount").Value);
 
             XElement XLineIntegration = xElement.Element("LineIntegration");
@@ -206,13 +208,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Settings
             xValue = xElement.Element("HFWFactor");
             if (xValue != null)
             {
-                HFWFactor = double.Parse(xValue.Value);
+                HFWFactor = double.Parse(xValue.Value, CultureInfo.InvariantCulture);
             }
 
             xValue = xElement.Element("WDStep");
             if (xValue != null)
             {
-                WDStep = double.Parse(xValue.Value);
+                WDStep = double.Parse(xValue.Value, CultureInfo.InvariantCulture);
             }
 
             IsPositionRandom = bool.Parse(xElement.Element("IsPositionRandom").Value);
