@@ -249,6 +249,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities
                 Byte* pointer = (Byte*)rA.Ptr(0).ToPointer();
 
                 int withd = image.Descriptor.Width;
+                pointer += (stepy - 1) * withd;
 
                 for (int y = stepy; y < image.Descriptor.Height; y++)
                 {
