@@ -796,6 +796,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope
                 {
                     Logger.LogException(ex, string.Format("AutoFocus - Exception for {0}.cycle", i));
                     // A failed grab leaves that row at zero, which lowers its sharpness score.
+                    this.WorkingDistanceNoDegauss = new Length(wdTemporary + data.wdStep);
+                    wdTemporary = wdTemporary + data.wdStep;
                     continue;
                 }
 
