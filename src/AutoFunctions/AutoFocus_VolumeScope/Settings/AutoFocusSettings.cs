@@ -9,6 +9,7 @@ using AutoFunctionLibrarySem.Interfaces.Types;
 using System.ComponentModel;
 using System.Reflection;
 using System.IO;
+using System.Globalization;
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Settings
 {
     /// <summary>
@@ -242,7 +243,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Settings
             ReducedAreaLocation = new ReducedAreaLocation(xElement.Element("ReducedAreaLocation"));
             // DwellTime, FrameCount, IsPositionRandom and AutoScanRotation90Degs are required. A
             // missing element makes .Value throw NullReferenceException.
-            DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+            DwellTime = double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             FrameCount = int.Parse(xElement.Element("FrameCount").Value);
             // LineIntegration, HFWFactor and WDStep are optional and keep their current values
             // when absent.
@@ -256,12 +257,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Settings
             XElement hfwFactor = xElement.Element("HFWFactor");
             if (hfwFactor != null)
             {
-                HFWFactor = double.Parse(hfwFactor.Value);
+                HFWFactor = double.Parse(hfwFactor.Value, CultureInfo.InvariantCulture);
             }
             XElement wdStep = xElement.Element("WDStep");
             if (wdStep!=null)
             {
-                WDStep = double.Parse(wdStep.Value);
+                WDStep = double.Parse(wdStep.Value, CultureInfo.InvariantCulture);
             }
             IsPositionRandom = bool.Parse(xElement.Element("IsPositionRandom").Value);
             ScanRotation = Utils.ReadNullableFromXML<double?>(xElement, "ScanRotation");
