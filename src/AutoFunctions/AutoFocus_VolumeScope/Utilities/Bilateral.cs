@@ -110,13 +110,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Utilities
             {
                 case 8:
                     byte* pByte = (byte*)data.ToPointer();
-                    // The cast drops the fraction and does not clamp, so results outside the pixel
-                    // range are not saturated.
-                    pByte[index] = (byte)newData;
+                    // The cast drops the fraction; results outside the pixel range are clamped
+                    // first.
+                    pByte[index] = (byte)Math.Max(0f, Math.Min(255f, newData));
                     break;
                 case 16:
                     ushort* pUShort = (ushort*)data.ToPointer();
-                    pUShort[index] = (ushort)newData;
+                    pUShort[index] = (ushort)Math.Max(0f, Math.Min(65535f, newData));
                     break;
             }
         }
