@@ -220,6 +220,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Utilities
                 {
                     byte* ptr = (byte*)imgAccessor.Ptr().ToPointer();
                     int width = image.Descriptor.Width;
+                    ptr += (stepy - 1) * width;
                     for (int row = stepy; row < image.Descriptor.Height; row++)
                     {
                         ptr+=width;
