@@ -38,7 +38,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Utilities
             // Both buffers are opened as byte accessors even for 16-bit data; BilateralImpl picks
             // the element width from the descriptor bits.
             using (RawImage.ReadAccessor<byte> nsAccessor = image.Image.GetReadAccess<byte>())
-            using (RawImage.ReadAccessor<byte> nnAccessor = inPlace.Image.GetReadAccess<byte>())
+            using (RawImage.WriteAccessor<byte> nnAccessor = inPlace.Image.GetWriteAccess<byte>())
             {
                 // The input's descriptor drives both buffers, so inPlace must have the same width,
                 // height and depth as image.
