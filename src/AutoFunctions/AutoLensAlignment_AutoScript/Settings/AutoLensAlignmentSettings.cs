@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Xml.Linq;
@@ -162,9 +163,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Sett
         public void ReadFromXML(XElement xElement)
         {
             Resolution = new ImageResolution(xElement.Element("Resolution"));
-            // Parsing uses the current culture, so a file written with one decimal separator may
-            // fail to parse or read wrongly under another culture.
-            DwellTime = Double.Parse(xElement.Element("DwellTime").Value);    
+            // Decimal values are parsed with the invariant culture, matching the format in which
+            // they are written.
+            DwellTime = Double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);    
             FrameCount = Int32.Parse(xElement.Element("FrameCount").Value);
 
             XElement xElementLineIntegration = xElement.Element("LineIntegration");
@@ -194,7 +195,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Sett
             xElementTemp = xElement.Element("MinHVStep");
             if (xElementTemp != null)
             {
-                MinHVStep = Double.Parse(xElementTemp.Value);
+                MinHVStep = Double.Parse(xElementTemp.Value, CultureInfo.InvariantCulture);
             }
 
             xElementTemp = xElement.Element("MaxStepCountForHVStepSearch");
@@ -206,7 +207,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Sett
             xElementTemp = xElement.Element("MinLAStepLimitsFractionHV");
             if (xElementTemp != null)
             {
-                MinLAStepLimitsFractionHV = Double.Parse(xElementTemp.Value);
+                MinLAStepLimitsFractionHV = Double.Parse(xElementTemp.Value, CultureInfo.InvariantCulture);
             }
         }
     }
