@@ -118,7 +118,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Util
                         im.d[i] = dd / scale;
                     }
                 }
-                adim.Image.GetReadAccess<byte>();
             }
 
             if (bytes == 2)
@@ -132,7 +131,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Util
                         im.d[i] = dd / scale;
                     }
                 }
-                adim.Image.GetReadAccess<ushort>();
             }
 
             im.contextAsString = adim.ContextAsString;
@@ -315,7 +313,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Util
                             for (int y = 0; y < im.h; y++)
                             {
                                 for (int x = 0; x < im.w; x++)
-                                    BW.Write((UInt16)im.d[y * im.w + x]);
+                                {
+                                    UInt16 val = (UInt16)im.d[y * im.w + x];
+                                    BW.Write((byte)(val >> 8));
+                                    BW.Write((byte)(val & 0xff));
+                                }
                             }
                     }
                 }
