@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Globalization;
 using System.Xml.Linq;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
@@ -150,10 +151,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Set
         public void ReadFromXML(XElement xElement)
         {
             Resolution = new ImageResolution(xElement.Element("Resolution"));
-            // Parsing uses the current culture, while XElement writes numbers in invariant form.
-            // On a machine where the decimal separator is a comma, 3E-06 may not come back as the
-            // same value.
-            DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+            // Parsing uses the invariant culture, matching the invariant form in which XElement
+            // writes numbers.
+            DwellTime = double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             FrameCount = int.Parse(xElement.Element("FrameCount").Value);
             var sel = xElement.Element("LineIntegration");
             if (sel != null) LineIntegration = int.Parse(sel.Value);           
@@ -165,9 +165,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Set
             if (sel != null) WobblingType = Utils.ReadEnumFromXML<AutoLensAlignmentWobblingType>(xElement, "WobblingType", AutoLensAlignmentWobblingType.WD);
 
             sel = xElement.Element("HVSetStabilizationTimeMS"); if (sel != null) HVSetStabilizationTimeMS = int.Parse(sel.Value);
-            sel = xElement.Element("MinHVStep"); if (sel != null) MinHVStep = double.Parse(sel.Value); ;
+            sel = xElement.Element("MinHVStep"); if (sel != null) MinHVStep = double.Parse(sel.Value, CultureInfo.InvariantCulture); ;
             sel = xElement.Element("MaxStepCountForHVStepSearch"); if (sel != null) MaxStepCountForHVStepSearch = int.Parse(sel.Value);
-            sel = xElement.Element("MinLAStepLimitsFractionHV"); if (sel != null) MinLAStepLimitsFractionHV = double.Parse(sel.Value);
+            sel = xElement.Element("MinLAStepLimitsFractionHV"); if (sel != null) MinLAStepLimitsFractionHV = double.Parse(sel.Value, CultureInfo.InvariantCulture);
         }
 
         
