@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Xml.Linq;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Infrastructure.Utilities;
@@ -108,12 +109,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
         /// <summary>
         /// Resolution, DwellTime, FrameCount and ReducedAreaLocation are required: without them
         /// this throws. The other elements are optional and keep their current values when absent.
-        /// Numbers are parsed with the current culture.
+        /// Floating-point numbers are parsed with the invariant culture.
         /// </summary>
         public void ReadFromXML(XElement xElement)
         {
             Resolution = new ImageResolution(xElement.Element("Resolution"));
-            DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+            DwellTime = double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             FrameCount = int.Parse(xElement.Element("FrameCount").Value);
             var tempElement = xElement.Element("LineIntegration");
             if (tempElement != null)
@@ -136,7 +137,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
             tempElement = xElement.Element("MinHVStep");
             if (tempElement != null)
             {
-                MinHVStep = double.Parse(tempElement.Value);
+                MinHVStep = double.Parse(tempElement.Value, CultureInfo.InvariantCulture);
             }
             tempElement = xElement.Element("MaxStepCountForHVStepSearch");
             if (tempElement != null)
@@ -146,7 +147,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
             tempElement = xElement.Element("MinLAStepLimitsFractionHV");
             if (tempElement != null)
             {
-                MinLAStepLimitsFractionHV = double.Parse(tempElement.Value);
+                MinLAStepLimitsFractionHV = double.Parse(tempElement.Value, CultureInfo.InvariantCulture);
             }
 
 
