@@ -98,7 +98,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                         ptr++;
                     }
                 }
-                var readAccessor_1 = adim.Image.GetReadAccess<byte>();
             }
 
             if (pixelSize == 2)
@@ -113,7 +112,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                         ptr++;
                     }
                 }
-                var readAccessor_1 = adim.Image.GetReadAccess<ushort>();
             }
 
             im.ContextAsString = adim.ContextAsString;
@@ -1060,8 +1058,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                                 {
                                     for (int w = 0; w < im.Width; ++w)
                                     {
-                                        // BinaryWriter writes UInt16 low byte first.
-                                        writer.Write((UInt16)im.Values[h * im.Width + w]);
+                                        // PGM stores 16-bit samples most significant byte first.
+                                        var sample = (UInt16)im.Values[h * im.Width + w];
+                                        writer.Write((byte)(sample >> 8));
+                                        writer.Write((byte)(sample & 255));
                                     }
                                 }
                             }
