@@ -287,9 +287,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps
 
         private void FindIdealSourceTiltValue(StepParams step)
         {
-            Alignments.ElectronOpticsAlignment.SourceTilt.TargetValue = TypeConvertor.ToWindowsPoint(step.StartingSourceTilt);
-            // Every step starts from the same initial crossover zoom, so results of earlier steps
-            // do not carry over.
+            // Every step starts from the same initial crossover zoom and source tilt, so results of
+            // earlier steps do not carry over.
+            Alignments.ElectronOpticsAlignment.SourceTilt.TargetValue = step.StartingSourceTilt.ToWindowsPoint();
             Microscope.Beams.ElectronBeam.CrossOverZoom.TargetValue = LocalSettings.InitialCrossOverZoom;
             SpotCharacteristicsEstimator.SpotCharacteristics spotCharacteristics = InitializeGainAndOffset(step);
             step.Progress = 0.15;
