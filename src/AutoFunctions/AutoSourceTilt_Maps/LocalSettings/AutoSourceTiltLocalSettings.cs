@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
@@ -50,8 +51,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.LocalSettings
 		{ }
 
 		/// <summary>
-		/// Crossover positions are read here but not in the copy constructor, so a copied instance
-		/// answers every zoom with the 0.5, 0.5 fallback.
+		/// Crossover positions are read here; the copy constructor copies them from a source of
+		/// this type.
 		/// </summary>
 		public AutoSourceTiltLocalSettings(XElement xElement) : this()
 		{
@@ -66,6 +67,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.LocalSettings
 		public AutoSourceTiltLocalSettings(IAutoSourceTiltLocalSettings source)
 		{
 			CopyFrom(source);
+			if (source is AutoSourceTiltLocalSettings other)
+				crossOverPositionsPerZoom = other.crossOverPositionsPerZoom.Select(p => new CrossOverPosition() { Zoom = p.Zoom, Position = new DoublePair(p.Position) }).ToList();
 		}
 
 		/// <summary>
@@ -107,14 +110,14 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.LocalSettings
 
 		/// <summary>
 		/// Each element is optional: a missing one keeps the current value. A present but malformed
-		/// value throws from Parse, leaving earlier properties already overwritten. Parse uses the
-		/// current culture, so a comma-decimal culture changes how "0.12" reads.
+		/// value throws from Parse, leaving earlier properties already overwritten. Doubles are
+		/// parsed with the invariant culture, matching what WriteToXML writes.
 		/// </summary>
 		public void ReadFromXML(XElement xElement)
 		{
 			if (xElement.Element("GaussSigma") is XElement gaussSigma)
 			{
-				GaussSigma = double.Parse(gaussSigma.Value);
+				GaussSigma = double.Parse(gaussSigma.Value, CultureInfo.InvariantCulture);
 			}
 
 			if (xElement.Element("WorkOnThresholdedImage") is XElement workOnThresholdedImage)
@@ -129,12 +132,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.LocalSettings
 
 			if (xElement.Element("FailingGain") is XElement failingGain)
 			{
-				FailingGain = double.Parse(failingGain.Value);
+				FailingGain = double.Parse(failingGain.Value, CultureInfo.InvariantCulture);
 			}
 
 			if (xElement.Element("FailingOffset") is XElement failingOffset)
 			{
-				FailingOffset = double.Parse(failingOffset.Value);
+				FailingOffset = double.Parse(failingOffset.Value, CultureInfo.InvariantCulture);
 			}
 
 			if (xElement.Element("GainAndOffsetCorrectionMaxIterationsForETD") is XElement gainAndOffsetCorrectionMaxIterationsForETD)
@@ -149,22 +152,22 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.LocalSettings
 
 			if (xElement.Element("GainLoweringStepPct") is XElement gainLoweringStepPct)
 			{
-				GainLoweringStepPct = double.Parse(gainLoweringStepPct.Value);
+				GainLoweringStepPct = double.Parse(gainLoweringStepPct.Value, CultureInfo.InvariantCulture);
 			}
 			
 			if (xElement.Element("GainCorrectionAllowedCenterChangePct") is XElement gainCorrectionAllowedCenterChangePct)
 			{
-				GainCorrectionAllowedCenterChangePct = double.Parse(gainCorrectionAllowedCenterChangePct.Value);
+				GainCorrectionAllowedCenterChangePct = double.Parse(gainCorrectionAllowedCenterChangePct.Value, CultureInfo.InvariantCulture);
 			}
 			
 			if (xElement.Element("SpotFlatnessForGainLowering") is XElement spotFlatnessForGainLowering)
 			{
-				SpotFlatnessForGainLowering = double.Parse(spotFlatnessForGainLowering.Value);
+				SpotFlatnessForGainLowering = double.Parse(spotFlatnessForGainLowering.Value, CultureInfo.InvariantCulture);
 			}
 			
 			if (xElement.Element("InitialCrossOverZoom") is XElement initialCrossOverZoom)
 			{
-				InitialCrossOverZoom = double.Parse(initialCrossOverZoom.Value);
+				InitialCrossOverZoom = double.Parse(initialCrossOverZoom.Value, CultureInfo.InvariantCulture);
 			}
 			
 			if (xElement.Element("CrossOverSizeMin") is XElement crossOverSizeMin)
@@ -179,7 +182,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.LocalSettings
 			
 			if (xElement.Element("MinimalZoomLimitsAvailableSpacePct") is XElement minimalZoomLimitsAvailableSpacePct)
 			{
-				MinimalZoomLimitsAvailableSpacePct = double.Parse(minimalZoomLimitsAvailableSpacePct.Value);
+				MinimalZoomLimitsAvailableSpacePct = double.Parse(minimalZoomLimitsAvailableSpacePct.Value, CultureInfo.InvariantCulture);
 			}
 
 			if (xElement.Element("Target") is XElement target)
@@ -194,7 +197,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.LocalSettings
 
 			if (xElement.Element("BaseSourceTiltStep") is XElement baseSourceTiltStep)
 			{
-				BaseSourceTiltStep = double.Parse(baseSourceTiltStep.Value);
+				BaseSourceTiltStep = double.Parse(baseSourceTiltStep.Value, CultureInfo.InvariantCulture);
 			}
 
 			if (xElement.Element("PositiveImageShiftToSourceTiltShiftDirection") is XElement positiveImageShiftToSourceTiltShiftDirection)
@@ -209,7 +212,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.LocalSettings
 
 			if (xElement.Element("OpticsClipRepeatPctChange") is XElement opticsClipRepeatPctChange)
 			{
-				OpticsClipRepeatPctChange = double.Parse(opticsClipRepeatPctChange.Value);
+				OpticsClipRepeatPctChange = double.Parse(opticsClipRepeatPctChange.Value, CultureInfo.InvariantCulture);
 			}
 
 			if (xElement.Element("RepeatWhenUnreliable") is XElement repeatWhenUnreliable)
