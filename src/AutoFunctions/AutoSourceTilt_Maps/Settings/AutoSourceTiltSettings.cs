@@ -2,6 +2,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.Settings
 {
     using System;
     using System.ComponentModel;
+    using System.Globalization;
     using System.Xml.Linq;
 
     using AutoFunctionLibrarySem.Infrastructure.Structures;
@@ -122,19 +123,19 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.Settings
             // Resolution and DwellTime are required and throw when missing; the remaining elements
             // are optional.
             Resolution = new Infrastructure.Structures.ImageResolution(xElement.Element("Resolution"));
-            // Double.Parse uses the current culture, which must match how the value was written.
-            DwellTime = Double.Parse(xElement.Element("DwellTime").Value);
+            // Double.Parse uses the invariant culture, which matches how the value was written.
+            DwellTime = Double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             if (xElement.Element("Gain") != null)
             {
-                Gain = Double.Parse(xElement.Element("Gain").Value);
+                Gain = Double.Parse(xElement.Element("Gain").Value, CultureInfo.InvariantCulture);
             }
             if (xElement.Element("Offset") != null)
             {
-                Offset = Double.Parse(xElement.Element("Offset").Value);
+                Offset = Double.Parse(xElement.Element("Offset").Value, CultureInfo.InvariantCulture);
             }
             if (xElement.Element("MaxErrorPctSize") != null)
             {
-                MaxErrorPctSize = Double.Parse(xElement.Element("MaxErrorPctSize").Value);
+                MaxErrorPctSize = Double.Parse(xElement.Element("MaxErrorPctSize").Value, CultureInfo.InvariantCulture);
             }
         }
 
