@@ -33,7 +33,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.Utilities
             if (src.Image.Descriptor.Bits == 8 && src.Image.Descriptor.Encoding == RawImage.Encoding.PckBinary)
             {
                 using (var srcAccess = src.Image.GetReadAccess<byte>())
-                using (var dstAccess = result.Image.GetReadAccess<byte>())
+                using (var dstAccess = result.Image.GetWriteAccess<byte>())
                 {
                     GausBlurImpl(srcAccess.Ptr(0), dstAccess.Ptr(0), src.Image.Descriptor, (float)sigma);
                     return result;
@@ -42,7 +42,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.Utilities
             if (src.Image.Descriptor.Bits == 16 && src.Image.Descriptor.Encoding == RawImage.Encoding.PckBinary)
             {
                 using (var srcAccess = src.Image.GetReadAccess<ushort>())
-                using (var dstAccess = result.Image.GetReadAccess<ushort>())
+                using (var dstAccess = result.Image.GetWriteAccess<ushort>())
                 {
                     GausBlurImpl(srcAccess.Ptr(0), dstAccess.Ptr(0), src.Image.Descriptor, (float)sigma);
                     return result;
