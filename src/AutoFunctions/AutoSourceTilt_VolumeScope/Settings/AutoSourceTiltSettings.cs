@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Globalization;
 using AutoFunctionLibrarySem.Interfaces.Settings;
 using AutoFunctionLibrarySem.Interfaces.Types;
 using AutoFunctionLibrarySem.Interfaces.Structures;
@@ -134,15 +135,15 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope.Settin
             // Resolution and DwellTime are required. Gain, Offset and MaxErrorPctSize are
             // optional, and their defaults from the constructor are kept when they are missing.
             this.Resolution = new ImageResolution(xElement.Element("Resolution"));
-            // The value is parsed with the current culture, so a file written with one decimal
-            // separator may fail to parse on a machine using another.
-            this.DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+            // The values are parsed with the invariant culture, matching how WriteToXML writes
+            // them, so the decimal separator does not depend on the machine.
+            this.DwellTime = double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             if (xElement.Element("Gain") != null)
-                this.Gain = double.Parse(xElement.Element("Gain").Value);
+                this.Gain = double.Parse(xElement.Element("Gain").Value, CultureInfo.InvariantCulture);
             if (xElement.Element("Offset") != null)
-                this.Offset = double.Parse(xElement.Element("Offset").Value);
+                this.Offset = double.Parse(xElement.Element("Offset").Value, CultureInfo.InvariantCulture);
             if (xElement.Element("MaxErrorPctSize") != null)
-                this.MaxErrorPctSize= double.Parse(xElement.Element("MaxErrorPctSize").Value);
+                this.MaxErrorPctSize= double.Parse(xElement.Element("MaxErrorPctSize").Value, CultureInfo.InvariantCulture);
         }
         #endregion
 
