@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Xml.Linq;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
@@ -119,17 +120,16 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
             // Resolution and DwellTime are required, so a missing element throws here. Gain,
             // Offset and MaxErrorPctSize are optional and keep their defaults when absent.
             Resolution = new ImageResolution(xElement.Element("Resolution"));
-            // Double.Parse uses the current culture, so a file written with a different decimal
-            // separator can fail to parse or be read with the wrong value.
-            DwellTime = Double.Parse(xElement.Element("DwellTime").Value);
+            // Values are parsed with the invariant culture, matching how WriteToXML stores them.
+            DwellTime = Double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             if(xElement.Element("Gain") != null)
-                Gain = Double.Parse(xElement.Element("Gain").Value);
+                Gain = Double.Parse(xElement.Element("Gain").Value, CultureInfo.InvariantCulture);
 
             if(xElement.Element("Offset") != null)
-                Offset = Double.Parse(xElement.Element("Offset").Value);
+                Offset = Double.Parse(xElement.Element("Offset").Value, CultureInfo.InvariantCulture);
 
             if(xElement.Element("MaxErrorPctSize") != null)
-                MaxErrorPctSize = Double.Parse(xElement.Element("MaxErrorPctSize").Value);
+                MaxErrorPctSize = Double.Parse(xElement.Element("MaxErrorPctSize").Value, CultureInfo.InvariantCulture);
         }
 
 
