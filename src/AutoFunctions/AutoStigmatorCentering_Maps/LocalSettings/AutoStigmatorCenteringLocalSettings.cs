@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
@@ -125,11 +126,11 @@ internal class AutoStigmatorCenteringLocalSettings : IAutoStigmatorCenteringLoca
         if (stabilizationTimeMs != null) StigSetStabilizationTimeMS = int.Parse(stabilizationTimeMs.Value);
 
         XElement minStigmatorStep = xElement.Element("MinStigStep");
-        if (minStigmatorStep != null) MinStigStep = double.Parse(minStigmatorStep.Value);
+        if (minStigmatorStep != null) MinStigStep = double.Parse(minStigmatorStep.Value, CultureInfo.InvariantCulture);
 
         XElement targetStigStepSearchImageShift = xElement.Element("TargetStigStepSearchImageShift");
         if (targetStigStepSearchImageShift != null)
-            TargetStigStepSearchImageShift = double.Parse(targetStigStepSearchImageShift.Value);
+            TargetStigStepSearchImageShift = double.Parse(targetStigStepSearchImageShift.Value, CultureInfo.InvariantCulture);
 
         XElement maxStepCountForStigStepSearch = xElement.Element("MaxStepCountForStigStepSearch");
         if (maxStepCountForStigStepSearch != null)
@@ -137,7 +138,7 @@ internal class AutoStigmatorCenteringLocalSettings : IAutoStigmatorCenteringLoca
 
         XElement stigStepSearchAllowedShiftDeviation = xElement.Element("StigStepSearchAllowedShiftDeviation");
         if (stigStepSearchAllowedShiftDeviation != null)
-            StigStepSearchAllowedShiftDeviation = double.Parse(stigStepSearchAllowedShiftDeviation.Value);
+            StigStepSearchAllowedShiftDeviation = double.Parse(stigStepSearchAllowedShiftDeviation.Value, CultureInfo.InvariantCulture);
 
         XElement positiveImageShift2SCChangeDir = xElement.Element("PositiveImageShiftToSCChangeDirection");
         // An empty element produces null, which matches how WriteToXML writes a null pair.
@@ -147,16 +148,16 @@ internal class AutoStigmatorCenteringLocalSettings : IAutoStigmatorCenteringLoca
                 : new DoublePair(positiveImageShift2SCChangeDir);
 
         XElement autocorrectSGLimitsFraction = xElement.Element("MinSCStepLimitsFraction");
-        if (autocorrectSGLimitsFraction != null) MinSCStepLimitsFraction = double.Parse(autocorrectSGLimitsFraction.Value);
+        if (autocorrectSGLimitsFraction != null) MinSCStepLimitsFraction = double.Parse(autocorrectSGLimitsFraction.Value, CultureInfo.InvariantCulture);
 
         XElement maxStepCount = xElement.Element("MaxStepCount");
         if (maxStepCount != null) MaxStepCount = int.Parse(maxStepCount.Value);
 
         XElement maxError = xElement.Element("MaxError");
-        if (maxError != null) MaxError = double.Parse(maxError.Value);
+        if (maxError != null) MaxError = double.Parse(maxError.Value, CultureInfo.InvariantCulture);
 
         XElement opticsClipRepeatPctChange = xElement.Element("OpticsClipRepeatPctChange");
-        if (opticsClipRepeatPctChange != null) OpticsClipRepeatPctChange = double.Parse(opticsClipRepeatPctChange.Value);
+        if (opticsClipRepeatPctChange != null) OpticsClipRepeatPctChange = double.Parse(opticsClipRepeatPctChange.Value, CultureInfo.InvariantCulture);
 
         XElement opticsClipRepeatCount = xElement.Element("OpticsClipRepeatCount");
         if (opticsClipRepeatCount != null) OpticsClipRepeatCount = int.Parse(opticsClipRepeatCount.Value);
@@ -176,7 +177,7 @@ internal class AutoStigmatorCenteringLocalSettings : IAutoStigmatorCenteringLoca
         if (stigmatorCenteringAngleRads != null)
             StigmatorCenteringAngleRads = string.IsNullOrEmpty(stigmatorCenteringAngleRads.Value)
                 ? (double?)null
-                : double.Parse(stigmatorCenteringAngleRads.Value);
+                : double.Parse(stigmatorCenteringAngleRads.Value, CultureInfo.InvariantCulture);
 
         XElement autoDetectStigmatorCenteringAngle = xElement.Element("AutoDetectStigmatorCenteringAngle");
         if (autoDetectStigmatorCenteringAngle != null)
