@@ -105,9 +105,9 @@ public class AutoStigmatorCenteringSettings : IAutoStigmatorCenteringSettings
         // Resolution, DwellTime, FrameCount and ReducedAreaLocation are required, so a missing
         // element throws. LineIntegration is optional and keeps its current value when absent.
         Resolution = new ImageResolution(xElement.Element("Resolution"));
-        // double.Parse uses the current culture, so the XML must match the number format of the
-        // machine that reads it.
-        DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+        // DwellTime is read in the same invariant XML number format that WriteToXML writes, so the
+        // value does not depend on the culture of the machine that reads it.
+        DwellTime = (double)xElement.Element("DwellTime");
         FrameCount = int.Parse(xElement.Element("FrameCount").Value);
         if (xElement.Element("LineIntegration") != null)
         {
