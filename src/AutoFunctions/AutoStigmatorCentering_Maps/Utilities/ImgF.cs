@@ -193,8 +193,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utili
                         }
                     }
                 }
-                // These calls ask for read access a second time and do not dispose it.
-                adim.Image.GetReadAccess<byte>();
             }
             if (pixelsize == 2)
             {
@@ -210,7 +208,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utili
                         }
                     }
                 }
-                adim.Image.GetReadAccess<ushort>();
             }
 
             newimg.contextAsString = adim.ContextAsString;
@@ -1732,8 +1729,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utili
                         {
                             for (int j = 0; j < im.w; j++)
                             {
-                                // BinaryWriter writes ushort little-endian.
-                                bw.Write((ushort)im.d[i * im.w + j]);
+                                // PGM stores 16-bit samples most significant byte first.
+                                ushort v = (ushort)im.d[i * im.w + j];
+                                bw.Write((byte)(v >> 8));
+                                bw.Write((byte)(v & 0xFF));
                             }
                         }
                     }
