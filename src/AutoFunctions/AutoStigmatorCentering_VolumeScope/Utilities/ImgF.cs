@@ -132,7 +132,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                         ptr++;
                     }
                 }
-                adim.Image.GetReadAccess<byte>();
             }
 
             if (bytesCount == 2)
@@ -147,7 +146,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                         img.d[i] = val / maxcolor;
                     }
                 }
-                adim.Image.GetReadAccess<UInt16>();
             }
 
 
