@@ -3,6 +3,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Settings
     using System;
     using System.IO;
     using System.ComponentModel;
+    using System.Globalization;
     using System.Xml.Linq;
     using System.Reflection;
 
@@ -267,9 +268,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Settings
             // Resolution, DwellTime, FrameCount, ReducedAreaLocation, IsPositionRandom,
             // AutoScanRotation90Degs and StartFromCenter are required. A missing element throws.
             this.Resolution = new ImageResolution(xElement.Element("Resolution"));
-            // Parsing uses the current culture, so a file written with a different decimal
-            // separator can fail or misread.
-            this.DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+            // Parsing uses the invariant culture, matching the format written by WriteToXML.
+            this.DwellTime = double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             this.FrameCount = int.Parse(xElement.Element("FrameCount").Value);
 
             // Optional elements keep their constructor defaults when missing, so older files still
@@ -291,11 +291,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl.Settings
 
             xTmp = xElement.Element("RepeatStepLoweringCoefficient");
             if (xTmp != null)
-                RepeatStepLoweringCoefficient = double.Parse(xTmp.Value);
+                RepeatStepLoweringCoefficient = double.Parse(xTmp.Value, CultureInfo.InvariantCulture);
 
             xTmp = xElement.Element("StigmationStep");
             if (xTmp != null)
-                StigmationStep = double.Parse(xTmp.Value);
+                StigmationStep = double.Parse(xTmp.Value, CultureInfo.InvariantCulture);
 
             // A missing BeamType falls back to Electron.
             this.BeamType = xElement.ReadEnumFromXML("BeamType", BeamType.Electron);
