@@ -6,6 +6,7 @@ using AutoFunctionLibrarySem.Interfaces.Types;
 using Fei.Common.Metadata;
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Reflection;
 using System.Xml.Linq;
 
@@ -137,7 +138,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
             // DwellTime, FrameCount, IsPositionRandom, AutoScanRotation90Degs and StartFromCenter
             // are required; a missing element throws here, while optional elements keep the
             // constructor defaults.
-            DwellTime = Double.Parse(xElement.Element("DwellTime").Value);
+            DwellTime = Double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             FrameCount = Int32.Parse(xElement.Element("FrameCount").Value);
             // LineIntegration, RepeatCount, RepeatStepLoweringCoefficient, StigmationStep and
             // KeepScanrotation may be absent, so XML without them still loads and those values
@@ -163,12 +164,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
             var repeatLoweringCoefficient = xElement.Element("RepeatStepLoweringCoefficient");
             if (repeatLoweringCoefficient != null)
             {
-                RepeatStepLoweringCoefficient = double.Parse(repeatLoweringCoefficient.Value);
+                RepeatStepLoweringCoefficient = double.Parse(repeatLoweringCoefficient.Value, CultureInfo.InvariantCulture);
             }
             var stigmationStep = xElement.Element("StigmationStep");
             if (stigmationStep != null)
             {
-                StigmationStep = double.Parse(stigmationStep.Value);
+                StigmationStep = double.Parse(stigmationStep.Value, CultureInfo.InvariantCulture);
             }
             // A missing BeamType element falls back to Electron rather than failing.
             BeamType = Utils.ReadEnumFromXML<BeamType>(xElement, "BeamType", BeamType.Electron);
