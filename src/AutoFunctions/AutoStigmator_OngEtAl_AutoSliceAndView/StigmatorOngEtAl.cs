@@ -44,7 +44,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
         {
             set
             {
-                if (settings.BeamType == BeamType.ION)
+                if (settings.BeamType != BeamType.ION)
                 {
                     ((INoDegaussTargetValue<Length>)Beam.WorkingDistance).TargetValueNoDegauss = value;
                 }
@@ -167,8 +167,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
 
         private void RestoreOriginalSettings(Length oldWD, CommonStructures.DoublePair oldStigmator)
         {
-            // The setter for WorkingDistanceNoDegauss routes ion beams to the no-degauss target
-            // value and other beams to the plain target value.
+            // The setter for WorkingDistanceNoDegauss routes non-ion beams to the no-degauss target
+            // value and ion beams to the plain target value.
             WorkingDistanceNoDegauss = oldWD;
             Beam.Stigmator.TargetValue = Util.TypeConvertor.ToCommonPoint<Voltage>(oldStigmator);
         }
