@@ -35,7 +35,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_AutoSliceAn
         public void AddResult(FourierThresholdHelper.ThresholdData newResult)
         {
             // Drops the oldest only at exactly the limit. A limit of zero or less never evicts.
-            if (this.stigAndFocResults.Count == this.alignedNumOfAveragedResults)
+            if (this.alignedNumOfAveragedResults > 0 &&
+                this.stigAndFocResults.Count == this.alignedNumOfAveragedResults)
             {
                 this.stigAndFocResults.RemoveLast();
             }
