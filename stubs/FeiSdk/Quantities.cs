@@ -82,11 +82,11 @@ namespace Fei.Common.Quantities
 
         public double GetValue(AngleUnit unit) => unit == AngleUnit.Degree ? Value * 180 / Math.PI : Value;
 
-        /// <summary>The same direction in (-pi, pi].</summary>
+        /// <summary>The same direction in [0, 2pi), so -22.5° becomes 337.5°.</summary>
         public Angle GetNormalizedAngle(bool validateDomain = true)
         {
             var v = Math.IEEERemainder(Value, 2 * Math.PI);
-            if (v <= -Math.PI) v += 2 * Math.PI;
+            if (v < 0) v += 2 * Math.PI;
             return new Angle(v);
         }
 

@@ -72,6 +72,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Uti
             }
 
             double angleRad = Math.Atan2(yNorm, xNorm);
+            if (angleRad < 0)
+            {
+                angleRad += 2 * Math.PI;
+            }
+
             // Wrapping by 2π makes the offset from the first sector start non-negative, so the
             // index is 0..7 given that the start is normalized.
             if (angleRad < segmentsStartNormalizedRad)
