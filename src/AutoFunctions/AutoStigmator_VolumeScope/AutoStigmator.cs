@@ -621,6 +621,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope
             catch (Exception e)
             {
                 Logger.LogException(e, "AutoStigmator - Exception");
+                throw;
             }
             NormalizeCriteria(maxlen, ref sharpnessData, ref sharpnessX, ref sharpnessY);
 
