@@ -6,6 +6,7 @@ using AutoFunctionLibrarySem.Interfaces.Types;
 using Fei.Common.Metadata;
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -289,10 +290,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope.Setting
             // AutoScanRotation90Degs and StartFromCenter are required: if one is missing, Element
             // returns null and reading it throws.
             Resolution = new ImageResolution(xElement.Element("Resolution"));
-            // double.Parse uses the current culture, while XElement writes doubles in invariant
-            // form, so under a culture with a comma decimal separator a saved value may not read
-            // back as written.
-            DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+            // Doubles are parsed with the invariant culture, matching the invariant form in which
+            // XElement writes them.
+            DwellTime = double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             FrameCount = int.Parse(xElement.Element("FrameCount").Value);
             // LineIntegration, RepeatCount, RepeatStepLoweringCoefficient, StigmationStep and
             // KeepScanrotation may be absent from the XML; when one is missing, the property keeps
@@ -319,12 +319,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope.Setting
             auxElement = xElement.Element("RepeatStepLoweringCoefficient");
             if (auxElement != null)
             {
-                RepeatStepLoweringCoefficient = double.Parse(auxElement.Value);
+                RepeatStepLoweringCoefficient = double.Parse(auxElement.Value, CultureInfo.InvariantCulture);
             }
             auxElement = xElement.Element("StigmationStep");
             if (auxElement != null)
             {
-                StigmationStep = double.Parse(auxElement.Value);
+                StigmationStep = double.Parse(auxElement.Value, CultureInfo.InvariantCulture);
             }
             // A missing BeamType element gives Electron, not the current value.
             BeamType = Utils.ReadEnumFromXML(xElement, "BeamType", BeamType.Electron);
