@@ -57,7 +57,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
         protected override AutoFunctionResult StartInternal()
         {
             int displayIndex = DisplayIndex;
-            autoScanRotation90Degs = 0;
 
             Logger.LogObject(new LocalSettings());
 
