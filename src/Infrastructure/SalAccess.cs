@@ -13,7 +13,7 @@ namespace AutoFunctionLibrarySem.Infrastructure
         /// <summary>
         /// Returns null if the microscope does not implement IMicroscopeAlignments.
         /// </summary>
-        public static IAlignments Alignments { get { lock (microscopeLock) { return (microscope as IMicroscopeAlignments).Alignments; } } }
+        public static IAlignments Alignments { get { lock (microscopeLock) { return (microscope as IMicroscopeAlignments)?.Alignments; } } }
         public static IConnection GetConnection { get { lock (microscopeLock) { return microscopeConnection; } } }
 
         // I'm locking the microscope handling, because if the CSharpWrappers are used across threads, their code doesn't work (results in NaNs and bogus exceptions)
