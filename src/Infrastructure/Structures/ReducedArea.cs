@@ -265,20 +265,32 @@ namespace AutoFunctionLibrarySem.Infrastructure.Structures
 		}
 
 		/// <summary>
-		/// Goes through the property setters, so invalid or misordered values are skipped silently.
-		/// Because edges are applied one at a time against the defaults, a stored Left that is not
-		/// below the current Right is dropped.
+		/// A valid stored area is applied as a whole. Otherwise the values go through the property
+		/// setters one at a time against the current values, so invalid or misordered values are
+		/// skipped silently.
 		/// </summary>
 		public void ReadFromXML(XElement xElement)
 		{
 			var el = xElement.Element("Left");
-			Left = double.Parse(el.Value, CultureInfo.InvariantCulture);
+			var newLeft = double.Parse(el.Value, CultureInfo.InvariantCulture);
 			el = xElement.Element("Top");
-			Top = double.Parse(el.Value, CultureInfo.InvariantCulture);
+			var newTop = double.Parse(el.Value, CultureInfo.InvariantCulture);
 			el = xElement.Element("Right");
-			Right = double.Parse(el.Value, CultureInfo.InvariantCulture);
+			var newRight = double.Parse(el.Value, CultureInfo.InvariantCulture);
 			el = xElement.Element("Bottom");
-			Bottom = double.Parse(el.Value, CultureInfo.InvariantCulture);
+			var newBottom = double.Parse(el.Value, CultureInfo.InvariantCulture);
+
+			if (IsInRange(newLeft) && IsInRange(newTop) && IsInRange(newRight) && IsInRange(newBottom)
+				&& newLeft < newRight && newTop < newBottom)
+			{
+				Set(newLeft, newTop, newRight, newBottom);
+				return;
+			}
+
+			Left = newLeft;
+			Top = newTop;
+			Right = newRight;
+			Bottom = newBottom;
 		}
 	}
 
@@ -299,7 +311,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Structures
 		/// Deep-copies the location, so later edits to the source do not reach this instance.
 		/// </summary>
 		public ReducedAreaSettings(IReducedAreaSettings source)
-			: this(source.Use, new ReducedAreaLocation(source.ReducedAreaLocation))
+			: this(source.Use, source.ReducedAreaLocation == null ? null : new ReducedAreaLocation(source.ReducedAreaLocation))
 		{
 		}
 
