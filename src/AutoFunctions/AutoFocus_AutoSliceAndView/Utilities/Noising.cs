@@ -79,7 +79,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView.Utilit
         {
             //copy
             using (RawImage.ReadAccessor<T> src = image.Image.GetReadAccess<T>())
-            using (RawImage.ReadAccessor<T> dst = inPlace.Image.GetReadAccess<T>())
+            using (RawImage.WriteAccessor<T> dst = inPlace.Image.GetWriteAccess<T>())
                 AutoFocus_AutoSliceAndView.Utilities.Bilateral.BilateralImpl(
                                         src.Ptr(0),
                                         dst.Ptr(0),

@@ -28,7 +28,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities
             // is used as the brightness sigma.
             grayDistance = grayDistance.GetGrays2(image.Image.Descriptor.Bits / 2);
             using (RawImage.ReadAccessor<byte> srcAccess = image.Image.GetReadAccess<byte>())
-            using (RawImage.ReadAccessor<byte> dstAccess = inPlace.Image.GetReadAccess<byte>())
+            using (RawImage.WriteAccessor<byte> dstAccess = inPlace.Image.GetWriteAccess<byte>())
             {
                 // The source descriptor is used for both buffers, so inPlace must match image in
                 // size and bit depth.

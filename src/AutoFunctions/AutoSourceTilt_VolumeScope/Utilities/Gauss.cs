@@ -30,9 +30,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope.Utilit
                 // The source is only read, so read access is enough for it.
                 using (var ia = src.Image.GetReadAccess<byte>())
                 {
-                    // The output pixels are written through the pointer from a read access, so
-                    // that access must give a pointer to the image's own buffer.
-                    using (var oa = img.Image.GetReadAccess<byte>())
+                    using (var oa = img.Image.GetWriteAccess<byte>())
                     {
 
                         // Both pointers stay valid only inside these using blocks, so the filter
@@ -48,7 +46,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope.Utilit
 
                 using (var ia = src.Image.GetReadAccess<UInt16>())
                 {
-                    using (var oa = img.Image.GetReadAccess<UInt16>())
+                    using (var oa = img.Image.GetWriteAccess<UInt16>())
                     {
                         GausBlurImpl(ia.Ptr(), oa.Ptr(), src.Image.Descriptor, (float)sigma);
 

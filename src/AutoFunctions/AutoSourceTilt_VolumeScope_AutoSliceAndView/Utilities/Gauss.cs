@@ -25,10 +25,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
             // blur only if 8 bit producer of image style
             if (src.Image.Descriptor.Bits == 8 && src.Image.Descriptor.Encoding == Encoding.None)
             {
-                // The destination is written through a read accessor's pointer, so the written
-                // pixels rely on that pointer addressing the image buffer directly.
                 using (var imgsa = src.Image.GetReadAccess<Byte>())
-                using (var imgda = imgOut.Image.GetReadAccess<Byte>())
+                using (var imgda = imgOut.Image.GetWriteAccess<Byte>())
                     GausBlurImpl(imgsa.Ptr(0), imgda.Ptr(0), src.Image.Descriptor, (float)sigma);
                 return imgOut;
             }
@@ -37,7 +35,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
             if(src.Image.Descriptor.Bits == 16 && src.Image.Descriptor.Encoding == Encoding.None)
             {
                 using (var imgsa = src.Image.GetReadAccess<System.UInt16>())
-                using (var imgda = imgOut.Image.GetReadAccess<System.UInt16>())
+                using (var imgda = imgOut.Image.GetWriteAccess<System.UInt16>())
                     GausBlurImpl(imgsa.Ptr(0), imgda.Ptr(0), src.Image.Descriptor, (float)sigma);
                 return imgOut;
             }
