@@ -1240,10 +1240,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
                             {
                                 for (int x = 0; x < im.w; x++)
                                 {
-                                    // BinaryWriter writes the ushort little-endian, although the
-                                    // PGM format expects 16-bit samples most significant byte
-                                    // first.
-                                    bw.Write((ushort)im.d[y * im.w + x]);
+                                    // PGM stores 16-bit samples most significant byte first.
+                                    ushort v = (ushort)im.d[y * im.w + x];
+                                    bw.Write((byte)(v >> 8));
+                                    bw.Write((byte)(v & 0xFF));
                                 }
                             }
                         }

@@ -1587,7 +1587,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
 
             /// <summary>
             /// Writes a binary PGM (P5) with header maxval 2^bits − 1. 16-bit samples go out
-            /// little-endian from BinaryWriter, while the PGM format expects big-endian.
+            /// most significant byte first, as the PGM format expects.
             /// OpenOrCreate does not truncate an existing larger file.
             /// </summary>
             public static void SavePGM(ImgF im, string filename)
@@ -1636,7 +1636,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                                 {
                                     for (int ix = 0; ix < im.w; ix++)
                                     {
-                                        bin.Write((UInt16)im.d[iy * im.w + ix]);
+                                        UInt16 v = (UInt16)im.d[iy * im.w + ix];
+                                        bin.Write((byte)(v >> 8));
+                                        bin.Write((byte)(v & 255));
                                     }
                                 }
                             }
