@@ -131,7 +131,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
                         img.d[i] = value / maxcolor;
                     }
                 }
-                adim.Image.GetReadAccess<byte>();
             }
             if (img_bytesPerPixel == 2)
             {
@@ -144,7 +143,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
                         img.d[i] = value / maxcolor;
                     }
                 }
-                adim.Image.GetReadAccess<ushort>();
             }
             img.contextAsString = adim.ContextAsString;
             return img;
