@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using AutoFunctionLibrarySem.Interfaces.Settings;
 using AutoFunctionLibrarySem.Infrastructure.Structures;
@@ -127,10 +128,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
 
         public void ReadFromXML(XElement xElement)
         {
-            // Values are formatted and parsed with the current culture, so a file written under
-            // one decimal separator may not parse under another.
+            // Doubles are parsed with the invariant culture, in which XElement writes them.
             Resolution = new ImageResolution(xElement.Element("Resolution"));
-            DwellTime = double.Parse(xElement.Element("DwellTime").Value);
+            DwellTime = double.Parse(xElement.Element("DwellTime").Value, CultureInfo.InvariantCulture);
             FrameCount = int.Parse(xElement.Element("FrameCount").Value);
             // LineIntegration, RepeatCount, RepeatStepLoweringCoefficient, StigmationStep and
             // KeepScanrotation are optional so older files without them still load; a missing one
@@ -150,10 +150,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                 RepeatCount = int.Parse(xe.Value);
             xe = xElement.Element("RepeatStepLoweringCoefficient");
             if (xe != null)
-                RepeatStepLoweringCoefficient = double.Parse(xe.Value);
+                RepeatStepLoweringCoefficient = double.Parse(xe.Value, CultureInfo.InvariantCulture);
             xe = xElement.Element("StigmationStep");
             if (xe != null)
-                StigmationStep = double.Parse(xe.Value);
+                StigmationStep = double.Parse(xe.Value, CultureInfo.InvariantCulture);
             // A missing BeamType element reads as Electron.
             BeamType = Utils.ReadEnumFromXML(xElement, "BeamType", BeamType.Electron);
             xe = xElement.Element("KeepScanrotation");
