@@ -299,6 +299,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
         private void CalibrateOffset(int quadIndex)
         {
             Logger.Log("starting offset calibration");
+            calibrationValues.CalibratedForDetector = null;
             SetCalibrationScanning(quadIndex);
             // Gain must be zero while the offset range is measured, otherwise the black/white
             // transition points shift with gain.
