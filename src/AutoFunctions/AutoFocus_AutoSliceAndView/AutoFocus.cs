@@ -694,6 +694,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView
                     Logger.LogException(exc, $"{AfName} - Exception for WD sample[{i}]. {exc.Message}");
                     // A failed image leaves that row of sharpnessData at zero, and the sweep goes
                     // on to the next WD.
+                    if (i + 1 < numOfStepsToSample)
+                    {
+                        WorkingDistanceNoDegauss = samplingWd[i + 1];
+                    }
                     continue;
                 }
 

@@ -909,8 +909,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps
                 {
                     Logger.LogException(ex, 
                         string.Format("AutoFocus - Exception for {0}.cycle", i));
-                    // If a grab fails, its row stays at zero and the WD is not advanced for that
-                    // sample, so later samples may be taken at a lag.
+                    // If a grab fails, its row stays at zero and the WD still moves on to the next
+                    // sample.
+                    if (i + 1 < data.maxLen)
+                    {
+                        this.WorkingDistanceNoDegauss = wdSteps[i + oDStepsLeftCount + 1];
+                    }
                     continue;
                 }
 
