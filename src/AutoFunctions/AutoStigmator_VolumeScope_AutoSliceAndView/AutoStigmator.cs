@@ -577,6 +577,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
             catch (System.Exception ex)
             {
                 Logger.LogException(ex, "AutoStigmator - Exception");
+                throw;
             }
 
             //// Normalize criteria taking max (0-100%) & inverse
