@@ -414,9 +414,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl
         private void SetWorkingDistance(double wd)
         {
             var wdQuantity = new Length(wd);
-            // Only the ion beam sets the value without degauss and waits a fixed time; the
-            // electron beam assigns TargetValue without an added wait here.
-            if (settings.BeamType == BeamType.Ion)
+            // Beams other than the ion beam set the value without degauss and wait a fixed time;
+            // the ion beam assigns TargetValue without an added wait here.
+            if (settings.BeamType != BeamType.Ion)
             {
                 Beam.WorkingDistance.TargetValueNoDegauss = wdQuantity;
                 // we completely transit to the new working distance here.
@@ -514,8 +514,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl
             var logstep = $"{iteration:00}_";
 
             // Order matters: over-focus, under-focus, then back to baseWd, so the caller always
-            // resumes at the base working distance; each SetWorkingDistance for the ion beam
-            // blocks for wdStabilizationTimeMs before the next image.
+            // resumes at the base working distance; each SetWorkingDistance for the electron
+            // beam blocks for wdStabilizationTimeMs before the next image.
             SetWorkingDistance(baseWd + wdOffset);
             AdornedImage imgOverFocus = GetImage(true); // vrátime obraz
             Logger.LogObject(imgOverFocus, logstep + "1of");
