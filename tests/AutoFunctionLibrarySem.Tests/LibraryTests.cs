@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
 using AutoFunctionLibrarySem.Infrastructure.Logging;
 using AutoFunctionLibrarySem.Interfaces.Settings;
@@ -54,6 +56,27 @@ namespace AutoFunctionLibrarySem.Tests
 
                 autoFunction.ResetSettings();
                 Assert.Equal(defaults, ((IXmlSettings)autoFunction.Settings).WriteToXML("").ToString());
+            }
+        }
+
+        /// <summary>On a machine whose decimal separator is a comma, the settings read the same values.</summary>
+        [Fact]
+        public void SettingsReadTheSameUnderACommaDecimalCulture()
+        {
+            using (var host = new TestHost("AutoFocus_VolumeScope.xml"))
+            {
+                foreach (var description in host.Library.GetAutoFunctions())
+                {
+                    Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+                    if (!(host.Library.CreateAutoFunction(description.Name).Settings is IXmlSettings settings))
+                        continue;
+                    var written = settings.WriteToXML("").ToString();
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    var read = (IXmlSettings)host.Library.CreateAutoFunction(description.Name).Settings;
+                    Assert.Equal(written, read.WriteToXML("").ToString());
+                    read.ReadFromXML(XElement.Parse(written));
+                    Assert.Equal(written, read.WriteToXML("").ToString());
+                }
             }
         }
     }
