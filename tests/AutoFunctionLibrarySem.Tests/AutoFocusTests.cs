@@ -7,6 +7,7 @@ using AutoFunctionLibrarySem.Infrastructure.Structures;
 using AutoFunctionLibrarySem.Interfaces;
 using AutoFunctionLibrarySem.Interfaces.Settings;
 using AutoFunctionLibrarySem.Interfaces.Types;
+using Fei.Common.Quantities;
 using Xunit;
 
 namespace AutoFunctionLibrarySem.Tests
@@ -66,6 +67,20 @@ namespace AutoFunctionLibrarySem.Tests
             using (var host = new TestHost("AutoFocus_Maps.xml"))
             {
                 Assert.Equal(-20e-6, Defocus(host), 9);
+                Assert.Equal(AutoFunctionResult.Ok, CreateMaps(host).Start(0));
+                Assert.InRange(Defocus(host), -1e-6, 1e-6);
+            }
+        }
+
+        /// <summary>Best focus 3 µm above the lower WD limit: the sweeps are shifted up into the limits.</summary>
+        [Fact]
+        public void AutoFocusMapsFocusesNearTheLowerWdLimit()
+        {
+            using (var host = new TestHost("AutoFocus_Maps.xml"))
+            {
+                var wd = host.Microscope.ElectronBeam.WorkingDistance;
+                wd.LogicalLimits = new Fei.Applications.SAL.Limits<Length>(new Length(host.Microscope.BestWorkingDistance - 3e-6), wd.LogicalLimits.Max);
+                wd.TargetValue = new Length(host.Microscope.BestWorkingDistance - 2e-6);
                 Assert.Equal(AutoFunctionResult.Ok, CreateMaps(host).Start(0));
                 Assert.InRange(Defocus(host), -1e-6, 1e-6);
             }
