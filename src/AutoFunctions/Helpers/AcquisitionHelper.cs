@@ -115,8 +115,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
                                             Environment.NewLine +
                                             errors.ConcatErrorMessages());
 
-            var image = imageDataSource.AdornedImageAcquisition.AcquireImage(imageGrabSettings);
-            return image;
+            return imageDataSource.AdornedImageAcquisition.AcquireImage(imageGrabSettings);
         }
 
         /// <summary>
@@ -140,20 +139,19 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
 
         public static ReducedAreaLocation GetReducedAreaLocation(BeamType beamType)
         {
-            double x, y, width, height;
-            // The out arguments come in the order x, width, y, height, which differs from the
+            double left, top, right, bottom;
+            // The out arguments come in the order left, right, top, bottom, which differs from the
             // order of the declared variables.
-            SalAccess.Get.Beams[beamType].Scanning.ReducedAreaScanSettings.GetScanArea(out x, out width, out y, out height);
-            // An all-zero area becomes full frame, with width and height 1 at origin 0,0.
-            if (AreAllZeros(x, y, width, height))
+            SalAccess.Get.Beams[beamType].Scanning.ReducedAreaScanSettings.GetScanArea(out left, out right, out top, out bottom);
+            // An all-zero area becomes full frame, with right and bottom 1 at origin 0,0.
+            if (AreAllZeros(left, top, right, bottom))
             {
                 Logger.Log(Severity.Warning,
                     "Reduced area returned by the server has all the arguments 0.0, which is not correct - Offline SAL used?Returning full frame reduced area.");
-                width = 1;
-                height = 1;
+                right = 1;
+                bottom = 1;
             }
-            var reducedArea = new ReducedAreaLocation(x, y, width, height);
-            return reducedArea;
+            return new ReducedAreaLocation(left, top, right, bottom);
         }
 
         private static bool AreAllZeros(params double[] values)
