@@ -79,20 +79,17 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
         private static void LogInformation(string autoFunctionName, string messageFormat, params object[] args)
         {
             string message = string.Format(messageFormat, args);
-            string result = autoFunctionName + " - " + message;
-            Logger.Log(Severity.Info, result);
+            Logger.Log(Severity.Info, autoFunctionName + " - " + message);
         }
         private static void LogWarning(string autoFunctionName, string messageFormat, params object[] args)
         {
             string message = string.Format(messageFormat, args);
-            string result = autoFunctionName + " - " + message;
-            Logger.Log(Severity.Warning, result);
+            Logger.Log(Severity.Warning, autoFunctionName + " - " + message);
         }
         private static void LogError(string autoFunctionName, string messageFormat, params object[] args)
         {
             string message = string.Format(messageFormat, args);
-            string result = autoFunctionName + " - " + message;
-            Logger.Log(Severity.Error, result);
+            Logger.Log(Severity.Error, autoFunctionName + " - " + message);
         }
     }
 }

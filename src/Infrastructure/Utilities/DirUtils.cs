@@ -58,8 +58,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
         {
             if (Directory.Exists(pathToDirectory))
             {
-                var rootDir = new DirectoryInfo(pathToDirectory);
-                rootDir.Delete(true);
+                new DirectoryInfo(pathToDirectory).Delete(true);
             }
         }
 

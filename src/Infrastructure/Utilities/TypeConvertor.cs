@@ -45,8 +45,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
 
             var width = right - left + 1;
             var height = bottom - top + 1;
-            var rect = new System.Drawing.Rectangle(left, top, width, height);
-            return rect;
+            return new System.Drawing.Rectangle(left, top, width, height);
         }
 
         /// <summary>
