@@ -8,7 +8,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
 {
     internal static class BeamStateHelper
     {
-        private static readonly object UILock1 = new object();
+        private static readonly object UILock = new object();
 
         /// <summary>
         /// Errors are logged and swallowed, so the caller cannot tell whether the HFW changed.
@@ -70,7 +70,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
         /// </summary>
         public static void LockUI()
         {
-            lock (UILock1)
+            lock (UILock)
             {
                 try
                 {
@@ -87,7 +87,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
 
         public static void UnLockUI()
         {
-            lock (UILock1)
+            lock (UILock)
             {
                 try
                 {

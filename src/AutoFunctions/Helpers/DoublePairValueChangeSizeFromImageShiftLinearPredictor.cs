@@ -49,9 +49,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
             {
                 if (doublePairValueChangePerOnePixelX.Count != 0)
                 {
-                    var avgShiftChangePerOnePixel = doublePairValueChangePerOnePixelX.Average();
+                    var avgValueChangePerOnePixel = doublePairValueChangePerOnePixelX.Average();
                     // Example: 0.1 per pixel on average and a 6 px shift give a change of 0.6.
-                    estimatedChangeSize.X = Math.Abs(currentShift.X) * avgShiftChangePerOnePixel;
+                    estimatedChangeSize.X = Math.Abs(currentShift.X) * avgValueChangePerOnePixel;
                 }
                 else
                 {
@@ -63,8 +63,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.Helpers
             {
                 if (doublePairValueChangePerOnePixelY.Count != 0)
                 {
-                    var avgShiftChangePerOnePixel = doublePairValueChangePerOnePixelY.Average();
-                    estimatedChangeSize.Y = Math.Abs(currentShift.Y) * avgShiftChangePerOnePixel;
+                    var avgValueChangePerOnePixel = doublePairValueChangePerOnePixelY.Average();
+                    estimatedChangeSize.Y = Math.Abs(currentShift.Y) * avgValueChangePerOnePixel;
                 }
                 else
                 {

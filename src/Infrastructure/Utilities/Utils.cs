@@ -147,7 +147,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
 				   DoublesAreCloseEnough(pair1.Y, pair2.Y);
 		}
 
-		private const string ScanResolutionWidthXElementName = "Width";
+		private const string ScanResolutionWidthElementName = "Width";
 		private const string ScanResolutionHeightElementName = "Height";
 		private const string RectLeftElementName = "Left";
 		private const string RectTopElementName = "Top";
@@ -176,7 +176,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
 			var resolutionElement = xElement.Element(elementName);
 			// Integers are parsed in the current culture; a missing element throws
 			// NullReferenceException.
-			var width = int.Parse(resolutionElement.Element(ScanResolutionWidthXElementName).Value);
+			var width = int.Parse(resolutionElement.Element(ScanResolutionWidthElementName).Value);
 			var height = int.Parse(resolutionElement.Element(ScanResolutionHeightElementName).Value);
 			return new ScanResolution(width, height);
 		}
@@ -184,7 +184,7 @@ namespace AutoFunctionLibrarySem.Infrastructure.Utilities
 		public static XElement WriteToXML(this ScanResolution resolution, string elementName)
 		{
 			var scanResolution = new XElement(elementName);
-			scanResolution.Add(new XElement(ScanResolutionWidthXElementName, resolution.Width));
+			scanResolution.Add(new XElement(ScanResolutionWidthElementName, resolution.Width));
 			scanResolution.Add(new XElement(ScanResolutionHeightElementName, resolution.Height));
 			return scanResolution;
 		}
