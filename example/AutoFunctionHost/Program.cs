@@ -92,12 +92,12 @@ internal static class Program
     }
 
     /// <summary>The public properties and fields of a result, settings or logged object, one a line.</summary>
-    private static string Describe(object resultData)
+    private static string Describe(object obj)
     {
-        var text = resultData.GetType().Name;
-        foreach (var property in resultData.GetType().GetProperties())
+        var text = obj.GetType().Name;
+        foreach (var property in obj.GetType().GetProperties())
         {
-            var value = property.GetValue(resultData);
+            var value = property.GetValue(obj);
             if (value is System.Collections.IDictionary dictionary)
             {
                 text += $"{Environment.NewLine}  {property.Name}:";
@@ -106,8 +106,8 @@ internal static class Program
             }
             else text += $"{Environment.NewLine}  {property.Name}: {value}";
         }
-        foreach (var field in resultData.GetType().GetFields())
-            text += $"{Environment.NewLine}  {field.Name}: {field.GetValue(resultData)}";
+        foreach (var field in obj.GetType().GetFields())
+            text += $"{Environment.NewLine}  {field.Name}: {field.GetValue(obj)}";
         return text;
     }
 }
