@@ -30,20 +30,19 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Utilities
             // Offsets below count pixels, not bytes. GetData and SetData index a typed pointer, so
             // a 16-bit image advances two bytes per step.
             int bytesPerPixel = 1;
-            int row, col;
-            // row walks across the width and col down the height, which is why the offset is col *
-            // width + row.
-            for (row = 0; row < imgWidth; row++)
-                for (col = 0; col < imgHeigth; col++)
+            int x, y;
+            // x walks across the width and y down the height, so the offset is y * width + x.
+            for (x = 0; x < imgWidth; x++)
+                for (y = 0; y < imgHeigth; y++)
                 {
                     int num_kernel_elements = (2 * KernelSize + 1) * (2 * KernelSize + 1);
                     float _sigma = 1.0f / num_kernel_elements;
                     float _sigma2 = 1.0f / SigmaBrigthness;
                     //check if we don't cross the image border
-                    int Right = KernelSize; if (row < KernelSize) Right -= (KernelSize - row);
-                    int Left = KernelSize; if (row >= imgWidth - KernelSize) Left -= 1 + KernelSize - (imgWidth - row);
-                    int Up = KernelSize; if (col < KernelSize) Up -= (KernelSize - col);
-                    int Down = KernelSize; if (col >= imgHeigth - KernelSize) Down -= 1 + KernelSize - (imgHeigth - col);
+                    int left = KernelSize; if (x < KernelSize) left -= (KernelSize - x);
+                    int right = KernelSize; if (x >= imgWidth - KernelSize) right -= 1 + KernelSize - (imgWidth - x);
+                    int Up = KernelSize; if (y < KernelSize) Up -= (KernelSize - y);
+                    int Down = KernelSize; if (y >= imgHeigth - KernelSize) Down -= 1 + KernelSize - (imgHeigth - y);
 
                     int weightCount = 0;
                     //now proceed with convolution
@@ -51,12 +50,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Utilities
                     float summw = 0f;
                     float mid = 0f;
 
-                    int offset1 = bytesPerPixel * (imgWidth * col + row);
+                    int offset1 = bytesPerPixel * (imgWidth * y + x);
                     //image - 0  and kernel - 0
                     float Kernel00value = GetData(src, offset1, descriptor.Bits);
                     for (int j = -Up; j <= Down; j++)
                     {
-                        for (int i = -Right; i <= Left; i++)
+                        for (int i = -left; i <= right; i++)
                         {
                             //fill in for the rest of the source part
                             float currentKernelValue = GetData(src, offset1 + bytesPerPixel * (i + j * imgWidth), descriptor.Bits);
@@ -76,8 +75,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Utilities
                     mid *= summw;
                     // Share of the full window whose weight beat WeightThreshold; border windows
                     // hold fewer pixels, so they score lower.
-                    float ththth = (float)weightCount / num_kernel_elements;
-                    float newStrength = ththth > WeightCountThreshold ? 1.0f - Strength : Strength;
+                    float weightShareAboveThreshold = (float)weightCount / num_kernel_elements;
+                    float newStrength = weightShareAboveThreshold > WeightCountThreshold ? 1.0f - Strength : Strength;
                     // Blend the filtered and original values: newStrength 0 keeps the filtered
                     // mean and 1 keeps the source pixel. Strength 0.3 above the threshold gives
                     // 0.3*mid + 0.7*centre; below it gives 0.7*mid + 0.3*centre.
