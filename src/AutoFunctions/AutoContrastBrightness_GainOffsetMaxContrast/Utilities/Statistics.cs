@@ -136,7 +136,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffset
             histDescriptor.NonZeroBinCount = 0;
             // True means no non-empty bin has been seen yet, so the first one found sets
             // MinBinIndex.
-            bool isMinAssigned = true;
+            bool minBinNotYetFound = true;
             histDescriptor.MinBinIndex = 0;
             histDescriptor.MaxBinIndex = histDescriptor.BinCount - 1;
             // Starts at 1, not 0, so an empty histogram still reports a nonzero maximum.
@@ -167,10 +167,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffset
                 {
                     histDescriptor.NonZeroBinCount++;
 
-                    if (isMinAssigned)
+                    if (minBinNotYetFound)
                     {
                         histDescriptor.MinBinIndex = i;
-                        isMinAssigned = false;
+                        minBinNotYetFound = false;
                     }
                 }
             }

@@ -29,7 +29,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
             cpuHistogram.Histogram(image, descriptor.histogram);
 
             descriptor.NonZeroBinCount = 0;
-            Boolean isFound = true;
+            Boolean minBinNotYetFound = true;
             descriptor.MinBinIndex = 0;
             descriptor.MaxBinIndex = descriptor.BinCount - 1;
             descriptor.MaxHistogramValue = 1;
@@ -48,10 +48,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
                 if (nonzeroHistValue != 0)
                 {
                     descriptor.NonZeroBinCount += 1;
-                    if (isFound)
+                    if (minBinNotYetFound)
                     {
                         descriptor.MinBinIndex = i;
-                        isFound = false;
+                        minBinNotYetFound = false;
                     }
                 }
             }
@@ -193,11 +193,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
             /// </summary>
             public int GetMinUsedIntensity(int minNumOfPixelsToClip)
             {
-                int numOfIgnoredSaturtatedWhitePixels = 0;
+                int numOfIgnoredSaturatedBlackPixels = 0;
 
                 // go from the first (minimum) bin
                 int i = 0;
-                for (; numOfIgnoredSaturtatedWhitePixels <= minNumOfPixelsToClip && i < Values.Length; numOfIgnoredSaturtatedWhitePixels += Values[i], i++)
+                for (; numOfIgnoredSaturatedBlackPixels <= minNumOfPixelsToClip && i < Values.Length; numOfIgnoredSaturatedBlackPixels += Values[i], i++)
                 { }
                 i--;
 

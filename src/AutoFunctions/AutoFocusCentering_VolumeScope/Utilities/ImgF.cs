@@ -355,11 +355,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                 }
 
                 // scaling for forward transform
-                if (dir == 0)
+                if (dir == FFTDirection.FORWARD)
                 {
                     // Only the forward pass divides by n, so FORWARD followed by BACKWORD returns
-                    // the original data. The test relies on FORWARD being the enum's first value,
-                    // 0.
+                    // the original data.
                     for (i = 0; i < n; i++)
                     {
                         x[i] = (x[i]) / n;
@@ -417,9 +416,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
 
         } // End of CustomFFT class
 
-        /// <summary>
-        /// FORWARD must stay the first member, because fft1D compares dir with 0.
-        /// </summary>
         public enum FFTDirection { FORWARD, BACKWORD };
 
 
@@ -503,7 +499,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
             int w = adim.Image.Descriptor.Width;
             int h = adim.Image.Descriptor.Height;
             int bits = adim.Image.Descriptor.Bits;
-            int numBytes = w * h;
+            int pixelCount = w * h;
             int bytesPerPixel = bits / 8;
             var im = new ImgF(w, h, default_bits: bits);
             // With the flag set, values are normalised to [0, 1]. For example, 8-bit 255 becomes
@@ -516,9 +512,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                     using (var accessor1 = adim.Image.GetReadAccess<byte>())
                     {
                         byte* start1 = (byte*)(void*)accessor1.Ptr(0);
-                        // numBytes is the pixel count, w*h. The read assumes the rows are
+                        // pixelCount is w*h. The read assumes the rows are
                         // contiguous, without padding.
-                        for (int idx = 0; idx < numBytes; idx++)
+                        for (int idx = 0; idx < pixelCount; idx++)
                         {
                             byte x = *start1++;
                             im.d[idx] = ((float)x) / maxColor;
@@ -530,7 +526,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                     using (var accessor1 = adim.Image.GetReadAccess<UInt16>())
                     {
                         UInt16* start1 = (UInt16*)(void*)accessor1.Ptr(0);
-                        for (int idx = 0; idx < numBytes; idx++)
+                        for (int idx = 0; idx < pixelCount; idx++)
                         {
                             UInt16 x = *start1++;
                             im.d[idx] = ((float)x) / maxColor;
@@ -846,39 +842,39 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
         public static ImgF Convolute(ImgF im1, ImgF kernel)
         {
             ImgF im = im1.EmptyClone();
-            int halfkx = kernel.w;
-            int halfky = kernel.h;
-            int widthk = im1.w;
-            int heightk = im1.h;
+            int kernelWidth = kernel.w;
+            int kernelHeight = kernel.h;
+            int imageWidth = im1.w;
+            int imageHeight = im1.h;
 
             // kx and ky are the kernel centre. For an 11-wide kernel, offsets run from -5 to +5.
-            int kx = halfkx / 2;
-            int ky = halfky / 2;
-            for (int y = 0; y < heightk; y++)
+            int kx = kernelWidth / 2;
+            int ky = kernelHeight / 2;
+            for (int y = 0; y < imageHeight; y++)
             {
-                for (int x = 0; x < widthk; x++)
+                for (int x = 0; x < imageWidth; x++)
                 {
                     double sum = 0;
-                    for (int j = 0; j < halfky; j++)
+                    for (int j = 0; j < kernelHeight; j++)
                     {
                         // ko and io index the kernel mirrored, so this is a true convolution
                         // rather than a correlation. Samples outside the image add nothing, which
                         // is zero padding.
-                        int ko = halfky - 1 - j;
-                        for (int i = 0; i < halfkx; i++)
+                        int ko = kernelHeight - 1 - j;
+                        for (int i = 0; i < kernelWidth; i++)
                         {
 
-                            int io = halfkx - 1 - i;
+                            int io = kernelWidth - 1 - i;
                             int yi = y + (j - ky);
                             int xi = x + (i - kx);
-                            if (yi >= 0 && yi < heightk &&
-                                xi >= 0 && xi < widthk)
+                            if (yi >= 0 && yi < imageHeight &&
+                                xi >= 0 && xi < imageWidth)
                             {
-                                sum += im1.d[yi * widthk + xi] * kernel.d[ko * halfkx + io];
+                                sum += im1.d[yi * imageWidth + xi] * kernel.d[ko * kernelWidth + io];
                             }
                         }
                     }// End of j loop
-                    im.d[y * widthk + x] = (float)sum;
+                    im.d[y * imageWidth + x] = (float)sum;
                 }//End of inner loop 
             }//End of outer loop
             return im;
@@ -887,8 +883,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
         public static ImgF Convolute1(ImgF im1, ImgF kernel)
         {
             ImgF im = im1.EmptyClone();
-            int rows = kernel.w;
-            int cols = kernel.h;
+            int kernelWidth = kernel.w;
+            int kernelHeight = kernel.h;
             int width = im1.w;
             int height = im1.h;
 
@@ -898,19 +894,19 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                 {
                     double sum = 0;
                     int count = 0;
-                    for (int j = 0; j < cols; j++)
+                    for (int j = 0; j < kernelHeight; j++)
                     {
                         // Unlike Convolute, the kernel is not mirrored here. For symmetric kernels
                         // the two give the same result.
-                        for (int i = 0; i < rows; i++)
+                        for (int i = 0; i < kernelWidth; i++)
                         {
-                            int x0 = x + (i - rows / 2);
-                            int y0 = y + (j - cols / 2);
+                            int x0 = x + (i - kernelWidth / 2);
+                            int y0 = y + (j - kernelHeight / 2);
                             if (x0 >= 0 && x0 < im1.w &&
                                 y0 >= 0 && y0 < im1.h)
                             {
                                 sum += im1.d[y0 * width + x0]
-                                    * kernel.d[j * rows + i];
+                                    * kernel.d[j * kernelWidth + i];
                                 count++;
                             }
                         }
@@ -974,21 +970,21 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
         {
             // The constants use the first image's bit depth. For 16 bits, C1 = (65535*0.01)^2.
             float max_color = img1.CalculateIntegerMaxColor();
-            float mu1_sq = img1.Variance_Mean(out float mu1);
+            float sigma1_sq = img1.Variance_Mean(out float mu1);
             float mu1_pow = mu1 * mu1;
-            float mu2_sq = img2.Variance_Mean(out float mu2);
+            float sigma2_sq = img2.Variance_Mean(out float mu2);
             float mu2_pow = mu2 * mu2;
             ImgF img1_fluct = img1.Clone().ScaleAndAddValue(1, -mu1);
             ImgF img2_fluct = img2.Clone().ScaleAndAddValue(1, -mu2);
-            float mu12 = (img1_fluct * img2_fluct).Mean();
+            float sigma12 = (img1_fluct * img2_fluct).Mean();
 
             float C1 = (float)Math.Pow(k1 * max_color, 2);
             float C2 = (float)Math.Pow(k2 * max_color, 2);
             float temp1 = 1f / (mu1_pow + mu2_pow + C1);
-            float temp2 = 1f / (mu1_sq + mu2_sq + C2);
+            float temp2 = 1f / (sigma1_sq + sigma2_sq + C2);
             // This is the single-window SSIM over the whole image. The variances come from
             // Variance_Mean, and the covariance from the mean product of deviations.
-            float temp12 = (2f * mu1 * mu2 + C1) * (2f * mu12 + C2) * temp1 * temp2;
+            float temp12 = (2f * mu1 * mu2 + C1) * (2f * sigma12 + C2) * temp1 * temp2;
             // SSIM lies in [-1, 1]. This maps it to [0, 1], so identical images give 1.
             float ssim = (1f + temp12) / 2;
             return ssim;
@@ -1101,8 +1097,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                 total_ssim += ssim;
             }
 
-            float width = img1_scaled.w * img1_scaled.h;
-            float mean_ssim = (float)total_ssim / width;
+            float pixelCount = img1_scaled.w * img1_scaled.h;
+            float mean_ssim = (float)total_ssim / pixelCount;
             // The map is moved from [-1, 1] to [0, 1], the same mapping as the returned mean.
             ssim_map.ScaleAndAddValue(0.5f, 0.5f);
 
@@ -1315,8 +1311,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
 
         public System.Drawing.PointF LocalizeMaximum()
         {
-            int imax = -1;
-            int jmax = -1;
+            int xmax = -1;
+            int ymax = -1;
             float vmax = float.MinValue;
             for (int i = 0; i < h; i++)
             {
@@ -1328,13 +1324,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                     if (v > vmax || (i == 0 && j == 0))
                     {
                         vmax = v;
-                        imax = j;
-                        jmax = i;
+                        xmax = j;
+                        ymax = i;
                     }
                 }
             }
             // X is the column and Y is the row.
-            return new System.Drawing.PointF(imax, jmax);
+            return new System.Drawing.PointF(xmax, ymax);
         }
 
         // Computes cross correlation between two images of the same size.

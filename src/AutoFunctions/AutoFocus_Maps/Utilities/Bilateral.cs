@@ -48,8 +48,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities
                     if (y >= height - KernelSize)
                         UDown -= 1 + KernelSize - (height - y);
 
-                    float Weight = 0;
-                    float WeightCount = 0;
+                    float weightCount = 0;
+                    float weightSum = 0;
                     float filtred = 0;
 
                     int index = channel * (width * y + x);
@@ -61,22 +61,22 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Utilities
                             float npix = GetData(src, index + channel * ((a) + (b) * width), descriptor.Bits);
                             float mask = (float)(Math.Exp(Convert.ToDouble(-((npix - center) * (npix - center) * SigmaColor + (b * b + a * a) * SigmaSpace))));
                             filtred += npix * mask;
-                            WeightCount += mask;
+                            weightSum += mask;
                             // Counts the neighbours whose weight exceeds WeightThreshold. After
                             // dividing by MaxSize this is a fraction of a full window, so clipped
                             // border windows yield smaller fractions.
-                            Weight += (mask > WeightThreshold) ? 1 : 0; // threshold
+                            weightCount += (mask > WeightThreshold) ? 1 : 0; // threshold
                         }
                     }
                     //NORMALIZATION
-                    WeightCount = 1 / (WeightCount);
-                    filtred *= WeightCount;
-                    Weight /= MaxSize;
+                    weightSum = 1 / (weightSum);
+                    filtred *= weightSum;
+                    weightCount /= MaxSize;
 
                     // The result is filtered * (1 - blending) + center * blending. When enough
                     // neighbours are similar, Strength is the filtered share. With Strength 0.8, a
                     // flat area gets 80% filtered and 20% original, and an edge gets the reverse.
-                    float blending = (Weight > WeightCountThreshold) ? 1 - Strength : Strength;
+                    float blending = (weightCount > WeightCountThreshold) ? 1 - Strength : Strength;
                     filtred += (center - filtred) * blending;
 
                     SetData(dst, index, descriptor.Bits, filtred);
