@@ -181,7 +181,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_AutoSliceAndView
             {
                 // This assumes the sharpness array has at least as many rows as wdSteps, which
                 // holds because both come from the same sweep.
-                double[] sharpnessLevels = new double[3] { sharpnessData[i, 0], sharpnessData[i, 1], sharpnessData[i, 2] };
+                double[] sharpnessLevels = new double[NumGradientLevels] { sharpnessData[i, 0], sharpnessData[i, 1], sharpnessData[i, 2] };
                 afResultData.SharpnessData.Add(wdSteps[i], sharpnessLevels);
             }
         }

@@ -477,7 +477,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps
             double[] minvalue = new double[totalCriteria];
             double[] rel = new double[totalCriteria];
 
-            for (int ctr = 0; ctr < 3; ctr++)
+            for (int ctr = 0; ctr < totalCriteria; ctr++)
             {
                 indexctr[ctr] = 0;
                 maxvalue[ctr] = 0;
@@ -506,7 +506,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps
                 rel[ctrc] = minvalue[ctrc] / maxvalue[ctrc];
             }
 
-            for (int ctr = 0; ctr < 3; ctr++)
+            for (int ctr = 0; ctr < totalCriteria; ctr++)
             {
                 if (rel[ctr] < LocalSettings.MinimumRelativePeakHeight)
                 {
@@ -682,9 +682,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps
         private void CheckLeftPeak(FlatPeakValue flatPeakValue,
                                    FocusData data, double divideRatio)
         {
-            // maxLen / divideRatio is integer division when divideRatio is 2 but floating division
-            // when it is 3. With maxLen 9 and step 2, this moves WD by 8 for ratio 2 and by 6 for
-            // ratio 3.
+            // divideRatio is a double, so maxLen / divideRatio is a floating division.
+            // With maxLen 9 and step 2, this moves WD by 9 for ratio 2 and by 6 for ratio 3.
             data.wdSearch -= data.wdStep * (data.maxLen / divideRatio);
             data.upAndDownCycles += CycleCounting(data, 1);
 

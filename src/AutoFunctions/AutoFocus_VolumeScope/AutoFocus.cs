@@ -200,7 +200,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope
                 autoFocusScanSettings.DwellTime = new Time(this.settings.DwellTime);
                 autoFocusScanSettings.NumberOfFrames = this.settings.FrameCount;
 
-                //SEM-3544 Use only frame integration OR line integration.
+                // Use only frame integration OR line integration.
                 if (autoFocusScanSettings.NumberOfFrames != 1)
                 {
                     autoFocusScanSettings.Filter = FilterType.FrameIntegration;
@@ -214,7 +214,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope
                 autoFocusScanSettings.ColorDepth = this.settings.Resolution.BitDepth;
                 autoFocusScanSettings.ScanResolution = new ScanResolution(this.settings.Resolution.Width, this.settings.Resolution.Height);
 
-                // SEM-5573
                 ReducedAreaLocation reducedArea;
                 if (this.settings.IsPositionRandom)
                 {
@@ -232,11 +231,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope
                 }
 
                 autoFocusScanSettings.ReducedArea = reducedArea.ToWindowsRect();
-                // ---
 
                 this.ImageDataSource(this.settings.BeamType, this.DisplayIndex).ApplyCurrentScanSettings(autoFocusScanSettings);
 
-                // SEM-25854: Use a local variable to improve code readability.
                 double? hfw = settings.HFW;
                 // An explicit nonzero HFW wins over HFWFactor; a factor close to 1.0 leaves the
                 // field width as it is.
@@ -491,14 +488,14 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope
             {
                 double peakPoint = 0.0;
                 int delta = 2; // delta = 2 - default
-                // The fit window is widened to ±3 only when at least 4 samples lie on each side of
+                // The fit window is widened to ±3 only when at least 3 samples lie on each side of
                 // the maximum; otherwise it stays ±2.
                 if (Math.Min(flatPeakValue.maxIndex, (data.maxLen - 1 - flatPeakValue.maxIndex)) > delta)
                 {
                     delta = 3;
                 }
 
-                double oldWd = data.wdResult;
+                double newWd = data.wdResult;
 
                 int j = flatPeakValue.gradientIndex;
                 regressionData = new double[data.maxLen, 3];
@@ -524,7 +521,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope
                     this.AbortIfRequested();
 
                     // find WD for peakIndex
-                    oldWd = data.wdSearch - data.wdStep * (data.maxLen / 2) + data.wdStep * (peakPoint + flatPeakValue.maxIndex);
+                    newWd = data.wdSearch - data.wdStep * (data.maxLen / 2) + data.wdStep * (peakPoint + flatPeakValue.maxIndex);
                 }
                 else // try again with step2
                 {
@@ -549,9 +546,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope
 
                     data.upAndDownCycles += CycleCounting(data, -1);
 
-                    data.wdSearch = oldWd;
+                    data.wdSearch = newWd;
                     data.peakIsGood = true; // here
-                    data.goodPeakWd = oldWd;
+                    data.goodPeakWd = newWd;
 
                     Logger.Log(string.Format("AutoFocus - Decrease WD step to {0} (search level {1}) for good peak",
                         FormatWd(data.wdStep), data.searchLevel));
@@ -561,8 +558,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope
                 else
                 {
                     Logger.Log(string.Format("AutoFocus - OK at position: {0} for WD = {1}",
-                        peakPoint + flatPeakValue.maxIndex, FormatWd(oldWd)));
-                    data.wd = oldWd;
+                        peakPoint + flatPeakValue.maxIndex, FormatWd(newWd)));
+                    data.wd = newWd;
                     data.focusCycleShouldTerminate = true;
                 }
 

@@ -187,8 +187,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_Maps.Settings
         {
             XElement xValue;
 
-            xValue = xElement.Element("AutoFocusType");
-
             // ReducedAreaLocation, DwellTime, FrameCount, Resolution, IsPositionRandom and
             // AutoScanRotation90Degs are required. If one of them is missing, reading it throws.
             ReducedAreaLocation = new ReducedAreaLocation(xElement.Element("ReducedAreaLocation"));

@@ -237,7 +237,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocus_VolumeScope.Settings
         /// <param name="xElement">XML settings</param>
         public void ReadFromXML(XElement xElement)
         {
-            XElement type = xElement.Element("AutoFocusType");
             // Unlike CopyFrom, this replaces the ReducedAreaLocation instance rather than copying
             // into it.
             ReducedAreaLocation = new ReducedAreaLocation(xElement.Element("ReducedAreaLocation"));
