@@ -81,8 +81,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
 
         private class CalibrationValues
         {
-            public double OffsetMax = 100.0;      // the offset value where image is black
-            public double OffsetMin;              // the minimum value of offset where image is still grayscale
+            public double OffsetMax = 100.0;      // the lowest offset found with the image still white
+            public double OffsetMin;              // the highest offset found with the image still black
             public double Gain = 50;              // the gain value for contrast enhancement
 
             public bool RequiresGainRecalibration; // recalibration required, generally when offset changes
@@ -203,11 +203,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
                 {
                     scanSettings.Filter = SALImaging.FilterType.None;
                 }
-                scanSettings.ScanInterlacing = 1;
+                scanSettings.ScanInterlacing = LocalSettings.ScanInterlacing;
                 scanSettings.LineIntegration = settings.LineIntegration;
                 scanSettings.ColorDepth = settings.Resolution.BitDepth;
-                scanSettings.ScanResolution = new Fei.Applications.SAL.ScanResolution((int) settings.Resolution.Width,
-                    (int) settings.Resolution.Height);
+                scanSettings.ScanResolution = new Fei.Applications.SAL.ScanResolution(settings.Resolution.Width,
+                    settings.Resolution.Height);
                 if (settings.ReducedAreaSettings.Use)
                 {
                     scanSettings.ReducedArea = TypeConvertor.ToWindowsRect(settings.ReducedAreaSettings.ReducedAreaLocation);
@@ -475,8 +475,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
                 ReducedArea = TypeConvertor.ToWindowsRect(LocalSettings.CalibrationRALocation),
                 ScanInterlacing = LocalSettings.CalibrationScanInterlacing,
                 ScanMode = Fei.Applications.SAL.ScanMode.Live,
-                ScanResolution = new Fei.Applications.SAL.ScanResolution((int) LocalSettings.CalibrationResolution.Width,
-                    (int) LocalSettings.CalibrationResolution.Height),
+                ScanResolution = new Fei.Applications.SAL.ScanResolution(LocalSettings.CalibrationResolution.Width,
+                    LocalSettings.CalibrationResolution.Height),
             };
             
             ImageDataSource(settings.BeamType, quadIndex).ApplyCurrentScanSettings(scanSettings);
