@@ -85,7 +85,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript
             {
                 // At landing energy or HV of 3 kV and below, Automatic chooses HV wobbling; above
                 // that, WD wobbling.
-                if (BeamStateHelper.GetCurrentLandingEnergyOrHV(Microscope.Beams.ElectronBeam) <= 3e3) // 3kV according SUPPORT-1248
+                if (BeamStateHelper.GetCurrentLandingEnergyOrHV(Microscope.Beams.ElectronBeam) <= 3e3) // 3 kV
                     useHVWobbling = true;
                 else
                     useHVWobbling = false;
@@ -228,7 +228,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript
         {
             if (!useHVWobbling)
             {
-                if (BeamStateHelper.GetCurrentLandingEnergyOrHV(Microscope.Beams.ElectronBeam) <= 3e3 && // 3kV according SUPPORT-1248
+                if (BeamStateHelper.GetCurrentLandingEnergyOrHV(Microscope.Beams.ElectronBeam) <= 3e3 && // 3 kV
                     Alignments.ElectronOpticsAlignment.FocusCenteringIsOn.IsAvailable)
                 {
                     // Focus centering is switched off for WD wobbling at or below 3 kV; it is
@@ -263,7 +263,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript
             var finder = new NoticeableImageShiftFinder(
                 "WD", LocalSettings.MaxStepCountForWDStepSearch, LocalSettings.TargetWDHVStepSearchImageShift, 1.0, LocalSettings.WDHVStepSearchAllowedShiftDeviation,
                 0.99,
-                (double x) => { Microscope.Beams.ElectronBeam.WorkingDistance.TargetValueNoDegauss = new Length(x); System.Threading.Thread.Sleep(50); },
+                (double x) => { Microscope.Beams.ElectronBeam.WorkingDistance.TargetValueNoDegauss = new Length(x); System.Threading.Thread.Sleep(LocalSettings.WDSetStabilizationTimeMS); },
                 GetImage, GetShiftOfImages, Formatting.DistanceToString, originalWD, minStep, wdRealLimits);
 
             return finder.FindNoticeableImageShift(out noticeableWDChange);
@@ -399,7 +399,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript
         {
             if (!useHVWobbling)
             {
-                return GetWDHVShifts(referenceWD, noticeableWDChange, debugDescription, (double x) => { Microscope.Beams.ElectronBeam.WorkingDistance.TargetValueNoDegauss = new Length(x); System.Threading.Thread.Sleep(50); });
+                return GetWDHVShifts(referenceWD, noticeableWDChange, debugDescription, (double x) => { Microscope.Beams.ElectronBeam.WorkingDistance.TargetValueNoDegauss = new Length(x); System.Threading.Thread.Sleep(LocalSettings.WDSetStabilizationTimeMS); });
             }
             else
             {

@@ -231,13 +231,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope
 
         private bool FindNoticeableHVChange(double originalHV)
         {
-            double hvWobblingReferenceWD = 30000; // this replaces setting originally, now we assume it is good value to be hard-coded 
+            double hvWobblingReferenceHV = 30000; // this replaces setting originally, now we assume it is good value to be hard-coded 
 
             //we need to be more careful about the definition of the step here, since proper value is very sensitive to the FH and KV setting
-            double getLineUnifRand_Var(double kV) => Math.Sqrt(kV * (1 + 9.785E-7 * kV));
+            double relativisticVoltageTerm(double volts) => Math.Sqrt(volts * (1 + 9.785E-7 * volts));
             // The ratio of sqrt(V * (1 + 9.785E-7 * V)) at the current HV to its value at 30000 V
             // scales the HV step relative to the reference voltage.
-            double normalizedKv = getLineUnifRand_Var(originalHV) / getLineUnifRand_Var(hvWobblingReferenceWD);
+            double normalizedKv = relativisticVoltageTerm(originalHV) / relativisticVoltageTerm(hvWobblingReferenceHV);
 
             double standardFHAsKey = 3.7E6;
             // The field-width factor is clamped to [2, 50] before scaling by MinHVStep, so the
@@ -269,7 +269,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope
             {
                 // In WD mode the smallest LA step is one hundredth of the upper LA limit, e.g. a
                 // limit of 50 gives a minimum step of 0.5.
-                minimalChangeLimit = new DoublePair(changeSpanLimits.Max.X / 100, changeSpanLimits.Max.Y / 100);
+                minimalChangeLimit = new DoublePair(changeSpanLimits.Max.X / LocalSettings.MinLAStepLimitsFractionWD, changeSpanLimits.Max.Y / LocalSettings.MinLAStepLimitsFractionWD);
             }
             else
             {
@@ -401,8 +401,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope
             var adornedImage2 = GetImage(true);
             Logger.LogObject(adornedImage1.Image);
             Logger.LogObject(adornedImage2.Image);
-            var shift = GetShiftOfImages(adornedImage1, adornedImage2);
-            return shift;
+            return GetShiftOfImages(adornedImage1, adornedImage2);
         }
 
         private DoublePair GetShiftOfImages(AdornedImage img1, AdornedImage img2)

@@ -127,20 +127,19 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
             NoticeableImageShiftFinder noticeableWDChangeFinder = new NoticeableImageShiftFinder("WD", LocalSettings.MaxStepCountForWDStepSearch, LocalSettings.TargetWDHVStepSearchImageShift, 1.0, LocalSettings.WDHVStepSearchAllowedShiftDeviation, 0.990, (x) =>
                     {
                         Microscope.Beams.ElectronBeam.WorkingDistance.TargetValueNoDegauss = new Length(x);
-                        // Gives the WD change time to settle before the next frame. The lambda
-                        // uses a literal 50 that equals WDSetStabilizationTimeMS.
-                        Thread.Sleep(50);
+                        // Gives the WD change time to settle before the next frame.
+                        Thread.Sleep(LocalSettings.WDSetStabilizationTimeMS);
                     }, GetImage, GetShiftOfImages, Formatting.DistanceToString, originalWD, wdStep, wdLimitsClass);
             return noticeableWDChangeFinder.FindNoticeableImageShift(out noticeableWDChange);
         }
 
         private bool FindNoticeableHVChange(double originalHV)
         {
-            double lowHV = 30000.0;
+            double referenceHV = 30000.0;
             // sqrt(hv·(1+k·hv)) grows with voltage. The ratio against 30 kV is 1 when originalHV
             // is 30000 and falls below 1 at lower voltages.
             Func<double, double> prepareElectonEnergy = (hv) => { return Math.Sqrt((hv * (1 + 9.785e-7 * hv))); };
-            double targetFOV = prepareElectonEnergy(originalHV) / prepareElectonEnergy(lowHV);
+            double targetFOV = prepareElectonEnergy(originalHV) / prepareElectonEnergy(referenceHV);
             // The field-width term is clamped to the range 2..50 before multiplying by MinHVStep.
             // The HV step is therefore always between 2× and 50× MinHVStep.
             double hvStep = Math.Max(2, Math.Min(50, targetFOV * Microscope.Beams.ElectronBeam.HorizontalFieldWidth.TargetValue.Value * 3700000.0)) * settings.MinHVStep;
@@ -170,7 +169,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
             {
                 // With WD wobbling the minimum LA step is 1% of each axis' upper limit. For
                 // example, a max of 0.5 gives a step of 0.005.
-                minStepSize = new DoublePair(laLimitsClass.Max.X / 100.0, laLimitsClass.Max.Y / 100.0);
+                minStepSize = new DoublePair(laLimitsClass.Max.X / LocalSettings.MinLAStepLimitsFractionWD, laLimitsClass.Max.Y / LocalSettings.MinLAStepLimitsFractionWD);
             }
             else
             {
@@ -305,7 +304,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                 return GetWDHVShifts(referenceWD, noticeableWDChange, debugDescription, x =>
                                                                                     {
                                                                                         Microscope.Beams.ElectronBeam.WorkingDistance.TargetValueNoDegauss = new Length(x);
-                                                                                        Thread.Sleep(50);
+                                                                                        Thread.Sleep(LocalSettings.WDSetStabilizationTimeMS);
                                                                                     });
             }
             else
@@ -337,8 +336,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
             Logger.LogObject(firstImage.Image);
             Logger.LogObject(secondImage.Image);
 
-            DoublePair imgShift = GetShiftOfImages(firstImage, secondImage);
-            return imgShift;
+            return GetShiftOfImages(firstImage, secondImage);
         }
 
         private DoublePair GetShiftOfImages(AdornedImage img1, AdornedImage img2)
@@ -395,13 +393,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
 
             // Both reduced-area and current scan settings are saved so the finally block can
             // restore each one.
-            ScanSettings originalFullScanSettings = ElectronImageDataSource(DisplayIndex).ReadReducedAreaScanSettings();
+            ScanSettings originalReducedAreaScanSettings = ElectronImageDataSource(DisplayIndex).ReadReducedAreaScanSettings();
             ScanSettings originalCurrentScanSettings = ElectronImageDataSource(DisplayIndex).ReadCurrentScanSettings();
 
             try
             {
                 // 1. set up scan settings
-                var reducedAreaScanSettings = (ScanSettings)originalFullScanSettings.Clone();
+                var reducedAreaScanSettings = (ScanSettings)originalReducedAreaScanSettings.Clone();
                 reducedAreaScanSettings.DwellTime = new Time(settings.DwellTime);
                 reducedAreaScanSettings.NumberOfFrames = settings.FrameCount;
 
@@ -472,7 +470,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                 }
                 
                 //3. Set originals
-                AcquisitionHelper.ApplyReducedAreaScanSettings_HACK_ProblemWithPlatformAndSal(ElectronImageDataSource(DisplayIndex), originalFullScanSettings);
+                AcquisitionHelper.ApplyReducedAreaScanSettings_HACK_ProblemWithPlatformAndSal(ElectronImageDataSource(DisplayIndex), originalReducedAreaScanSettings);
                 ElectronImageDataSource(DisplayIndex).ApplyCurrentScanSettings(originalCurrentScanSettings);
                 // Line integration is restored on its own, because the scan-settings objects do
                 // not restore it here.

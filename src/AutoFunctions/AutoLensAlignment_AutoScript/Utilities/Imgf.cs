@@ -67,7 +67,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Util
             this.h = height;
             bits = default_bits;
             // The data are stored row by row: pixel (x, y) is at y*w + x.
-            d = new float[(int)(w) * (int)(h)];
+            d = new float[w * h];
             contextAsString = sContextAsString;
             if (default_val != 0)
             {
@@ -148,16 +148,16 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Util
 
                 // Bytes per pixel; values are cast to the integer type without clamping, so images
                 // scaled to 0..1 export mostly black.
-                int bits = im.Bits / 8;
-                byte[] dat = new byte[im.w * im.h * bits];      // image data target, 8bit
+                int bytesPerPixel = im.Bits / 8;
+                byte[] dat = new byte[im.w * im.h * bytesPerPixel];      // image data target, 8bit
 
-                if (bits == 1)
+                if (bytesPerPixel == 1)
                 {
                     format = PixelFormats.Gray8;
                     for (int i = 0; i < im.d.Length; i++)
                         dat[i] = (byte)(im.d[i]);
                 }
-                if (bits == 2)
+                if (bytesPerPixel == 2)
                 {
                     format = PixelFormats.Gray16;
                     for (int i = 0; i < im.d.Length; i++)
@@ -170,7 +170,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Util
                 }
                 WriteableBitmap bitmap = new WriteableBitmap(im.w, im.h, 96, 96, format, null);
                 // Stride is the bytes per row, w times bytes per pixel.
-                bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, im.w, im.h), dat, bits * im.w, 0);
+                bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, im.w, im.h), dat, bytesPerPixel * im.w, 0);
                 return bitmap;
             }
 

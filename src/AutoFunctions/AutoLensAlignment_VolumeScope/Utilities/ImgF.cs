@@ -617,7 +617,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
             img2_m.ScaleAndAddValue(1, -mu2);
             // This is the covariance: the mean of the product of the mean-removed images, divided
             // by n rather than n - 1 as in Variance_Mean.
-            var mu1_mu2 = (img1_m * img2_m).Mean();
+            var sigma12 = (img1_m * img2_m).Mean();
 
             float c1 = (float)Math.Pow(k1 * maxcolor, 2);
             float c2 = (float)Math.Pow(k2 * maxcolor, 2);
@@ -626,7 +626,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
             // maxcolor of img1 only.
             float l = (1.0f / (mu1_sq + mu2_sq + c1));
             float cs = (1.0f / (var1 + var2 + c2));
-            float ssim1 = ((2.0f * mu1 * mu2 + c1) * (2 * mu1_mu2 + c2)) * l * cs;
+            float ssim1 = ((2.0f * mu1 * mu2 + c1) * (2 * sigma12 + c2)) * l * cs;
 
             ///transform range to [0..1]
             return (1.0f + ssim1) / 2.0f;
@@ -902,7 +902,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
             double rad = Math.PI * angle_deg / 180;
             double sin = Math.Sin(rad);
             double cos = Math.Cos(rad);
-            ImgF imgSum = Clone();
+            ImgF rotated = Clone();
             for (int y = 0; y < h; y++)
             {
                 for (int x = 0; x < w; x++)
@@ -915,10 +915,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
                     {
                         value = d[y2 * w + x2];
                     }
-                    imgSum.d[y * w + x] = value;
+                    rotated.d[y * w + x] = value;
                 }
             }
-            return imgSum;
+            return rotated;
         }
         public ImgCplx get_FFT()
         {
@@ -1376,13 +1376,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
                 long n = (long)x.Length;
                 /* Do the bit reversal */
                 long i2 = n >> 1;
-                long nMask = 0;
+                long stageCount = 0;
                 long twoPow = 1;
-                // nMask ends as log2(n), the number of butterfly stages; for n = 8 it is 3.
+                // stageCount ends as log2(n), the number of butterfly stages; for n = 8 it is 3.
                 while (twoPow < n)
                 {
                     twoPow <<= 1;
-                    nMask++;
+                    stageCount++;
                 }
                 if (twoPow != n)
                     throw new Exception("size must by power of 2");
@@ -1420,7 +1420,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
                 var c2 = 0.0f;
 
                 long l2 = 1;
-                for (long l = 0; l < nMask; l++)
+                for (long l = 0; l < stageCount; l++)
                 {
                     var l1 = l2;
                     l2 <<= 1;

@@ -128,8 +128,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
         public float Variance_Mean(out float mean)
         {
             float N = Width * Height;
-            float sum_time = 0;
-            float sum_time2 = 0;
+            float sum = 0;
+            float sum2 = 0;
 
             // An empty image reports mean 0 and variance 0.
             if (N == 0)
@@ -140,13 +140,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
             float val0 = Values[0];
             for(int i = 0; i < Values.Length; i++)
             {
-                float v_time = Values[i]- val0;
-                sum_time += v_time;
-                sum_time2 += v_time * v_time;
+                float v = Values[i]- val0;
+                sum += v;
+                sum2 += v * v;
             }
 
-            mean = val0+sum_time / N;
-            return (sum_time2 - sum_time * sum_time / N) / (N - 1);
+            mean = val0+sum / N;
+            return (sum2 - sum * sum / N) / (N - 1);
         }
 
         public float Variance()
@@ -1014,25 +1014,25 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
 
             public static void SavePGM(ImgF im, string filename)
             {
-                int lenP5_P6;
+                int magic;
                 // channels is always 1, so the header is always P5 (grayscale binary).
                 int channels = 1;
                 if (channels == 1)
                 {
-                    lenP5_P6 = 5;
+                    magic = 5;
                 }
                 else if (channels == 3)
                 {
-                    lenP5_P6 = 6;
+                    magic = 6;
                 }
                 else
                 {
-                    lenP5_P6 = 5;
+                    magic = 5;
                 }
                 int max_color = im.CalculateIntegerMaxColor();
                 // Header: magic, a comment line, width and height, then the max value for the bit
                 // depth (255 or 65535).
-                string cabecera = string.Format("P{0}\n#test\n{1} {2}\n{3}\n", lenP5_P6, im.Width, im.Height, max_color);
+                string cabecera = string.Format("P{0}\n#test\n{1} {2}\n{3}\n", magic, im.Width, im.Height, max_color);
                 using (System.IO.FileStream fs = new System.IO.FileStream(filename, System.IO.FileMode.Create, System.IO.FileAccess.Write))
                 {
                     using (System.IO.BinaryWriter writer = new System.IO.BinaryWriter(fs))
@@ -1470,9 +1470,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
         /// </summary>
         public ImgF get_Blur(float r)
         {
-            ImgF blurred = Clone();
+            ImgF source = Clone();
             ImgF res = EmptyClone();
-            gaussBlur_4(blurred.Values, res.Values, Width, Height, r);
+            gaussBlur_4(source.Values, res.Values, Width, Height, r);
             return res;
         }
 

@@ -71,8 +71,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                 // Patch side is the smaller image dimension, capped at 1024 and rounded down to a
                 // power of two, e.g. 884x1024 gives 884, then 512. Below 32 it is forced to 16,
                 // which can exceed an image narrower than 16.
-                int cx = (int)(Math.Min(imgf1.Width, imgf1.Height));
-                cx = (int)Math.Min(1024, cx);
+                int cx = Math.Min(imgf1.Width, imgf1.Height);
+                cx = Math.Min(1024, cx);
                 if (cx < 32)
                 {
                     cx = 16;
@@ -119,7 +119,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                 delta2.Y *= -1;
 
                 // Difference and total shift
-                double difference = (double)Math.Sqrt((delta1.X - delta2.X) * (delta1.X - delta2.X) + (delta1.Y - delta2.Y) * (delta1.Y - delta2.Y));
+                double difference = Math.Sqrt((delta1.X - delta2.X) * (delta1.X - delta2.X) + (delta1.Y - delta2.Y) * (delta1.Y - delta2.Y));
                 regInfo.Error = difference;
                 // A difference equal to pixelerror counts as a failure. The Shift then stays (0,0)
                 // and Successfull stays false, but Error still holds the measured difference.
@@ -155,8 +155,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                 ImgF imgf2 = ImgF.CreateFrom(img2, false);
                 float pxSize = (float)filterPixelSize;
 
-                int cx = (int)(Math.Min(imgf1.Width, imgf1.Height));
-                cx = (int)Math.Min(1024, cx);
+                int cx = Math.Min(imgf1.Width, imgf1.Height);
+                cx = Math.Min(1024, cx);
                 if (cx < 32)
                 {
                     cx = 16;
