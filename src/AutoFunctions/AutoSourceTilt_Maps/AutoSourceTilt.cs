@@ -108,7 +108,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps
             Detector oldDetector = DetectorHelper.GetDetectorHACKProblemWithPlatformAndSAL(BeamType.ElectronBeam, DisplayIndex);
             double? oldGain = oldDetector.Gain;
             double? oldOffset = oldDetector.Offset;
-            ImageResolution scanSettings = new ImageResolution(Microscope.Beams.ElectronBeam.Scanning.Resolution.Width, Microscope.Beams.ElectronBeam.Scanning.Resolution.Height, Microscope.Beams.ElectronBeam.Scanning.ColorDepth);
+            ImageResolution oldResolution = new ImageResolution(Microscope.Beams.ElectronBeam.Scanning.Resolution.Width, Microscope.Beams.ElectronBeam.Scanning.Resolution.Height, Microscope.Beams.ElectronBeam.Scanning.ColorDepth);
             Time oldDwellTime = Microscope.Beams.ElectronBeam.Scanning.DwellTime.ActualValue;
             double oldZoom = Microscope.Beams.ElectronBeam.CrossOverZoom.ActualValue;
             Fei.Applications.SAL.Imaging.IImageDataSource imageDataSource = ElectronImageDataSource(DisplayIndex);
@@ -212,8 +212,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps
                 DetectorHelper.SetDetectorHACKProblemWithPlatformAndSAL(BeamType.ElectronBeam, oldDetector, DisplayIndex);
                 ScanSettings currentScanSettings = imageDataSource.ReadCurrentScanSettings();
                 currentScanSettings.ScanMode = oldScanMode;
-                currentScanSettings.ScanResolution = new ScanResolution(scanSettings.Width, scanSettings.Height);
-                currentScanSettings.ColorDepth = scanSettings.BitDepth;
+                currentScanSettings.ScanResolution = new ScanResolution(oldResolution.Width, oldResolution.Height);
+                currentScanSettings.ColorDepth = oldResolution.BitDepth;
                 lutStorage.RestoreState(imageDataSource.LUT);
                 imageDataSource.ApplyCurrentScanSettings(currentScanSettings);
                 Microscope.Beams.ElectronBeam.Scanning.DwellTime.ActualValue = oldDwellTime;
@@ -508,8 +508,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps
                 // was retried. The predictor must learn from the change that was actually applied.
                 // sourceTilt is updated in place here.
                 usedSourceTiltChange = UpdateCurrentSTAndCorrectChangeWhenClipped(sourceTilt, usedSourceTiltChange);
-                // This holds the spot center measured before this change, despite its name.
-                DoublePair lastSourceShift = new DoublePair(lastMeasuredCenter);
+                // The spot center measured before this change.
+                DoublePair previousMeasuredCenter = new DoublePair(lastMeasuredCenter);
                 lastMeasuredCenter = GetNewImageSpotCenter(iteration);
                 Logger.Log("New image spot center: {0}", lastMeasuredCenter);
                 // (0,0) is the value GetNewImageSpotCenter returns for an invalid image. The loop
@@ -518,7 +518,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps
                 {
                     break;
                 }
-                dpv.RememberRealShiftData(usedSourceTiltChange, lastSourceShift, lastMeasuredCenter);
+                dpv.RememberRealShiftData(usedSourceTiltChange, previousMeasuredCenter, lastMeasuredCenter);
                 currentShift = targetCenter - lastMeasuredCenter;
 
                 // The best tilt is tracked separately because the last iteration is not guaranteed

@@ -83,7 +83,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope
         /// The favoured detectors list.
         /// </summary>
         private static List<Detector> favouredDetectors;
-        // NOTE: This number was decided based on investigation of bug 25273 (too big gain sometimes in TLD detector)
+        // NOTE: This number was chosen because the TLD detector sometimes ended up with too big a gain.
         // 3 iterations are enough, because the gain is getting lower by 12% in each step,
         // and we're going until the spot center is within <25, 75> % of the whole spot.
         // If the gain correction moves the spot center by more than 10% of the spot size, the correction is reverted.
@@ -314,7 +314,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope
             this.Progress = 0.30;
 
             // zoom calibration (works in a loop until good crossover diameter is reached and then tunes it a little to pass limits on crossover size)
-            spotCharacteristics = this.CalibrateZoom(0.5, spotCharacteristics);
+            spotCharacteristics = this.CalibrateZoom(LocalSettings.InitialCrossOverZoom, spotCharacteristics);
 
             // 45%
             this.Progress = 0.45;
@@ -607,7 +607,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope
             DoublePair originalST, 
             SpotCharacteristicsEstimator.SpotCharacteristics spotCharacteristics)
         {
-            // a little bit of safety margine based on requirement C-S2-FUN-845: the spot must be concentric within at least 1px for all angles from 0 to 360deg
+            // a little bit of safety margine: the spot must be concentric within at least 1px for all angles from 0 to 360deg
             // => max error (precision) must be allowed within circle with radius 1px
             // => max error for X axis (for example) should be maximum error / sqrt(2) because we're working with a square and diagonal is sqrt(2) times longer than a side
             var maxErrorForAxis = this.maxError / Math.Sqrt(2);
@@ -694,7 +694,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope
 
             if (shift.Length() < this.maxError)
             {
-                // issue No 11628: unlike in SEM, here the AberCorScanXOffset is not moved
+                // unlike in SEM, here the AberCorScanXOffset is not moved
 
                 return AutoFunctionResult.Ok;
             }
@@ -787,7 +787,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope
             // try to set new value in the loop, usually it's set in first pass and loop is aborted
             while (!isSet && (iter--) > 0)
             {
-                // Solves bug 12326: sometimes setting this return exception (due to rounding error,
+                // Sometimes setting this returns an exception (due to rounding error,
                 // e.g. 20.0234375 would be set when the CrossOverZoom value was 0.5 => exception was thrown). 
                 // Buggy implementation is therefore changed to discard such a case, otherwise it may result
                 // in the AF being aborted.
@@ -863,9 +863,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope
 
             this.AbortIfRequested();
 
-            var gaussedImage = this.GaussImage(ai.Image);
-
-            return gaussedImage;
+            return this.GaussImage(ai.Image);
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope
         public override IAutoFunction CreateAutoFunction()
         {
             // Each call returns a new instance; callers do not share state between runs.
-            return (IAutoFunction)new AutoSourceTilt();
+            return new AutoSourceTilt();
         }
     }
 }

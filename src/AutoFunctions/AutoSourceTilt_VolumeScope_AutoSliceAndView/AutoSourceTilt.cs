@@ -429,27 +429,27 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
             var newSpotCenter = spotCharacteristics.Center;
 
             // Calculate shift
-            var sTChange = targetInPixels - newSpotCenter;
+            var imageShift = targetInPixels - newSpotCenter;
 
             // Those two work as a history saver. If we reach next iteration and we don't like it, we will return to the latest best value
             var bestSTFound = new DoublePair(newST);
             // A copy is taken so the reference check after the loop can tell whether any iteration
             // improved on the starting position. If none did, this copy stays a separate object
-            // from sTChange and the starting tilt is restored.
-            var bestShiftSoFar = new DoublePair(sTChange);
+            // from imageShift and the starting tilt is restored.
+            var bestShiftSoFar = new DoublePair(imageShift);
 
             // And let's now try to move it using prediction
-            for (var iteration = 0; sTChange.Length() > maxError && iteration++ < LocalSettings.MaxIterations; )
+            for (var iteration = 0; imageShift.Length() > maxError && iteration++ < LocalSettings.MaxIterations; )
             {
                 AbortIfRequested();
 
                 // We can now update the progress
                 Progress += 1.0 / LocalSettings.MaxIterations / 6;
 
-                var sourceTiltChangeSize = predictor.GetDoublePairChangeSize(sTChange);
+                var sourceTiltChangeSize = predictor.GetDoublePairChangeSize(imageShift);
 
                 // correct ST change sign based on the settings
-                var sourceTiltChangeDirection = DoublePairValueHelper.GetDirectionVectorFromShiftVector(sTChange, cornerStep, LocalSettings.PositiveImageShiftToSourceTiltShiftDirection);
+                var sourceTiltChangeDirection = DoublePairValueHelper.GetDirectionVectorFromShiftVector(imageShift, cornerStep, LocalSettings.PositiveImageShiftToSourceTiltShiftDirection);
 
                 // The predictor supplies a step size per axis and the helper supplies its sign.
                 // Multiplying them per axis keeps the two axes independent.
@@ -458,7 +458,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
                 // Before applying ST change, let's check we are not going out of bounds
                 CorrectSourceTiltChangeByLimits(newST, correctedSTChange);
 
-                Logger.Log("Iteration: {0}, image shift length: {1:F2}px, vector: {2}, source tilt change to be done: {3}", iteration, sTChange.Length(), sTChange, correctedSTChange);
+                Logger.Log("Iteration: {0}, image shift length: {1:F2}px, vector: {2}, source tilt change to be done: {3}", iteration, imageShift.Length(), imageShift, correctedSTChange);
 
                 UpdateCurrentSTAndCorrectChangeWhenClipped(newST, correctedSTChange);
 
@@ -470,30 +470,30 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
                 // that step.
                 predictor.RememberRealShiftData(correctedSTChange, lastSpotCenter, newSpotCenter);
 
-                sTChange = targetInPixels - newSpotCenter;
+                imageShift = targetInPixels - newSpotCenter;
                 // Only a strictly shorter distance replaces the best value, so on a tie the
                 // earlier source tilt is kept. newST is copied because
                 // UpdateCurrentSTAndCorrectChangeWhenClipped keeps overwriting it in place.
-                if (sTChange.Length() < bestShiftSoFar.Length())
+                if (imageShift.Length() < bestShiftSoFar.Length())
                 {
                     bestSTFound = new DoublePair(newST);
-                    bestShiftSoFar = sTChange;
+                    bestShiftSoFar = imageShift;
                 }
             }
 
             // If the last iteration done is not the best, lets return to the best one
-            if (!ReferenceEquals(bestShiftSoFar, sTChange))
+            if (!ReferenceEquals(bestShiftSoFar, imageShift))
             {
                 Logger.Log("Last iteration did not produce the best result, returning to the best one");
                 newST = bestSTFound;
-                sTChange = bestShiftSoFar;
+                imageShift = bestShiftSoFar;
                 Alignments.ElectronOpticsAlignment.SourceTilt.TargetValue = new Point(newST.X, newST.Y);
             }
 
-            Logger.Log("Final spot shift length: {0:F2}px, vector: {1}", sTChange.Length(), sTChange);
+            Logger.Log("Final spot shift length: {0:F2}px, vector: {1}", imageShift.Length(), imageShift);
 
             // Here we have our best value
-            if (sTChange.Length() < maxError)
+            if (imageShift.Length() < maxError)
                 return AutoFunctionResult.Ok;
 
             Logger.Log(Severity.Warning, "We were not able to converge under the given limit {0} within {1} iterations", maxError, LocalSettings.MaxIterations);

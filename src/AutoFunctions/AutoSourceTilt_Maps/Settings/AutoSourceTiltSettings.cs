@@ -91,15 +91,15 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_Maps.Settings
         /// </summary>
         public bool CopyFrom(ISettings source)
         {
-            IAutoSourceTiltSettings autofocusSettings = source as IAutoSourceTiltSettings;
+            IAutoSourceTiltSettings sourceTiltSettings = source as IAutoSourceTiltSettings;
 
-            if (autofocusSettings != null)
+            if (sourceTiltSettings != null)
             {
-                Resolution = new Infrastructure.Structures.ImageResolution(autofocusSettings.Resolution);
-                DwellTime = autofocusSettings.DwellTime;
-                Gain = autofocusSettings.Gain;
-                Offset = autofocusSettings.Offset;
-                MaxErrorPctSize = autofocusSettings.MaxErrorPctSize;
+                Resolution = new Infrastructure.Structures.ImageResolution(sourceTiltSettings.Resolution);
+                DwellTime = sourceTiltSettings.DwellTime;
+                Gain = sourceTiltSettings.Gain;
+                Offset = sourceTiltSettings.Offset;
+                MaxErrorPctSize = sourceTiltSettings.MaxErrorPctSize;
                 return true;
             }
 

@@ -173,7 +173,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope.Utilit
                     double vCurr = B * yValue + b1 * xValue + b2 * vPrev + b3 * vPrevPrev;
                     // Values are clamped to the range of the pixel type before they are stored,
                     // because the recursive filter can overshoot at sharp edges.
-                    SetData(dst, channelCount * (x + y * width), descriptor.Bits, lerp((float)vCurr, dataMin, dataMax));
+                    SetData(dst, channelCount * (x + y * width), descriptor.Bits, Clamp((float)vCurr, dataMin, dataMax));
                     vPrevPrev = vPrev;
                     vPrev = xValue;
                     xValue = vCurr;
@@ -182,11 +182,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope.Utilit
         }
 
 
-        /// <summary>
-        /// Despite the name, this function only clamps the value to [minVal, maxVal]; it does not
-        /// interpolate.
-        /// </summary>
-        private static float lerp(float val, float minVal, float maxVal)
+        private static float Clamp(float val, float minVal, float maxVal)
         {
             if (val > maxVal)
                 return maxVal;

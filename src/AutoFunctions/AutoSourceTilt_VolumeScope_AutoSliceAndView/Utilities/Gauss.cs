@@ -142,7 +142,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
 
                     // The last pass clamps to the pixel range, so overshoot from the recursion
                     // cannot wrap when the value is cast to byte or ushort.
-                    SetData(dst, (stride * (x + y * w)), descriptor.Bits, lerp((float)val, low, high));
+                    SetData(dst, (stride * (x + y * w)), descriptor.Bits, Clamp((float)val, low, high));
                     pp = p;
                     p = data;
                     data = val;
@@ -150,10 +150,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
             }
         }
 
-        /// <summary>
-        /// This clamps to the range and does not interpolate.
-        /// </summary>
-        private static float lerp(float val, float minVal, float maxVal)
+        private static float Clamp(float val, float minVal, float maxVal)
         {
             if (val > maxVal)
                 return maxVal;

@@ -161,65 +161,65 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
                     // on both axes.
                     byte thresh1 = IsoDataThreshold(data + cy * sizeX, (uint) sizeX,
                         (byte) (meanValue + 0.5));
-                    byte[] histo = new byte[sizeY];
+                    byte[] centerColumn = new byte[sizeY];
                     for (long y = 0; y < sizeY; ++y)
                     {
-                        histo[y] = data[y * sizeX + cx];
+                        centerColumn[y] = data[y * sizeX + cx];
                     }
 
                     byte thresh2;
-                    fixed (byte* datap = histo)
+                    fixed (byte* datap = centerColumn)
                     {
                         thresh2 = IsoDataThreshold(datap, (uint) sizeY, (byte) (meanValue + 0.5));
                     }
 
                     threshold = Math.Max(thresh1, thresh2);
                 }
-                long xl = 0;
-                long xr = 0;
+                long xSize = 0;
+                long xCenterPosition = 0;
                 long posX = cx;
-                long yd = 0;
-                long yu = 0;
+                long ySize = 0;
+                long yCenterPosition = 0;
 
                 // The first loop counts the centre pixel and the pixels to its right; the second
-                // adds the pixels to its left. xl ends as the full width and xr as the count left
-                // of the centre.
+                // adds the pixels to its left. xSize ends as the full width and xCenterPosition
+                // as the count left of the centre.
                 while (posX < sizeX && data[cy * sizeX + posX] >= threshold)
                 {
-                    xl++;
+                    xSize++;
                     posX = posX + 1;
                 }
                 posX = cx - 1;
 
                 while (posX >= 0 && data[cy * sizeX + posX] >= threshold)
                 {
-                    xl++;
-                    xr++;
+                    xSize++;
+                    xCenterPosition++;
                     posX = posX - 1;
                 }
 
                 long posY = cy;
-                // The vertical scan mirrors the horizontal one: yd is the full height and yu is
-                // the count above the centre.
+                // The vertical scan mirrors the horizontal one: ySize is the full height and
+                // yCenterPosition is the count above the centre.
                 while (posY < sizeY && data[posY * sizeX + cx] >= threshold)
                 {
-                    yd++;
+                    ySize++;
                     posY = posY + 1;
                 }
                 posY = cy - 1;
 
                 while (posY >= 0 && data[posY * sizeX + cx] >= threshold)
                 {
-                    yd++;
-                    yu++;
+                    ySize++;
+                    yCenterPosition++;
                     posY = posY - 1;
                 }
 
-                scRet.Size = new DoublePair(xl, yd);
+                scRet.Size = new DoublePair(xSize, ySize);
                 // This gives the centre's relative position in the run; for example, 5 pixels left
                 // of the centre in a width of 11 gives 0.4545. If the centre pixel is below
-                // threshold, xl or yd is 0 and the result is NaN or infinite.
-                scRet.CenterPositionInWholeSpot = new DoublePair((double) xr/xl, (double) yu/yd);
+                // threshold, xSize or ySize is 0 and the result is NaN or infinite.
+                scRet.CenterPositionInWholeSpot = new DoublePair((double) xCenterPosition/xSize, (double) yCenterPosition/ySize);
             }
             return scRet;
         }
@@ -231,22 +231,22 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
         /// </summary>
         internal static unsafe byte IsoDataThreshold(byte* data, uint dataLen, byte initThreshold)
         {
-            byte h3;
-            byte h0 = initThreshold;
-            byte h1 = initThreshold;
+            byte prevPrevThr;
+            byte prevThr = initThreshold;
+            byte curThr = initThreshold;
             int cycles = 0;
             do
             {
                 cycles++;
-                h3 = h0;
-                h0 = h1;
+                prevPrevThr = prevThr;
+                prevThr = curThr;
                 double sum1 = 0.0;
                 int number1 = 0;
                 double sum2 = 0.0;
                 int number2 = 0;
                 for (uint i = 0; i < dataLen; ++i)
                 {
-                    if (data[i] <= h0)
+                    if (data[i] <= prevThr)
                     {
                         number1++;
                         sum1 += data[i];
@@ -270,8 +270,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
                 }
                 // r counts the non-empty classes, so when one class is empty the new threshold is
                 // simply the mean of the other.
-                h1 = (byte)((sum1 + sum2) / r + 0.5);
-            } while ((h1 != h0) && ((h1 != h3)) && cycles < dataLen);
+                curThr = (byte)((sum1 + sum2) / r + 0.5);
+            } while ((curThr != prevThr) && ((curThr != prevPrevThr)) && cycles < dataLen);
 
             // This warning fires only when the cycle limit is hit. The data are dumped only up to
             // 1024 values so the log stays bounded.
@@ -293,8 +293,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoSourceTilt_VolumeScope_AutoSl
                 else
                     Logger.Log(Severity.Warning, "IsoDataThreshold cycling detected! Data too large to dump ({0} elements)", dataLen);
             }
-            // Returns h0, the last threshold tested, not the newly computed h1.
-            return h0;
+            // Returns prevThr, the last threshold tested, not the newly computed curThr.
+            return prevThr;
         }
     }
 }
