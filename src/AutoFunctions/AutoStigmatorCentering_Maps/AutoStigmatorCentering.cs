@@ -49,7 +49,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps
             Logger.Log(Severity.Info, "Using local settings -->\r\n" + localSettings.LogProperties());
             Progress = 0;
 
-            var originalScanStrategy = Microscope.Beams.ElectronBeam.Scanning.BeamScanStrategy.LineIntegration.ActualValue;
+            var originalLineIntegration = Microscope.Beams.ElectronBeam.Scanning.BeamScanStrategy.LineIntegration.ActualValue;
 
             var originalSCX = SCCorrUIStigUpperX.TargetValue.ToDoublePair();
             var originalSCY = SCCorrUIStigUpperY.TargetValue.ToDoublePair();
@@ -128,7 +128,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps
                 // come back to their state before the run.
                 AcquisitionHelper.ApplyReducedAreaScanSettings_HACK_ProblemWithPlatformAndSal(ElectronImageDataSource(DisplayIndex), reducedAreaScanSettings);
                 ElectronImageDataSource(DisplayIndex).ApplyCurrentScanSettings(fullScanSettings);
-                Microscope.Beams.ElectronBeam.Scanning.BeamScanStrategy.LineIntegration.ActualValue = originalScanStrategy;
+                Microscope.Beams.ElectronBeam.Scanning.BeamScanStrategy.LineIntegration.ActualValue = originalLineIntegration;
                 if (originalRotation.HasValue)
                     Microscope.Beams.ElectronBeam.AutoScanRotation.TargetValue = new Angle(originalRotation.Value, AngleUnit.Rad);
             }

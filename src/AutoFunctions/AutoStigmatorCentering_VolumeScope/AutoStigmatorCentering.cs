@@ -62,7 +62,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
 
             // All originals are captured before anything is modified. The finally and catch blocks
             // restore them.
-            var acquisition = Microscope.Beams.ElectronBeam.Scanning.BeamScanStrategy.LineIntegration.ActualValue;
+            var originalLineIntegration = Microscope.Beams.ElectronBeam.Scanning.BeamScanStrategy.LineIntegration.ActualValue;
             DoublePair originalSCX = Alignments.ElectronOpticsAlignment.CorrUIStigUpperX.TargetValue.ToDoublePair();
             DoublePair originalSCY = Alignments.ElectronOpticsAlignment.CorrUIStigUpperY.TargetValue.ToDoublePair();
             DoublePair originalStig = ((Point)Microscope.Beams.ElectronBeam.Stigmator.TargetValue).ToDoublePair();
@@ -127,7 +127,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 Microscope.Beams.ElectronBeam.Stigmator.TargetValue = originalStig.ToCommonPoint<Voltage>();
                 AcquisitionHelper.ApplyReducedAreaScanSettings_HACK_ProblemWithPlatformAndSal(ElectronImageDataSource(DisplayIndex), reducedAreaScanSettings);
                 ElectronImageDataSource(DisplayIndex).ApplyCurrentScanSettings(originalScanSettings);
-                Microscope.Beams.ElectronBeam.Scanning.BeamScanStrategy.LineIntegration.ActualValue = acquisition;
+                Microscope.Beams.ElectronBeam.Scanning.BeamScanStrategy.LineIntegration.ActualValue = originalLineIntegration;
             }
         }
 
@@ -200,12 +200,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             // Starting step is the stigmator sensitivity scaled by 100/1920. For example, a
             // sensitivity of 0.5 gives 0.5 / 1920 * 100 ≈ 0.026. The loop below doubles it from
             // there.
-            double stigStep = GetStigmatorSensitivity(stigCenteringType) / 1920 * 100.0;
+            double stigStep = GetStigmatorSensitivity(stigCenteringType) / 1920 * LocalSettings.MinStigStep;
             double prevStigStep = 0;
             var logicalStigLimit = GetStigmatorLimits(stigCenteringType);
 
             double lowerStigStepFactorAfterSetFailure = 0;
-            DoublePair prevDP;
+            DoublePair prevShift;
             DoublePair shiftSizeFromImages = new DoublePair();
             // it should be done within the first few iterations
             // hard limit to prevent infinite loops
@@ -272,20 +272,20 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 AdornedImage image2 = GetImage(true);
                 Logger.LogObject(image2.Image);
                 // Keeps the previous shift for the linearity check below.
-                prevDP = shiftSizeFromImages;
+                prevShift = shiftSizeFromImages;
                 shiftSizeFromImages = GetShiftOfImages(image1, image2);
 
                 Logger.Log(
                     $"Stig search {stigCenteringType} iteration: {stepCountForStigStepSearch}, Stig step: {stigStep}, image shift length: {shiftSizeFromImages.Length():F2}px, vector: {shiftSizeFromImages}");
 
                 // early stop - shift was too big or too small
-                double prevShiftSizeFromImages = prevDP.Length();
+                double prevShiftSizeFromImages = prevShift.Length();
                 // Image shift is assumed to grow linearly with the step. For example, a previous 6
                 // px with a factor of 2 expects 12 px. With a deviation of 0.5, anything outside 6
                 // to 18 px stops the search and keeps the previous step. The check is skipped
                 // while the previous shift is at most 1 px, because that value is too noisy to
                 // extrapolate from.
-                if (prevShiftSizeFromImages > 1)
+                if (prevShiftSizeFromImages > LocalSettings.MaxError)
                 {
                     double expectedShiftSize = prevShiftSizeFromImages * lowerStigStepFactorAfterSetFailure;
                     double expectedShiftMin = expectedShiftSize * (1 - LocalSettings.StigStepSearchAllowedShiftDeviation);
@@ -319,7 +319,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             // A counter above 5 happens only when the loop ran out of tries, not after the
             // early-stop break. If even the largest step moved the image less than 1 px, the
             // centering for this axis is skipped.
-            if (stepCountForStigStepSearch > 5 && shiftSizeFromImages.Length() < 1)
+            if (stepCountForStigStepSearch > LocalSettings.MaxStepCountForStigStepSearch && shiftSizeFromImages.Length() < LocalSettings.MaxError)
             {
                 Logger.Log("Already aligned");
                 return false;
@@ -354,35 +354,35 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             DoublePair v = GetStigShifts(originalStig, stigStep, "0", stigCenteringType);
             DoublePair vMin = new DoublePair(v);
             DoublePair bestSCPos = new DoublePair(originalSC);
-            DoublePair currentSCShift = new DoublePair(originalSC);
+            DoublePair currentSC = new DoublePair(originalSC);
 
             int iterationCounter = 0;
 
             // iterate whole process until both shifts are null or ~0px, the stuff is optimised to be cca 1px if reached
-            while (v.Length() >= 1 && iterationCounter++ < LocalSettings.MaxStepCount)
+            while (v.Length() >= LocalSettings.MaxError && iterationCounter++ < LocalSettings.MaxStepCount)
             {
                 AbortIfRequested();
                 Progress += 0.03125;
 
                 // amount of change based on aproximation and keeping previous shifts
-                DoublePair cl = iterationPredictor.GetDoublePairChangeSize(v);
+                DoublePair scChangeSize = iterationPredictor.GetDoublePairChangeSize(v);
 
                 // check direction of correction
                 DoublePair directionVector = DoublePairValueHelper.GetDirectionVectorFromShiftVector(
                     v, OneOverSquareRootOf2, LocalSettings.PositiveImageShiftToSCChangeDirection);
                 // The sign comes from the shift direction and the fixed shift-to-centering
                 // orientation in PositiveImageShiftToSCChangeDirection.
-                DoublePair changeInSC = new DoublePair(cl.X * directionVector.X, cl.Y * directionVector.Y);
+                DoublePair changeInSC = new DoublePair(scChangeSize.X * directionVector.X, scChangeSize.Y * directionVector.Y);
 
                 // correct SC change in case change would cross current SCC limits - we just decrease the SC change to ensure boundaries are kept
                 // also, we keep positive/non-positve sign of the value change to keep direction but abide by the limits
-                CorrectSCChangeByLALimits(currentSCShift, changeInSC, logicalSCLimit);
+                CorrectSCChangeByLALimits(currentSC, changeInSC, logicalSCLimit);
                 
                 Logger.Log(
                     $"{stigCenteringType} iteration: {iterationCounter}, image shift length: {v.Length():F2}px, vector: {v}, SC change to be done: {changeInSC}");
 
                 // Modify SC in case we didn't clip at the physical optics limits
-                UpdateCurrentSCAndCorrectSCChangeWhenClipped(currentSCShift, changeInSC, stigCenteringType);
+                UpdateCurrentSCAndCorrectSCChangeWhenClipped(currentSC, changeInSC, stigCenteringType);
 
                 DoublePair oldV = new DoublePair(v);
                 v = GetStigShifts(originalStig, stigStep, iterationCounter.ToString(), stigCenteringType);
@@ -394,25 +394,25 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 // keep minimal image shift value
                 if (v.Length() < vMin.Length())
                 {
-                    bestSCPos = new DoublePair(currentSCShift);
+                    bestSCPos = new DoublePair(currentSC);
                     vMin = v;
                 }
             }
 
             // OK, the main searching cycles are done, we need to return to the SC and Stig with biggest probability of shift being closest to null
-            if (bestSCPos.X != currentSCShift.X || bestSCPos.Y != currentSCShift.Y)
+            if (bestSCPos.X != currentSC.X || bestSCPos.Y != currentSC.Y)
             {
                 Logger.Log("Last iteration did not produce the best result, returning to the best one");
 
-                currentSCShift = bestSCPos;
+                currentSC = bestSCPos;
                 v = vMin;
                 if (stigCenteringType == StigCenteringType.X)
                 {
-                    Alignments.ElectronOpticsAlignment.CorrUIStigUpperX.TargetValue = currentSCShift.ToWindowsPoint();
+                    Alignments.ElectronOpticsAlignment.CorrUIStigUpperX.TargetValue = currentSC.ToWindowsPoint();
                 }
                 else
                 {
-                    Alignments.ElectronOpticsAlignment.CorrUIStigUpperY.TargetValue = currentSCShift.ToWindowsPoint();
+                    Alignments.ElectronOpticsAlignment.CorrUIStigUpperY.TargetValue = currentSC.ToWindowsPoint();
                 }
             }
 
@@ -423,7 +423,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 new Voltage(originalStig.X),
                 new Voltage(originalStig.Y));
 
-            if (v.Length() < 1)
+            if (v.Length() < LocalSettings.MaxError)
                 return AutoFunctionResult.Ok;
 
             Logger.Log($"We ware not able to converge {stigCenteringType} under the given limit {1} within {8} iterations");
@@ -468,7 +468,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             bool setDone = false;
             bool setChanged = false;
 
-            int setAttempts = 3;
+            int setAttempts = LocalSettings.OpticsClipRepeatCount;
             while (!setDone && setAttempts-- > 0)
             {
                 DoublePair wantedPositiveStigDp = GetChangedStigmatorValue(originalStig, stigStep, stigCenteringType);
@@ -509,7 +509,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
         private void UpdateCurrentSCAndCorrectSCChangeWhenClipped(DoublePair currentSC, DoublePair sCChange, StigCenteringType stigCenteringType)
         {
             bool setDone = false;
-            int setAttempts = 3;
+            int setAttempts = LocalSettings.OpticsClipRepeatCount;
             DoublePair newSC = null;
             while (!setDone && setAttempts-- > 0)
             {
@@ -631,7 +631,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             {
                 Logger.LogException(Severity.Warning, exception, "Failed to set lower stigmator value while measuring shifts, lowering step temporarily, scaling shift result, which may be inaccurate.");
                 valueChanged = true;
-                stigStep *= 0.63;
+                stigStep *= LocalSettings.OpticsClipRepeatPctChange;
                 wantedStigDP = GetChangedStigmatorValue(referenceStig, -stigStep, stigCenteringType);
                 Microscope.Beams.ElectronBeam.Stigmator.TargetValue = new Point<Voltage>(
                     new Voltage(wantedStigDP.X),
@@ -660,7 +660,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
 
                 Logger.LogException(Severity.Warning, exception, "Failed to set higher stigmator value while measuring shifts, lowering step temporarily, scaling shift result, which may be inaccurate.");
                 valueChanged = true;
-                stigStep *= 0.63;
+                stigStep *= LocalSettings.OpticsClipRepeatPctChange;
                 wantedStigDP = GetChangedStigmatorValue(referenceStig, stigStep, stigCenteringType);
                 Microscope.Beams.ElectronBeam.Stigmator.TargetValue = new Point<Voltage>(
                     new Voltage(wantedStigDP.X),
@@ -678,7 +678,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             {
                 // Scales the measured shift back up to what the full step would have produced. For
                 // example, 3 px measured becomes about 4.76 px.
-                shift /= 0.63;
+                shift /= LocalSettings.OpticsClipRepeatPctChange;
             }
             return shift;
         }

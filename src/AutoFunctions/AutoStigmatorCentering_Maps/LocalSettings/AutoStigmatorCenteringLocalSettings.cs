@@ -147,8 +147,8 @@ internal class AutoStigmatorCenteringLocalSettings : IAutoStigmatorCenteringLoca
                 ? null
                 : new DoublePair(positiveImageShift2SCChangeDir);
 
-        XElement autocorrectSGLimitsFraction = xElement.Element("MinSCStepLimitsFraction");
-        if (autocorrectSGLimitsFraction != null) MinSCStepLimitsFraction = double.Parse(autocorrectSGLimitsFraction.Value, CultureInfo.InvariantCulture);
+        XElement minSCStepLimitsFraction = xElement.Element("MinSCStepLimitsFraction");
+        if (minSCStepLimitsFraction != null) MinSCStepLimitsFraction = double.Parse(minSCStepLimitsFraction.Value, CultureInfo.InvariantCulture);
 
         XElement maxStepCount = xElement.Element("MaxStepCount");
         if (maxStepCount != null) MaxStepCount = int.Parse(maxStepCount.Value);

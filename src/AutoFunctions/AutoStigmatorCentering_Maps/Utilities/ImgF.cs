@@ -675,13 +675,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utili
                         for (int gj = 0; gj < kw; gj++)
                         {
                             // This version does not flip the kernel, which makes it a correlation.
-                            // The names rowsearch and colsearch hold the column and the row
-                            // respectively, and num is counted but never used.
-                            int rowsearch = col + (gj - kw / 2);
-                            int colsearch = row + (gi - kh / 2);
-                            if (rowsearch >= 0 && (rowsearch < im1.w) && (colsearch >= 0) && (colsearch < im1.h))
+                            // num is counted but never used.
+                            int colsearch = col + (gj - kw / 2);
+                            int rowsearch = row + (gi - kh / 2);
+                            if (colsearch >= 0 && (colsearch < im1.w) && (rowsearch >= 0) && (rowsearch < im1.h))
                             {
-                                sumresult += im1.d[colsearch * imw + rowsearch] * kernel.d[gi * kw + gj];
+                                sumresult += im1.d[rowsearch * imw + colsearch] * kernel.d[gi * kw + gj];
                                 num++;
                             }
                         }

@@ -1064,26 +1064,26 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
             public static void fft1D(FFTDirection dir, float[] x, float[] y)
             {
                 if (x.Length != y.Length || x.Length % 2 != 0) throw new Exception("Arrays are not of same size, or have odd size");
-                long sampleRateInBits = x.Length;
+                long length = x.Length;
                 long nn, i, i1, j, k, i2, l, l1, l2;
                 float c1, c2, tx, ty, t1, t2, u1, u2, z;
                 long m = 0;
-                long facility = 1;
-                // Finds m = log2(length), the number of butterfly stages. For length 256, facility
+                long powerOfTwo = 1;
+                // Finds m = log2(length), the number of butterfly stages. For length 256, powerOfTwo
                 // reaches 256 after 8 doublings.
-                while (facility < sampleRateInBits)
+                while (powerOfTwo < length)
                 {
-                    facility *= 2;
+                    powerOfTwo *= 2;
                     m++;
                 }
-                if (facility != sampleRateInBits)
+                if (powerOfTwo != length)
                     throw new Exception("size must by power of 2");
 
-                nn = sampleRateInBits >> 1;
+                nn = length >> 1;
                 j = 0;
                 // Bit-reversal permutation. Each pair is swapped once only, because of the i < j
                 // test. Index 1 of an 8-point array trades places with index 4.
-                for (i = 0; i < sampleRateInBits - 1; i++)
+                for (i = 0; i < length - 1; i++)
                 {
                     if (i < j)
                     {
@@ -1116,7 +1116,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                     u2 = 0.0F;
                     for (j = 0; j < l1; j++)
                     {
-                        for (i = j; i < sampleRateInBits; i += l2)
+                        for (i = j; i < length; i += l2)
                         {
                             i1 = i + l1;
                             t1 = u1 * x[i1] - u2 * y[i1];
@@ -1140,10 +1140,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 // having already divided by N.
                 if (dir == FFTDirection.FORWARD)
                 {
-                    for (i = 0; i < sampleRateInBits; i++)
+                    for (i = 0; i < length; i++)
                     {
-                        x[i] /= sampleRateInBits;
-                        y[i] /= sampleRateInBits;
+                        x[i] /= length;
+                        y[i] /= length;
                     }
                 }
             }
