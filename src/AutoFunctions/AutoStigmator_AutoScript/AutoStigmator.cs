@@ -467,7 +467,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript
                 }
             }
 
-            // store the result if singleton is available
+            // store the thresholded images if enabled
             if (settings.StoreThresholdedImages)
             {
                 RawImage fourierImageOfResultThreshold = ThresholdImage(fourierImageOfResult, fourierThreshold.Value.Threshold);
@@ -502,9 +502,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript
                     for (int j = 0; j < width; ++j)
                     {
                         //subtract the smaller intensity
-                        byte sizeDiff = Math.Min(ofInputPointer[j], ufInputPointer[j]);
-                        ofOutputPointer[j] = (byte)(ofInputPointer[j] - sizeDiff);
-                        ufOutputPointer[j] = (byte)(ufInputPointer[j] - sizeDiff);
+                        byte common = Math.Min(ofInputPointer[j], ufInputPointer[j]);
+                        ofOutputPointer[j] = (byte)(ofInputPointer[j] - common);
+                        ufOutputPointer[j] = (byte)(ufInputPointer[j] - common);
                     }
 
                     ofInputPointer += width;

@@ -123,14 +123,14 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl
             var originalScanSettingsFullFov = ImageDataSource(settings.BeamType, DisplayIndex).ReadCurrentScanSettings();
 
 
-            double originalBeamShiftX;
+            double autoRotationOffsetDeg;
             bool succeeded;
             originalScanrotationDeg = AcquisitionHelper.TryGetScanRotationDegrees(settings.BeamType, out succeeded);
 
-            originalBeamShiftX = AcquisitionHelper.TryGetAutoRotationOffsetDegrees(settings.BeamType, out succeeded);
+            autoRotationOffsetDeg = AcquisitionHelper.TryGetAutoRotationOffsetDegrees(settings.BeamType, out succeeded);
 
             Logger.Log(Severity.Info, "Scanrotation = {0:0.00} [deg]", originalScanrotationDeg);
-            Logger.Log(Severity.Info, "AutoRotation = {0:0.00} [deg]", originalBeamShiftX);
+            Logger.Log(Severity.Info, "AutoRotation = {0:0.00} [deg]", autoRotationOffsetDeg);
 
             Logger.Log(Severity.Info, "KeepScanrotation = {0}", settings.KeepScanrotation);
             Logger.Log(Severity.Info, "SignForApplyingAutorotation = {0}", LocalSettings.SignForApplyingAutorotation);
@@ -140,7 +140,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl
                 // With KeepScanrotation the scan is not rotated, so the FFT axes are rotated in
                 // software instead by this combined angle; it is passed negated to the threshold
                 // finder.
-                correctionAngleDeg = originalScanrotationDeg + LocalSettings.SignForApplyingAutorotation * originalBeamShiftX;
+                correctionAngleDeg = originalScanrotationDeg + LocalSettings.SignForApplyingAutorotation * autoRotationOffsetDeg;
                 Logger.Log(Severity.Info, "CorrectionAngleDEG = {0:0.00} [deg]", correctionAngleDeg);
                 Logger.Log(Severity.Info, "ScanRotation will not be changed!");
             }
@@ -180,7 +180,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl
                     // The scan is rotated to cancel the autorotation offset, so the FFT axes match
                     // the stigmator axes and correctionAngleDeg stays 0; the finally block puts
                     // the original rotation back.
-                    AcquisitionHelper.TrySetScanRotation(-originalBeamShiftX, settings.BeamType);
+                    AcquisitionHelper.TrySetScanRotation(-autoRotationOffsetDeg, settings.BeamType);
                 }
 
                 // start scan
@@ -570,9 +570,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl
                 }
             }
 
-            var retValueStruct = (ThresholdedFftCharacteristics)characteristics;
             Logger.Log("best astigmatic info:  threshold>={0}, Ax={1:0.000}, Ay={2:0.000}",
-                                retValueStruct.Threshold, retValueStruct.Ax, retValueStruct.Ay);
+                                characteristics.Threshold, characteristics.Ax, characteristics.Ay);
 
             return characteristics;
         }
@@ -753,10 +752,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl
 
             try
             {
-                AdornedImage imgBilafterw = Noising.Bilateral(image, null, HalfWindowSizeInPixels, SigmaS, SigmaR, OutOfFocusProportion, InFocusProportion);
-                result.sharpnessData = Math.Abs(ImageQuality.SharpnessCriteria(imgBilafterw, ImageQuality.SharpnessCriteriaType.L1NormXY));
-                result.sharpnessX = Math.Abs(ImageQuality.SharpnessCriteria(imgBilafterw, ImageQuality.SharpnessCriteriaType.L1NormHorizontal));
-                result.sharpnessY = Math.Abs(ImageQuality.SharpnessCriteria(imgBilafterw, ImageQuality.SharpnessCriteriaType.L1NormVertical));
+                AdornedImage bilateralFiltered = Noising.Bilateral(image, null, HalfWindowSizeInPixels, SigmaS, SigmaR, OutOfFocusProportion, InFocusProportion);
+                result.sharpnessData = Math.Abs(ImageQuality.SharpnessCriteria(bilateralFiltered, ImageQuality.SharpnessCriteriaType.L1NormXY));
+                result.sharpnessX = Math.Abs(ImageQuality.SharpnessCriteria(bilateralFiltered, ImageQuality.SharpnessCriteriaType.L1NormHorizontal));
+                result.sharpnessY = Math.Abs(ImageQuality.SharpnessCriteria(bilateralFiltered, ImageQuality.SharpnessCriteriaType.L1NormVertical));
             }
             catch (Exception exception)
             {

@@ -151,7 +151,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
             else
             {
                 // With KeepScanrotation off, the scan rotation is set to minus the autorotation
-                // offset at line 184. The spectra are then already aligned and need no extra
+                // offset in the try block below. The spectra are then already aligned and need no extra
                 // angle.
                 this.correctionAngleDeg = 0;
                 Logger.Log(Severity.Info, $"ScanRotation will be changed to value of Autorotation offset!");
@@ -307,14 +307,14 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
 
             Logger.Log("Using WD sampling step " + Formatting.DistanceToString(deltWd) + ", WD correction step " + Formatting.DistanceToString(wdCorrectionStep) + ".");
 
-            DoublePair mStigDelta = new DoublePair(
+            DoublePair stigSensitivity = new DoublePair(
                 this.Beam.Stigmator.Sensitivity.X.GetValue(VoltageUnit.Volt),
                 this.Beam.Stigmator.Sensitivity.Y.GetValue(VoltageUnit.Volt));
             // The stigmator step uses the same rule as the WD step, sensitivity divided by 1920
             // and scaled by StigBasicCorrectionStepPx, and it is applied to X and Y separately.
             DoublePair stigCorrectionStep = new DoublePair(
-                (mStigDelta.X / 1920) * this.Settings.StigBasicCorrectionStepPx,
-                (mStigDelta.Y / 1920) * this.Settings.StigBasicCorrectionStepPx);
+                (stigSensitivity.X / 1920) * this.Settings.StigBasicCorrectionStepPx,
+                (stigSensitivity.Y / 1920) * this.Settings.StigBasicCorrectionStepPx);
             Logger.Log($"Using stig. correction step {stigCorrectionStep}.");
 
             var resultsHistory = new FftCharacteristicsHistory(
@@ -368,7 +368,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
                     break;
                 }
 
-                // Progress runs from 1/MaxStigIterations up to 1. Reaching 1 at line 443 happens
+                // Progress runs from 1/MaxStigIterations up to 1. Reaching 1 at the end of the method happens
                 // only on completion.
                 this.Progress = (double)this.iteration / this.Settings.MaxStigIterations;
 
@@ -403,12 +403,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
 
                 // Stigmator Correction
                 DoublePair stigCorrection = new DoublePair();
-                bool ax, ay;
+                bool shouldChangeX, shouldChangeY;
 
-                resultsHistory.ShouldChangeStigmation(out ax, out ay);
+                resultsHistory.ShouldChangeStigmation(out shouldChangeX, out shouldChangeY);
 
                 // x
-                if (ax)
+                if (shouldChangeX)
                 {
                     // This adapts the X step size. If the previous correction had the same sign as
                     // the new Ax, the step grows by 1.3; if the sign flipped, the correction
@@ -431,7 +431,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
                 }
 
                 // y
-                if (ay)
+                if (shouldChangeY)
                 {
                     // This is the same growth and shrink rule as for X, applied to Y with Ay.
                     if (latestStigCorrection.Y * resultsHistory.LastCharacteristics.Ay > 0)
@@ -449,7 +449,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
                     stigCorrectionNext.Y *= 0.5;
                 }
 
-                if (ax)
+                if (shouldChangeX)
                 {
                     // The correction is the adapted step times Ax, so the sign of Ax picks the
                     // direction and its size scales the step. An axis that needs no change keeps a
@@ -457,7 +457,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
                     stigCorrection.X = stigCorrectionNext.X * resultsHistory.LastCharacteristics.Ax;
                 }
 
-                if (ay)
+                if (shouldChangeY)
                 {
                     stigCorrection.Y = stigCorrectionNext.Y * resultsHistory.LastCharacteristics.Ay;
                 }
@@ -1128,13 +1128,13 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General
             try
             {
                 // Evaluate Sharpness Properties
-                AdornedImage aNoised = Noising.Bilateral(image, null, 1, 30.0, 1, 0.3, 0.7);
+                AdornedImage denoised = Noising.Bilateral(image, null, 1, 30.0, 1, 0.3, 0.7);
                 // The criteria are divided by the pixel count, so sharpness is comparable between
                 // images of different sizes.
-                int numOfPixels = aNoised.Image.Size.Width * aNoised.Image.Size.Height;
-                quality.sharpnessData = Math.Abs(ImageQuality.SharpnessCriteria(aNoised, ImageQuality.SharpnessCriteriaType.L1NormXY) / numOfPixels);
-                quality.sharpnessX = Math.Abs(ImageQuality.SharpnessCriteria(aNoised, ImageQuality.SharpnessCriteriaType.L1NormHorizontal) / numOfPixels);
-                quality.sharpnessY = Math.Abs(ImageQuality.SharpnessCriteria(aNoised, ImageQuality.SharpnessCriteriaType.L1NormVertical) / numOfPixels);
+                int numOfPixels = denoised.Image.Size.Width * denoised.Image.Size.Height;
+                quality.sharpnessData = Math.Abs(ImageQuality.SharpnessCriteria(denoised, ImageQuality.SharpnessCriteriaType.L1NormXY) / numOfPixels);
+                quality.sharpnessX = Math.Abs(ImageQuality.SharpnessCriteria(denoised, ImageQuality.SharpnessCriteriaType.L1NormHorizontal) / numOfPixels);
+                quality.sharpnessY = Math.Abs(ImageQuality.SharpnessCriteria(denoised, ImageQuality.SharpnessCriteriaType.L1NormVertical) / numOfPixels);
             }
             catch (Exception e)
             {

@@ -649,12 +649,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope
                 sharpnessData[i] = sharpnessData[i] / maxValue;
 
             //Third normalization
-            var stigStepValues = 5.0;
+            var stretchRatio = 5.0;
             for (i = 0; (i < maxlen); i++)
             {
-                sharpnessData[i] = 1 - ((1 - sharpnessData[i]) * stigStepValues);
-                sharpnessX[i] = 1 - ((1 - sharpnessX[i]) * stigStepValues);
-                sharpnessY[i] = 1 - ((1 - sharpnessY[i]) * stigStepValues);
+                sharpnessData[i] = 1 - ((1 - sharpnessData[i]) * stretchRatio);
+                sharpnessX[i] = 1 - ((1 - sharpnessX[i]) * stretchRatio);
+                sharpnessY[i] = 1 - ((1 - sharpnessY[i]) * stretchRatio);
             }
         }
         private void GetCriteria(AdornedImage image, int index, ref double[] sharpnessData, ref double[] sharpnessX, ref double[] sharpnessY)
@@ -695,7 +695,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope
         {
             // Gives the stigmator 50 ms to settle, then restarts the scan so the frame is taken
             // entirely at the new setting.
-            Thread.Sleep(50);
+            Thread.Sleep(LocalSettings.HardwareDelay);
             ImageDataSource(settings.BeamType, quadIndex).RestartScan();
             return AcquisitionHelper.GetImagePart(settings.BeamType, rect, quadIndex, settings.FrameCount, 60.0, 8,
                 Fei.Applications.SAL.Imaging.GetImageValidation.DontChange);

@@ -208,11 +208,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
         {
             StigResult stigResult = new StigResult();
 
-            int stepCount = 8;
-            int levels = 1;
+            int stepCount = LocalSettings.Steps;
+            int levels = LocalSettings.Levels;
 
             double step = stigmationStep;
-            double sensitivityRatio = 1.5; // local max is declared if smaller segment gets below this ratio
+            double sensitivityRatio = LocalSettings.SensitivityRatio; // local max is declared if smaller segment gets below this ratio
 
             DoublePair actualStig = stig0;
 
@@ -276,9 +276,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                 // widens the step instead of fitting.
                 double ratio = criteriaDiff / sharpness[maxIndex];
 
-                if (ratio < 0.02)
+                if (ratio < LocalSettings.MinimumDistributionWidth / 100)
                 {
-                    Logger.Log(Severity.Warning, "AutoStigmator - Reliability failed for small distribution {0:F3}; requested {1:F3}", ratio, 0.02);
+                    Logger.Log(Severity.Warning, "AutoStigmator - Reliability failed for small distribution {0:F3}; requested {1:F3}", ratio, LocalSettings.MinimumDistributionWidth / 100);
                     return false;
                 }
 
@@ -293,16 +293,16 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
         }
 
         /// <summary>
-        /// Sweeps maxlen samples along wdStep around wdCenter for up to 15 iterations. A flat curve
+        /// Sweeps maxlen samples along stigStep around centerStig for up to 15 iterations. A flat curve
         /// or an unreliable peak widens the step by 1.5. A peak at either edge moves the centre
         /// toward it. A clear inner peak is refined by a quadratic fit. If no iteration succeeds,
-        /// the result is Fail and the starting value wd0 is returned.
+        /// the result is Fail and the starting value initialStig is returned.
         /// </summary>
-        private StigResult DoStigCycle(int quadIndex, int maxlen, DoublePair wd0, DoublePair wdStep, Rectangle rect, int level, int directionIndex)
+        private StigResult DoStigCycle(int quadIndex, int maxlen, DoublePair initialStig, DoublePair stigStep, Rectangle rect, int level, int directionIndex)
         {
             StigResult stigResult = new StigResult();
 
-            DoublePair wdCenter = wd0;
+            DoublePair centerStig = initialStig;
             int repeatHitrange = 0;
             bool gotIt = false;
 
@@ -325,8 +325,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                 int outOfLimits = this.CollectSharpnessData(
                     quadIndex,
                     maxlen,
-                    wdCenter,
-                    wdStep,
+                    centerStig,
+                    stigStep,
                     rect,
                     ref sharpnessCriteriaData,
                     ref sharpnessCriteriaX,
@@ -360,10 +360,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                 // After normalising, the maximum is 1. A ratio above 0.8 means every raw score is
                 // within 4% of the best one, because 1 - 0.04 * 5 = 0.8. Such a curve is too flat
                 // to locate a peak, so the sweep is widened.
-                if (minValue / maxValue > 0.8)
+                if (minValue / maxValue > LocalSettings.MinimumRelativePeakHeight)
                 {
                     repeatHitrange = repeatHitrange + 1;
-                    wdStep = wdStep * 1.5;
+                    stigStep = stigStep * LocalSettings.SensitivityRatio;
 
                     // Remove the bogus previous results to guarantee that offset gets changed.
                     this.results[directionIndex].regression = null;
@@ -385,7 +385,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                     }
 
                     if (!gotIt)
-                        Logger.Log("AutoStigmator - Increase range to {0} level ({1}) flat peak (check 'MinimumRelativePeakHeight'?)", wdStep, repeatHitrange);
+                        Logger.Log("AutoStigmator - Increase range to {0} level ({1}) flat peak (check 'MinimumRelativePeakHeight'?)", stigStep, repeatHitrange);
                     else
                     {
                         // end cycle from here for this level only!
@@ -424,16 +424,16 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                             this.results[directionIndex].regression[i] = reg.getPredictedY(i - maxIndex);
 
                         // The fitted peak in sample units is maxIndex + positionAdj; sample i was
-                        // taken at wdCenter + (i - maxlen/2) * wdStep. For example, with maxlen 8,
-                        // maxIndex 5 and positionAdj 0.3, the result is wdCenter + 1.3 * wdStep.
-                        stig = wdCenter - wdStep * (maxlen / 2) + wdStep * (positionAdj + maxIndex);
+                        // taken at centerStig + (i - maxlen/2) * stigStep. For example, with maxlen 8,
+                        // maxIndex 5 and positionAdj 0.3, the result is centerStig + 1.3 * stigStep.
+                        stig = centerStig - stigStep * (maxlen / 2) + stigStep * (positionAdj + maxIndex);
                     }
                     else
                     {
-                        wdStep = wdStep * 1.5;
+                        stigStep = stigStep * LocalSettings.SensitivityRatio;
                         repeatHitrange++;
 
-                        Logger.Log("AutoStigmator - Increase range to {0} ({1}) - no reliability", wdStep, repeatHitrange);
+                        Logger.Log("AutoStigmator - Increase range to {0} ({1}) - no reliability", stigStep, repeatHitrange);
                         continue;  // next iteration
                     }
 
@@ -441,12 +441,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
 
                     if (repeatHitrange > 0)
                     {
-                        wdStep = wdStep / 1.5;
+                        stigStep = stigStep / LocalSettings.SensitivityRatio;
 
                         // One more sectioning with smaller step:
-                        wdCenter = stig;
+                        centerStig = stig;
 
-                        Logger.Log("AutoStigmator - Decrease range to {0} ({1}) for good peak", wdStep, repeatHitrange);
+                        Logger.Log("AutoStigmator - Decrease range to {0} ({1}) for good peak", stigStep, repeatHitrange);
 
                         gotIt = true;
                         lastGoodPeakStig = stig;
@@ -469,12 +469,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                     // further.
                     if (outOfLimits > 1)
                     {
-                        DoublePair minWd = this.GetStigMins();
-                        stigResult.stig = wdCenter;
+                        DoublePair stigMins = this.GetStigMins();
+                        stigResult.stig = centerStig;
                         if (directionIndex == 0)
-                            stigResult.stig.x = minWd.x;
+                            stigResult.stig.x = stigMins.x;
                         else
-                            stigResult.stig.y = minWd.y;
+                            stigResult.stig.y = stigMins.y;
 
                         Logger.Log("AutoStigmator - OK at MIN position (out of limits):{0} for wd={1} (loop {2})", 0, stigResult.stig, currentLoopIteration);
                         return stigResult;
@@ -483,23 +483,23 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                     // Moves the centre a third of the sweep toward the left edge; with maxlen 8
                     // that is 2 steps (integer division). The stale regression is cleared so that
                     // it is not shown against the new data.
-                    wdCenter = wdCenter - wdStep * (maxlen / 3);
+                    centerStig = centerStig - stigStep * (maxlen / 3);
                     this.results[directionIndex].regression = null;
                     repeatHitrange++;
-                    wdStep = wdStep * 1.5;
-                    Logger.Log("AutoStigmator - Left max at:{0} for new wd={1} (loop {2})", maxIndex, wdCenter, currentLoopIteration);
-                    Logger.Log("AutoStigmator - Increase range to {0} ({1}) (left)", wdStep, repeatHitrange);
+                    stigStep = stigStep * LocalSettings.SensitivityRatio;
+                    Logger.Log("AutoStigmator - Left max at:{0} for new wd={1} (loop {2})", maxIndex, centerStig, currentLoopIteration);
+                    Logger.Log("AutoStigmator - Increase range to {0} ({1}) (left)", stigStep, repeatHitrange);
                 }
                 else
                 {
                     if (outOfLimits > 2)
                     {
-                        DoublePair maxWd = this.GetStigMaxs();
-                        stigResult.stig = wdCenter;
+                        DoublePair stigMaxs = this.GetStigMaxs();
+                        stigResult.stig = centerStig;
                         if (directionIndex == 0)
-                            stigResult.stig.x = maxWd.x;
+                            stigResult.stig.x = stigMaxs.x;
                         else
-                            stigResult.stig.y = maxWd.y;
+                            stigResult.stig.y = stigMaxs.y;
 
                         Logger.Log("AutoStigmator - OK at MAX position (out of limits):{0} for wd={1} (loop {2})", maxlen, stigResult.stig, currentLoopIteration);
                         return stigResult;
@@ -507,41 +507,40 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
 
                     // Mirror of the left-edge case: the centre moves 2 steps (for maxlen 8) toward
                     // the right edge.
-                    wdCenter = wdCenter + wdStep * (maxlen / 3);
+                    centerStig = centerStig + stigStep * (maxlen / 3);
                     repeatHitrange++;
-                    wdStep = wdStep * 1.5;
+                    stigStep = stigStep * LocalSettings.SensitivityRatio;
                     this.results[directionIndex].regression = null;
-                    Logger.Log("AutoStigmator - Right max at:{0} for new wd={1} (loop {2})", maxIndex, wdCenter, currentLoopIteration);
-                    Logger.Log("AutoStigmator - Increase range to {0} ({1}) (right)", wdStep, repeatHitrange);
+                    Logger.Log("AutoStigmator - Right max at:{0} for new wd={1} (loop {2})", maxIndex, centerStig, currentLoopIteration);
+                    Logger.Log("AutoStigmator - Increase range to {0} ({1}) (right)", stigStep, repeatHitrange);
                 }
             }
 
-            Logger.Log(Severity.Warning, "AutoStigmator - Failed and return original wd:{0}", wd0);
+            Logger.Log(Severity.Warning, "AutoStigmator - Failed and return original wd:{0}", initialStig);
             stigResult.result = ReturnResult.Fail;
-            stigResult.stig = wd0;
+            stigResult.stig = initialStig;
             return stigResult;
         }
 
         /// <summary>
-        /// Fills the three score arrays for a sweep starting half a sweep below wd0. A position
+        /// Fills the three score arrays for a sweep starting half a sweep below initialStig. A position
         /// outside the logical limits is not imaged and scores 0. Abort propagates; any other error
-        /// is logged, and the remaining samples keep their zero scores. Returns the number of
-        /// skipped positions.
+        /// is logged and rethrown. Returns the number of skipped positions.
         /// </summary>
         private int CollectSharpnessData(
-            int quadIndex, int maxlen, DoublePair wd0, DoublePair wdStep, Rectangle rect, ref double[] sharpnessData, ref double[] sharpnessX, ref double[] sharpnessY)
+            int quadIndex, int maxlen, DoublePair initialStig, DoublePair stigStep, Rectangle rect, ref double[] sharpnessData, ref double[] sharpnessX, ref double[] sharpnessY)
         {
             int outOfLimits = 0;
 
             int half = maxlen / 2;
 
-            DoublePair actualWd = this.PrepareStig(wd0, wdStep, half);
+            DoublePair stigNext = this.PrepareStig(initialStig, stigStep, half);
 
             try
             {
                 for (int i = 0; i < maxlen; i++)
                 {
-                    bool inLimits = this.StigmatorInLimits(actualWd);
+                    bool inLimits = this.StigmatorInLimits(stigNext);
 
                     if (inLimits)
                     {
@@ -553,11 +552,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                         // check for abort
                         this.AbortIfRequested();
 
-                        // The image for sample i has already been grabbed at actualWd, so the
+                        // The image for sample i has already been grabbed at stigNext, so the
                         // stigmator is moved to the next sample position before the slower
                         // filtering and scoring. This lets the hardware settle while the CPU
                         // works.
-                        this.SetStigmatorWithRespectToLogLimits("AutoStigmator", (actualWd + wdStep).ToCommonPoint<Voltage>());
+                        this.SetStigmatorWithRespectToLogLimits("AutoStigmator", (stigNext + stigStep).ToCommonPoint<Voltage>());
 
                         this.GetCriteria(image, i, ref sharpnessData, ref sharpnessX, ref sharpnessY);
                     }
@@ -567,7 +566,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
                         this.GetCriteria(null, i, ref sharpnessData, ref sharpnessX, ref sharpnessY);
                     }
 
-                    actualWd += wdStep;
+                    stigNext += stigStep;
                 }
             }
             catch (AbortException)
@@ -644,24 +643,24 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_VolumeScope_AutoSli
             sharpnessY[index] = Math.Abs(ImageQuality.SharpnessCriteria(imagen, ImageQuality.SharpnessCriteriaType.L1NormVertical));
         }
 
-        private DoublePair PrepareStig(DoublePair wd, DoublePair wdStep, int stepCount)
+        private DoublePair PrepareStig(DoublePair stig, DoublePair stigStep, int stepCount)
         {
             for (int i = 0; i < stepCount + 2; i++)
             {
                 // Walks the stigmator down in stepCount + 2 small moves, one step past the first
                 // sample, with a short pause after each. The scan then always approaches its start
                 // from the same side in steps of equal size.
-                this.SetStigmatorWithRespectToLogLimits("AutoStigmator", (wd - i * wdStep).ToCommonPoint<Voltage>());
+                this.SetStigmatorWithRespectToLogLimits("AutoStigmator", (stig - i * stigStep).ToCommonPoint<Voltage>());
                 System.Threading.Thread.Sleep(12);
             }
 
             // The first sample sits half a sweep below the centre, so index maxlen/2 is the
             // centre. For example, with 8 samples the offsets are -4 to +3 steps.
-            DoublePair wd0 = wd - wdStep * stepCount;
+            DoublePair stigNext = stig - stigStep * stepCount;
 
-            this.SetStigmatorWithRespectToLogLimits("AutoStigmator", wd0.ToCommonPoint<Voltage>());
+            this.SetStigmatorWithRespectToLogLimits("AutoStigmator", stigNext.ToCommonPoint<Voltage>());
 
-            return wd0;
+            return stigNext;
         }
 
         private AdornedImage GetImage(int quadIndex, Rectangle rect)

@@ -58,14 +58,14 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript.Utilitie
         public bool WeAreAligned()
         {
             double avgAx, avgAy;
-            bool thresholdForResultsExceeded = true;
+            bool residualsSmallEnough = true;
 
             if (this.stigAndFocResults.Count == this.settings.AlignedNumOfAveragedResults)
             {
                 avgAx = this.stigAndFocResults.Average(x=>x.Ax);
                 avgAy = this.stigAndFocResults.Average(x=>x.Ay);
-                thresholdForResultsExceeded = this.stigAndFocResults.All(x => Math.Abs(x.Ax) < this.settings.AlignedAveragingThresholdForEach);
-                thresholdForResultsExceeded = thresholdForResultsExceeded && this.stigAndFocResults.All(x => Math.Abs(x.Ay) < this.settings.AlignedAveragingThresholdForEach);
+                residualsSmallEnough = this.stigAndFocResults.All(x => Math.Abs(x.Ax) < this.settings.AlignedAveragingThresholdForEach);
+                residualsSmallEnough = residualsSmallEnough && this.stigAndFocResults.All(x => Math.Abs(x.Ay) < this.settings.AlignedAveragingThresholdForEach);
             }
             else
             {
@@ -74,7 +74,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_AutoScript.Utilitie
                 avgAy = lastResult.Ay;
             }
 
-            return thresholdForResultsExceeded && 
+            return residualsSmallEnough && 
                     (Math.Abs(avgAx) <= this.settings.AlignedThreshold &&
                     Math.Abs(avgAy) <= this.settings.AlignedThreshold);
         }

@@ -86,9 +86,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Uti
                 averageAy = LastCharacteristics.Ay;
             }
 
-            bool areasymOk = thresholdsFullfilled && Math.Abs(averageAx) <= averagedAstigThreshold && Math.Abs(averageAy) <= averagedAstigThreshold;
+            bool astigmatismOk = thresholdsFullfilled && Math.Abs(averageAx) <= averagedAstigThreshold && Math.Abs(averageAy) <= averagedAstigThreshold;
             bool focusOk = !considerDefocus || Math.Abs(LastCharacteristics.R) < individualDeFocusThreshold;
-            return areasymOk && focusOk;
+            return astigmatismOk && focusOk;
         }
 
         public bool ShouldCorrectWd()

@@ -68,9 +68,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Uti
                 Cv2.Dft(subImgRef, dftInput, DftFlags.ComplexOutput, 0);
                 var planes = Cv2.Split(dftInput);
                 var realPart = planes[0];
-                var complexPart = planes[1];
+                var imaginaryPart = planes[1];
                 var magnitudes = new Mat();
-                Cv2.Magnitude(realPart, complexPart, magnitudes);
+                Cv2.Magnitude(realPart, imaginaryPart, magnitudes);
                 // The squared magnitude gives the power spectrum.
                 Cv2.Multiply(magnitudes, magnitudes, magnitudes);
                 FftShift(magnitudes);

@@ -103,9 +103,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmator_OngEtAl_General.Uti
 
         public bool IsUseful()
         {
-            double countOfElectronsOnImage = (pixelCountsOverFocus.Sum() + pixelCountsUnderFocus.Sum()) / 2d;
+            double averagePixelCount = (pixelCountsOverFocus.Sum() + pixelCountsUnderFocus.Sum()) / 2d;
             // Requires an average of at least 200 bright pixels per image across both FFTs.
-            return countOfElectronsOnImage >= 200;
+            return averagePixelCount >= 200;
         }
     }
 }
