@@ -128,5 +128,24 @@ namespace AutoFunctionLibrarySem.Tests
                 Assert.Equal(scan, ScanState(host));
             }
         }
+
+        /// <summary>A changed minimal WD step survives a copy of the settings and a save and reload.</summary>
+        [Theory]
+        [InlineData("AutoLensAlignment_VolumeScope")]
+        [InlineData("AutoLensAlignment_VolumeScope_AutoSliceAndView")]
+        [InlineData("AutoLensAlignment_AutoScript")]
+        public void AChangedMinimalWdStepIsCopiedSavedAndRead(string name)
+        {
+            using (var host = new TestHost(name + ".xml"))
+            {
+                var settings = (IAutoLensAlignmentSettings)host.Library.CreateAutoFunction(name).Settings;
+                settings.MinWDStep = 57;
+                var copied = (IAutoLensAlignmentSettings)host.Library.CreateAutoFunction(name).Settings;
+                Assert.True(copied.CopyFrom(settings));
+                var read = (IAutoLensAlignmentSettings)host.Library.CreateAutoFunction(name).Settings;
+                read.ReadFromXML(settings.WriteToXML(""));
+                Assert.Equal(new[] { 57.0, 57.0 }, new[] { copied.MinWDStep, read.MinWDStep });
+            }
+        }
     }
 }

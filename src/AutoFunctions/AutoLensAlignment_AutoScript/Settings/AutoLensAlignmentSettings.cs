@@ -54,10 +54,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Sett
         public int MaxStepCountForHVStepSearch { get; set; }
         public double MinLAStepLimitsFractionHV { get; set; }
 
-        /// <summary>
-        /// MinWDStep is set only by the constructor. CopyFrom and the XML methods leave it out, so
-        /// copies and reloads keep the default of 115.
-        /// </summary>
         [DisplayName("Minimal WD Step")]
         [Description("Value in pixels (will be transformed to meters according to the current WD sensitivity) which indicates initial WD step for the noticeable WD step search phase")]
         public double MinWDStep { get; set; }
@@ -127,6 +123,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Sett
                 MinHVStep = sourceAsAutoLensAlignmentSettings.MinHVStep;
                 MaxStepCountForHVStepSearch = sourceAsAutoLensAlignmentSettings.MaxStepCountForHVStepSearch;
                 MinLAStepLimitsFractionHV = sourceAsAutoLensAlignmentSettings.MinLAStepLimitsFractionHV;
+                MinWDStep = sourceAsAutoLensAlignmentSettings.MinWDStep;
                 return true;
             }
 
@@ -150,7 +147,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Sett
                 new XElement("HVSetStabilizationTimeMS", HVSetStabilizationTimeMS),
                 new XElement("MinHVStep", MinHVStep),
                 new XElement("MaxStepCountForHVStepSearch", MaxStepCountForHVStepSearch),
-                new XElement("MinLAStepLimitsFractionHV", MinLAStepLimitsFractionHV)
+                new XElement("MinLAStepLimitsFractionHV", MinLAStepLimitsFractionHV),
+                new XElement("MinWDStep", MinWDStep)
                 );
 
             return settingXML;
@@ -208,6 +206,12 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Sett
             if (xElementTemp != null)
             {
                 MinLAStepLimitsFractionHV = Double.Parse(xElementTemp.Value, CultureInfo.InvariantCulture);
+            }
+
+            xElementTemp = xElement.Element("MinWDStep");
+            if (xElementTemp != null)
+            {
+                MinWDStep = Double.Parse(xElementTemp.Value, CultureInfo.InvariantCulture);
             }
         }
     }

@@ -67,8 +67,6 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Set
             // Stored as a double even though it holds a whole number, and read back with
             // double.Parse.
             MinLAStepLimitsFractionHV = 50;
-            // MinWDStep is never written to XML, never read from it and never copied in CopyFrom,
-            // so it always keeps this default.
             MinWDStep = 115;
         }
 
@@ -118,6 +116,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Set
                 MinHVStep = ss.MinHVStep;
                 MaxStepCountForHVStepSearch = ss.MaxStepCountForHVStepSearch;
                 MinLAStepLimitsFractionHV = ss.MinLAStepLimitsFractionHV;
+                MinWDStep = ss.MinWDStep;
                 
                 return true;
             }
@@ -139,7 +138,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Set
                                 new XElement("HVSetStabilizationTimeMS", HVSetStabilizationTimeMS),
                                 new XElement("MinHVStep", MinHVStep),
                                 new XElement("MaxStepCountForHVStepSearch", MaxStepCountForHVStepSearch),
-                                new XElement("MinLAStepLimitsFractionHV", MinLAStepLimitsFractionHV)
+                                new XElement("MinLAStepLimitsFractionHV", MinLAStepLimitsFractionHV),
+                                new XElement("MinWDStep", MinWDStep)
                 );
         }
 
@@ -168,6 +168,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Set
             sel = xElement.Element("MinHVStep"); if (sel != null) MinHVStep = double.Parse(sel.Value, CultureInfo.InvariantCulture); ;
             sel = xElement.Element("MaxStepCountForHVStepSearch"); if (sel != null) MaxStepCountForHVStepSearch = int.Parse(sel.Value);
             sel = xElement.Element("MinLAStepLimitsFractionHV"); if (sel != null) MinLAStepLimitsFractionHV = double.Parse(sel.Value, CultureInfo.InvariantCulture);
+            sel = xElement.Element("MinWDStep"); if (sel != null) MinWDStep = double.Parse(sel.Value, CultureInfo.InvariantCulture);
         }
 
         

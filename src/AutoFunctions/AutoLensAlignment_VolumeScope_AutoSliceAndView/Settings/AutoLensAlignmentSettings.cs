@@ -10,10 +10,6 @@ using AutoFunctionLibrarySem.Interfaces.Types;
 
 namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_AutoSliceAndView.Settings
 {
-    /// <summary>
-    /// The XML form omits MinWDStep, and CopyFrom does not copy it, so it only ever keeps the
-    /// default set in the constructor unless assigned directly.
-    /// </summary>
     public class AutoLensAlignmentSettings : IAutoLensAlignmentSettings
     {
         public AutoLensAlignmentSettings()
@@ -84,6 +80,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
             MinHVStep = settings.MinHVStep;
             MaxStepCountForHVStepSearch = settings.MaxStepCountForHVStepSearch;
             MinLAStepLimitsFractionHV = settings.MinLAStepLimitsFractionHV;
+            MinWDStep = settings.MinWDStep;
             return true;
         }
 
@@ -102,7 +99,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                 new XElement("HVSetStabilizationTimeMS", HVSetStabilizationTimeMS),
                 new XElement("MinHVStep", MinHVStep),
                 new XElement("MaxStepCountForHVStepSearch", MaxStepCountForHVStepSearch),
-                new XElement("MinLAStepLimitsFractionHV", MinLAStepLimitsFractionHV)
+                new XElement("MinLAStepLimitsFractionHV", MinLAStepLimitsFractionHV),
+                new XElement("MinWDStep", MinWDStep)
             );
         }
 
@@ -148,6 +146,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
             if (tempElement != null)
             {
                 MinLAStepLimitsFractionHV = double.Parse(tempElement.Value, CultureInfo.InvariantCulture);
+            }
+            tempElement = xElement.Element("MinWDStep");
+            if (tempElement != null)
+            {
+                MinWDStep = double.Parse(tempElement.Value, CultureInfo.InvariantCulture);
             }
 
 
