@@ -166,5 +166,22 @@ namespace AutoFunctionLibrarySem.Tests
                 Assert.DoesNotContain(host.Log, e => e.Message.Contains("Autorotation detected"));
             }
         }
+
+        /// <summary>The registrations' blur keeps fractional values, as in an image divided by its maximum colour.</summary>
+        [Fact]
+        public void BlurKeepsTheValuesOfAnImageScaledToOne()
+        {
+            var blurred = new[]
+            {
+                new AutoFunctions.AutoFocusCentering_VolumeScope.Utilities.ImgF(16, 16, 0.4f).Blur(2).Values,
+                new AutoFunctions.AutoStigmatorCentering_Maps.Utilities.ImgF(16, 16, 0.4f).Blur(2).Values,
+                new AutoFunctions.AutoStigmatorCentering_VolumeScope.Utilities.ImgF(16, 16, 0.4f).Blur(2).Values,
+                new AutoFunctions.AutoLensAlignment_VolumeScope.Utilities.ImgF(16, 16, 0.4f).Blur(2).Values,
+                new AutoFunctions.AutoLensAlignment_VolumeScope_AutoSliceAndView.Utilities.ImgF(16, 16, 0.4f).Blur(2).Values,
+                new AutoFunctions.AutoLensAlignment_AutoScript.Utilities.ImgF(16, 16, 0.4f).Blur(2).Values,
+            };
+            foreach (var values in blurred)
+                Assert.All(values, v => Assert.InRange(v, 0.399f, 0.401f));
+        }
     }
 }

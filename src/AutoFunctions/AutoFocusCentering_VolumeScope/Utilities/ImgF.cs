@@ -1439,11 +1439,10 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                 for (int j = 0; j < r; j++) val += scl[ti + j];
                 // The three loops cover the left margin, the interior where a full window fits,
                 // and the right margin. Each step adds one entering pixel and removes one leaving
-                // pixel, so the cost does not depend on r. Output values are rounded to whole
-                // numbers.
-                for (int j = 0; j <= r; j++) { val += scl[ri++] - fv; tcl[ti++] = (float)Math.Round(val * iarr); }
-                for (float j = r + 1; j < w - r; j++) { val += scl[ri++] - scl[li++]; tcl[ti++] = (float)Math.Round(val * iarr); }
-                for (float j = w - r; j < w; j++) { val += lv - scl[li++]; tcl[ti++] = (float)Math.Round(val * iarr); }
+                // pixel, so the cost does not depend on r.
+                for (int j = 0; j <= r; j++) { val += scl[ri++] - fv; tcl[ti++] = val * iarr; }
+                for (float j = r + 1; j < w - r; j++) { val += scl[ri++] - scl[li++]; tcl[ti++] = val * iarr; }
+                for (float j = w - r; j < w; j++) { val += lv - scl[li++]; tcl[ti++] = val * iarr; }
             }
         }
 
@@ -1461,9 +1460,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoFocusCentering_VolumeScope.Ut
                 // each column.
                 float fv = scl[ti], lv = scl[ti + w * (h - 1)], val = (r + 1) * fv;
                 for (int j = 0; j < r; j++) val += scl[ti + j * w];
-                for (int j = 0; j <= r; j++) { val += scl[ri] - fv; tcl[ti] = (float)Math.Round(val * iarr); ri += w; ti += w; }
-                for (float j = r + 1; j < h - r; j++) { val += scl[ri] - scl[li]; tcl[ti] = (float)Math.Round(val * iarr); li += w; ri += w; ti += w; }
-                for (float j = h - r; j < h; j++) { val += lv - scl[li]; tcl[ti] = (float)Math.Round(val * iarr); li += w; ti += w; }
+                for (int j = 0; j <= r; j++) { val += scl[ri] - fv; tcl[ti] = val * iarr; ri += w; ti += w; }
+                for (float j = r + 1; j < h - r; j++) { val += scl[ri] - scl[li]; tcl[ti] = val * iarr; li += w; ri += w; ti += w; }
+                for (float j = h - r; j < h; j++) { val += lv - scl[li]; tcl[ti] = val * iarr; li += w; ti += w; }
             }
         }
     }// End of class

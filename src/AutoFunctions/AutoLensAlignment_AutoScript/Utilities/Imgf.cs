@@ -1185,11 +1185,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Util
                 // left of the row start.
                 float fv = (scl[ti]), lv = (scl[ti + w - 1]), val = (r + 1) * fv;
                 for (int j = 0; j < r; j++) val += scl[ti + j];
-                // Results are rounded to whole numbers, so blurred values are always integers even
-                // for images scaled into 0..1.
-                for (int j = 0; j <= r; j++) { val += scl[ri++] - fv; tcl[ti++] = ((float)Math.Round(val * iarr)); }
-                for (float j = r + 1; j < w - r; j++) { val += scl[ri++] - scl[li++]; tcl[ti++] = ((float)Math.Round(val * iarr)); }
-                for (float j = w - r; j < w; j++) { val += lv - scl[li++]; tcl[ti++] = ((float)Math.Round(val * iarr)); }
+                for (int j = 0; j <= r; j++) { val += scl[ri++] - fv; tcl[ti++] = val * iarr; }
+                for (float j = r + 1; j < w - r; j++) { val += scl[ri++] - scl[li++]; tcl[ti++] = val * iarr; }
+                for (float j = w - r; j < w; j++) { val += lv - scl[li++]; tcl[ti++] = val * iarr; }
             }
         }
 
@@ -1209,9 +1207,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_AutoScript.Util
                 // edge.
                 float fv = scl[ti], lv = scl[ti + w * (h - 1)], val = (r + 1) * fv;
                 for (int j = 0; j < r; j++) val += scl[ti + j * w];
-                for (int j = 0; j <= r; j++) { val += scl[ri] - fv; tcl[ti] = (float)Math.Round(val * iarr); ri += w; ti += w; }
-                for (float j = r + 1; j < h - r; j++) { val += scl[ri] - scl[li]; tcl[ti] = (float)Math.Round(val * iarr); li += w; ri += w; ti += w; }
-                for (float j = h - r; j < h; j++) { val += lv - scl[li]; tcl[ti] = (float)Math.Round(val * iarr); li += w; ti += w; }
+                for (int j = 0; j <= r; j++) { val += scl[ri] - fv; tcl[ti] = val * iarr; ri += w; ti += w; }
+                for (float j = r + 1; j < h - r; j++) { val += scl[ri] - scl[li]; tcl[ti] = val * iarr; li += w; ri += w; ti += w; }
+                for (float j = h - r; j < h; j++) { val += lv - scl[li]; tcl[ti] = val * iarr; li += w; ti += w; }
             }
         }
 

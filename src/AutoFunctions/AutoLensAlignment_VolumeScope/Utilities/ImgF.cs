@@ -1304,8 +1304,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
         }
         /// <summary>
         /// Running-sum horizontal box filter. Samples past either end are taken as the edge pixel,
-        /// held in fv and lv. Each output is rounded to a whole number, so fractional grey values
-        /// are lost. The row length w must exceed 2r.
+        /// held in fv and lv. The row length w must exceed 2r.
         /// </summary>
         static void boxBlurH_4(float[] scl, float[] tcl, int w, int h, float r)
         {
@@ -1319,15 +1318,15 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
                 for (int j = 0; j < r; j++) val += scl[ti + j];
                 for (int j = 0; j <= r; j++)
                 {
-                    val += scl[ri++] - fv; tcl[ti++] = (float)Math.Round(val * iarr);
+                    val += scl[ri++] - fv; tcl[ti++] = val * iarr;
                 }
                 for (var j = r + 1; j < w - r; j++)
                 {
-                    val += scl[ri++] - scl[li++]; tcl[ti++] = (float)Math.Round(val * iarr);
+                    val += scl[ri++] - scl[li++]; tcl[ti++] = val * iarr;
                 }
                 for (var j = w - r; j < w; j++)
                 {
-                    val += lv - scl[li++]; tcl[ti++] = (float)Math.Round(val * iarr);
+                    val += lv - scl[li++]; tcl[ti++] = val * iarr;
                 }
             }
         }
@@ -1345,15 +1344,15 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope.Uti
                 for (int j = 0; j < r; j++) val += scl[ti + j * w];
                 for (int j = 0; j <= r; j++)
                 {
-                    val += scl[ri] - fv; tcl[ti] = (float)Math.Round(val * iarr); ri += w; ti += w;
+                    val += scl[ri] - fv; tcl[ti] = val * iarr; ri += w; ti += w;
                 }
                 for (var j = r + 1; j < h - r; j++)
                 {
-                    val += scl[ri] - scl[li]; tcl[ti] = (float)Math.Round(val * iarr); li += w; ri += w; ti += w;
+                    val += scl[ri] - scl[li]; tcl[ti] = val * iarr; li += w; ri += w; ti += w;
                 }
                 for (var j = h - r; j < h; j++)
                 {
-                    val += lv - scl[li]; tcl[ti] = (float)Math.Round(val * iarr); li += w; ti += w;
+                    val += lv - scl[li]; tcl[ti] = val * iarr; li += w; ti += w;
                 }
             }
         }

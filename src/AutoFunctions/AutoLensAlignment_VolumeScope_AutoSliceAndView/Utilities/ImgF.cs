@@ -1547,22 +1547,20 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                 for (int j = 0; j <= r; j++)
                 {
                     val += scl[ri++] - fv;
-                    // Each output is rounded to a whole number, so fractional intensities do not
-                    // survive the blur.
-                    tcl[ti++] = (float)Math.Round(val * iarr);
+                    tcl[ti++] = val * iarr;
                 }
                 // The loop counters are floats compared against w - r. The three loops together
                 // write exactly w outputs per row only while w is larger than 2r.
                 for (float j = r + 1; j < w - r; j++)
                 {
                     val += scl[ri++] - scl[li++];
-                    tcl[ti++] = (float)Math.Round(val * iarr);
+                    tcl[ti++] = val * iarr;
                 }
                 // Last r outputs: the right side is padded with the replicated last pixel lv.
                 for (float j = w - r; j < w; j++)
                 {
                     val += lv - scl[li++];
-                    tcl[ti++] = (float)Math.Round(val * iarr);
+                    tcl[ti++] = val * iarr;
                 }
             }
         }
@@ -1588,14 +1586,14 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                 for (int j = 0; j <= r; j++)
                 {
                     val += scl[ri] - fv;
-                    tcl[ti] = (float)Math.Round(val * iarr);
+                    tcl[ti] = val * iarr;
                     ri += w;
                     ti += w;
                 }
                 for (float j = r + 1; j < h - r; j++)
                 {
                     val += scl[ri] - scl[li];
-                    tcl[ti] = (float)Math.Round(val * iarr);
+                    tcl[ti] = val * iarr;
                     li += w;
                     ri += w;
                     ti += w;
@@ -1603,7 +1601,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoLensAlignment_VolumeScope_Aut
                 for (float j = h - r; j < h; j++)
                 {
                     val += lv - scl[li];
-                    tcl[ti] = (float)Math.Round(val * iarr);
+                    tcl[ti] = val * iarr;
                     li += w;
                     ti += w;
                 }

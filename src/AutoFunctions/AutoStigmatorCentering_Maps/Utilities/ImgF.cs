@@ -1446,11 +1446,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utili
                     val3 += scl[ti + j];
                 }
 
-                // Each output is rounded to an integer, so values normalized to [0, 1] lose their
-                // fractional part when blurred.
-                for (int j = 0; j <= r; j++) { val3 += scl[ri++] - fv; tcl[ti++] = (float)Math.Round(val3 * iarr); }
-                for (float j = r + 1; j < w - r; j++) { val3 += scl[ri++] - scl[li++]; tcl[ti++] = (float)Math.Round(val3 * iarr); }
-                for (float j = w - r; j < w; j++) { val3 += lv - scl[li++]; tcl[ti++] = (float)Math.Round(val3 * iarr); }
+                for (int j = 0; j <= r; j++) { val3 += scl[ri++] - fv; tcl[ti++] = val3 * iarr; }
+                for (float j = r + 1; j < w - r; j++) { val3 += scl[ri++] - scl[li++]; tcl[ti++] = val3 * iarr; }
+                for (float j = w - r; j < w; j++) { val3 += lv - scl[li++]; tcl[ti++] = val3 * iarr; }
             }
         }
 
@@ -1475,7 +1473,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utili
                 for (int j = 0; j <= r; j++)
                 {
                     val3 += scl[ri] - fv;
-                    tcl[ti] = (float)Math.Round(val3 * iarr);
+                    tcl[ti] = val3 * iarr;
                     ri += w;
                     ti += w;
                 }
@@ -1483,7 +1481,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utili
                 for (float j = r + 1; j < h - r; j++)
                 {
                     val3 += scl[ri] - scl[li];
-                    tcl[ti] = (float)Math.Round(val3 * iarr);
+                    tcl[ti] = val3 * iarr;
                     li += w;
                     ri += w;
                     ti += w;
@@ -1492,7 +1490,7 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_Maps.Utili
                 for (float j = h - r; j < h; j++)
                 {
                     val3 += lv - scl[li];
-                    tcl[ti] = (float)Math.Round(val3 * iarr);
+                    tcl[ti] = val3 * iarr;
                     li += w;
                     ti += w;
                 }

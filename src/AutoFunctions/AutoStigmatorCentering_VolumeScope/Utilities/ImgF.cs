@@ -1370,9 +1370,8 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
 
         /// <summary>
         /// Sliding-window horizontal box blur of radius r. Each row is padded by repeating its
-        /// first and last pixel. The running sum keeps the cost independent of r, and each output
-        /// is rounded to a whole number. The window must fit in the row (2r + 1 ≤ w), otherwise the
-        /// indices run past the row.
+        /// first and last pixel. The running sum keeps the cost independent of r. The window must
+        /// fit in the row (2r + 1 ≤ w), otherwise the indices run past the row.
         /// </summary>
         private static void boxBlurH_4(float[] scl, float[] tcl, int w, int h, float r)
         {
@@ -1385,11 +1384,11 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 for (int j = 0; j < r; j++) val += scl[ti + j];
                 // The first r + 1 outputs: the window adds a pixel on the right and drops a copy
                 // of the edge value fv on the left.
-                for (int j = 0; j <= r; j++) { val += scl[ri++] - fv; tcl[ti++] = (float)Math.Round(val * iarr); }
-                for (float j = r + 1; j < w - r; j++) { val += scl[ri++] - scl[li++]; tcl[ti++] = (float)Math.Round(val * iarr); }
+                for (int j = 0; j <= r; j++) { val += scl[ri++] - fv; tcl[ti++] = val * iarr; }
+                for (float j = r + 1; j < w - r; j++) { val += scl[ri++] - scl[li++]; tcl[ti++] = val * iarr; }
                 // The last r outputs: the right edge value lv enters in place of pixels that lie
                 // past the row.
-                for (float j = w - r; j < w; j++) { val += lv - scl[li++]; tcl[ti++] = (float)Math.Round(val * iarr); }
+                for (float j = w - r; j < w; j++) { val += lv - scl[li++]; tcl[ti++] = val * iarr; }
             }
         }
         /// <summary>
@@ -1404,9 +1403,9 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoStigmatorCentering_VolumeScop
                 int ti = i, li = ti, ri = (int)(ti + r * w);
                 float fv = scl[ti], lv = scl[ti + w * (h - 1)], val = (r + 1) * fv;
                 for (int j = 0; j < r; j++) val += scl[ti + j * w];
-                for (int j = 0; j <= r; j++) { val += scl[ri] - fv; tcl[ti] = (float)Math.Round(val * iarr); ri += w; ti += w; }
-                for (float j = r + 1; j < h - r; j++) { val += scl[ri] - scl[li]; tcl[ti] = (float)Math.Round(val * iarr); li += w; ri += w; ti += w; }
-                for (float j = h - r; j < h; j++) { val += lv - scl[li]; tcl[ti] = (float)Math.Round(val * iarr); li += w; ti += w; }
+                for (int j = 0; j <= r; j++) { val += scl[ri] - fv; tcl[ti] = val * iarr; ri += w; ti += w; }
+                for (float j = r + 1; j < h - r; j++) { val += scl[ri] - scl[li]; tcl[ti] = val * iarr; li += w; ri += w; ti += w; }
+                for (float j = h - r; j < h; j++) { val += lv - scl[li]; tcl[ti] = val * iarr; li += w; ti += w; }
             }
         }
 
