@@ -188,5 +188,23 @@ namespace AutoFunctionLibrarySem.Tests
                     new[] { source.LUT.DigitalGain, source.LUT.DigitalOffset, source.LUT.DigitalGamma });
             }
         }
+
+        /// <summary>The parameterless SNR fit takes the descriptor's own per-level counts: counts 1, 1, 2 at levels 1 to 3, noise 2 + 0.1 per level.</summary>
+        [Fact]
+        public void SnrFitReadsTheDescriptorsOwnLevelCounts()
+        {
+            var volumeScope = new AutoFunctions.AutoContrastBrightness_VolumeScope.Utilities.ExtendedHistogramDescriptor();
+            var maxContrast = new AutoFunctions.AutoContrastBrightness_GainOffsetMaxContrast.Utilities.ExtendedHistogramDescriptor();
+            foreach (var levels in new[] { volumeScope.histogramLevelCount, maxContrast.histogramLevelCount })
+            {
+                levels[1] = 1; levels[2] = 1; levels[3] = 2;
+            }
+            for (int level = 1; level <= 3; level++)
+                volumeScope.sigma2[level] = maxContrast.sigma2[level] = 2 + 0.1f * level;
+            volumeScope.FindSnrRatio();
+            maxContrast.FindSnrRatio();
+            Assert.Equal(new[] { 2.25f, 3, 0.1f }, new[] { volumeScope.AveragedValue, volumeScope.MedianValue, (float)Math.Round(volumeScope.beta, 3) });
+            Assert.Equal(new[] { 2.25f, 3, 0.1f }, new[] { maxContrast.AveragedValue, maxContrast.MedianValue, (float)Math.Round(maxContrast.beta, 3) });
+        }
     }
 }

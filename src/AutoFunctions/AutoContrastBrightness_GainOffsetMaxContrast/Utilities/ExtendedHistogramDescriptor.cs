@@ -77,15 +77,21 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_GainOffset
             }
         }
 
+        /// <summary>
+        /// Takes this descriptor's own per-level counts, histogramLevelCount, as the histogram.
+        /// </summary>
         public void FindSnrRatio()
         {
-            FindSnrRatio(null);
+            HistogramDescriptor levels = new HistogramDescriptor(1, LevelCount);
+            for (int k = 0; k < LevelCount; k++)
+                levels.histogram[k, 0] = (int)histogramLevelCount[k];
+            FindSnrRatio(levels);
         }
 
         /// <summary>
         /// Reads channel 0 of the given histogram for levels 0 to LevelCount-1. That histogram must
-        /// have at least LevelCount bins, and the parameterless overload passes null. An empty
-        /// histogram makes num zero, so the averages become NaN.
+        /// have at least LevelCount bins. An empty histogram makes num zero, so the averages become
+        /// NaN.
         /// </summary>
         public void FindSnrRatio(HistogramDescriptor histogram)
         {

@@ -83,12 +83,16 @@ namespace AutoFunctionLibrarySem.AutoFunctions.AutoContrastBrightness_VolumeScop
         }
 
         /// <summary>
-        /// Passes null to the overload, which reads histogram.histogram at once and so throws
-        /// NullReferenceException.
+        /// Takes this descriptor's own per-level counts, histogramLevelCount, as the histogram.
         /// </summary>
         public void FindSnrRatio()
         {
-            FindSnrRatio(null);
+            HistogramDescriptor levelHistogram = new HistogramDescriptor(1, LevelCount);
+            for (int counter1 = 0; counter1 < LevelCount; counter1++)
+            {
+                levelHistogram.histogram[counter1, 0] = (int)histogramLevelCount[counter1];
+            }
+            FindSnrRatio(levelHistogram);
         }
         /// <summary>
         /// Reads only channel 0 of the given histogram, and bins 0..LevelCount-1 of it, so that
